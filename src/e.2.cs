@@ -1,0 +1,919 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Object = UnityEngine.Object;
+
+#pragma warning disable 0169, 0219, 0414, 0612, 1998, 8600, 8601, 8602, 8603, 8618, 8625, 8629, 8670, 9113
+
+internal sealed partial class e
+{
+	internal partial struct cs
+	{
+		public static Transform CzCabRoot(GameObject root)
+		{
+			if ((Object)(object)czCabParent == (Object)null)
+			{
+				return root.transform;
+			}
+			return czCabParent;
+		}
+		public static int CzCabCap(int dflt)
+		{
+			if (czCabCap <= 0)
+			{
+				return dflt;
+			}
+			return czCabCap;
+		}
+		public static void CzGlassPart(GameObject root, string name)
+		{
+			Transform val = root.transform.Find(name);
+			if (!((Object)(object)val == (Object)null))
+			{
+				Renderer component = ((Component)val).GetComponent<Renderer>();
+				if (!((Object)(object)component == (Object)null))
+				{
+					CzGlassFix(component.material);
+				}
+			}
+		}
+		public static void CzShellWall(GameObject root, float cx, float cy, float cz, float sx, float sy, float sz)
+		{
+			GameObject val = new GameObject("LcFridge_ShellCollider");
+			val.transform.SetParent(root.transform, false);
+			val.transform.localPosition = new Vector3(cx, cy, cz);
+			// Layer 2 is Unity's built-in Ignore Raycast layer.
+			val.layer = 2;
+			BoxCollider val2 = val.AddComponent<BoxCollider>();
+			val2.size = new Vector3(sx, sy, sz);
+		}
+		public static void CzWaterTick(CozyRoom.CozyInteractiveDrawer d)
+		{
+			CzTubIgnore(d);
+			// Fill level 0..1 is the water's lift between its closed and open heights. The open
+			// and closed heights must differ or this divides by zero.
+			float num = Mathf.Clamp01((((Component)d).transform.localPosition.y - d.closedLocalPos.y) / (d.openLocalPos.y - d.closedLocalPos.y));
+			((Component)d).transform.localScale = new Vector3(num + 0.0001f, 1f, num + 0.0001f);
+			Transform val = ((Component)d).transform.Find("Water_Water_0");
+			if ((Object)(object)((val != null) ? ((Component)val).GetComponent<Renderer>() : null) != (Object)null)
+			{
+				((Renderer)((Component)val).GetComponent<Renderer>()).enabled = num > 0.02f;
+			}
+		}
+		public static void CzMirrorTick(CozyRoom.CozyInteractiveDrawer d)
+		{
+			object parent = ((Component)d).transform.parent;
+			if (parent == null)
+			{
+				return;
+			}
+			Transform val = (Transform)parent;
+			object obj = val.Find("LCMirrorCam");
+			if ((Object)(object)obj == (Object)null)
+			{
+				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] first tick: making camera (front view)");
+				GameObject val2 = new GameObject("LCMirrorCam");
+				val2.transform.SetParent(val, false);
+				// Mirror camera setup stores its config in the drawer's fields: closedLocalPos and
+				// closedLocalRotation place the camera, openLocalPos.x and .y give the texture
+				// size and openLocalPos.z the field of view.
+				val2.transform.localScale = new Vector3(0.5405405f, 0.5405405f, 0.5405405f);
+				val2.transform.localPosition = d.closedLocalPos;
+				val2.transform.localRotation = d.closedLocalRotation;
+				Camera val3 = val2.AddComponent<Camera>();
+				((Behaviour)val3).enabled = false;
+				val3.nearClipPlane = 0.05f;
+				val3.fieldOfView = d.openLocalPos.z;
+				RenderTexture val4 = new RenderTexture((int)d.openLocalPos.x, (int)d.openLocalPos.y, 24);
+				val3.targetTexture = val4;
+				CzMirrorHD(val3);
+				object obj2 = val.Find("Mirror_Mirror_0");
+				if (obj2 != null)
+				{
+					obj2 = ((Component)obj2).GetComponent<Renderer>();
+					if (obj2 != null)
+					{
+						Material material = ((Renderer)obj2).material;
+						// Both texture slots are set so the mirror shows the render texture
+						// whichever property name the shader reads.
+						material.SetTexture("_BaseColorMap", (Texture)(object)val4);
+						material.SetTexture("_MainTex", (Texture)(object)val4);
+						material.SetColor("_BaseColor", Color.white);
+						material.SetFloat("_Metallic", 0f);
+						material.SetFloat("_Smoothness", 0.5f);
+						material.SetFloat("_DoubleSidedEnable", 0f);
+						material.SetFloat("_CullMode", 2f);
+						material.SetFloat("_CullModeForward", 2f);
+						material.DisableKeyword("_DOUBLESIDED_ON");
+						CozyRoom.CozyRoomPlugin.Log.LogInfo((object)material.shader);
+						CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] mirror camera + render texture ready");
+						return;
+					}
+				}
+				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] Mirror_Mirror_0 renderer NOT found");
+				return;
+			}
+			Camera component = ((Component)(Transform)obj).GetComponent<Camera>();
+			if ((Object)(object)component != (Object)null)
+			{
+				object obj3 = GameNetworkManager.Instance;
+				if (obj3 != null)
+				{
+					object localPlayerController = ((GameNetworkManager)obj3).localPlayerController;
+					if (localPlayerController != null)
+					{
+						object gameplayCamera = ((GameNetcodeStuff.PlayerControllerB)localPlayerController).gameplayCamera;
+						if (gameplayCamera != null)
+						{
+							Camera val5 = (Camera)gameplayCamera;
+							Vector3 val6 = val.InverseTransformPoint(((Component)val5).transform.position);
+							float num = val6.x - d.closedLocalPos.x;
+							float num2 = num * num;
+							float num3 = val6.y - d.closedLocalPos.y;
+							float num4 = num2 + num3 * num3;
+							float num5 = val6.z - d.closedLocalPos.z;
+							// 10.518627 is a squared distance in the parent's local space,
+							// compared without a square root; beyond it the camera is switched
+							// off.
+							if (num4 + num5 * num5 > 10.518627f)
+							{
+								if (((Behaviour)component).enabled)
+								{
+									CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] camera OFF (far)");
+									((Behaviour)component).enabled = false;
+								}
+							}
+							else if (!CzMirrorSeen((Transform)obj, val))
+							{
+								((Behaviour)component).enabled = false;
+							}
+							else
+							{
+								((Behaviour)component).enabled = true;
+								CzMirrorBody(component);
+							}
+						}
+					}
+				}
+				return;
+			}
+		}
+		public static void CzMirrorBody(Camera cam)
+		{
+			object obj = GameNetworkManager.Instance;
+			if (obj != null)
+			{
+				object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+				if (localPlayerController != null)
+				{
+					GameNetcodeStuff.PlayerControllerB val = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
+					object thisPlayerModel = val.thisPlayerModel;
+					if (thisPlayerModel != null)
+					{
+						SkinnedMeshRenderer val2 = (SkinnedMeshRenderer)thisPlayerModel;
+						((Renderer)val2).shadowCastingMode = ShadowCastingMode.On;
+						// Culling mask is a fixed layer set plus the player body's layer, so the
+						// local player appears in the mirror. The first-person arms layer is
+						// removed unless it is the same layer as the body.
+						int num = 565909343 | (1 << ((Component)val2).gameObject.layer);
+						object thisPlayerModelArms = val.thisPlayerModelArms;
+						if (thisPlayerModelArms != null)
+						{
+							int layer = ((Component)thisPlayerModelArms).gameObject.layer;
+							if (layer != ((Component)val2).gameObject.layer)
+							{
+								num &= ~(1 << layer);
+							}
+							// The mask is only applied when the arms object exists.
+							cam.cullingMask = num;
+						}
+					}
+				}
+			}
+		}
+		/// <summary>
+		/// Returns true whenever the check cannot be made (no player, dead, in a special animation,
+		/// or no mirror renderer), so those cases leave the mirror camera on.
+		/// </summary>
+		public static bool CzMirrorSeen(Transform camT, Transform root)
+		{
+			object obj = GameNetworkManager.Instance;
+			if (obj != null)
+			{
+				object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+				if (localPlayerController != null)
+				{
+					GameNetcodeStuff.PlayerControllerB playerControllerB = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
+					if (!playerControllerB.isPlayerDead && !playerControllerB.inSpecialInteractAnimation)
+					{
+						object gameplayCamera = playerControllerB.gameplayCamera;
+						if (gameplayCamera != null)
+						{
+							Camera val = (Camera)gameplayCamera;
+							if (!((Behaviour)val).isActiveAndEnabled)
+							{
+								return true;
+							}
+							// A viewer behind the camera's forward direction cannot see the mirror
+							// face.
+							if (Vector3.Dot(camT.forward, ((Component)val).transform.position - camT.position) <= 0f)
+							{
+								return false;
+							}
+							obj = root.Find("Mirror_Mirror_0");
+							if (obj != null)
+							{
+								obj = ((Component)obj).GetComponent<Renderer>();
+								if (obj != null)
+								{
+									Bounds bounds = ((Renderer)obj).bounds;
+									if (czMirPlanes == null)
+									{
+										// The six-plane array is created once and then reused on
+										// every call.
+										czMirPlanes = (Plane[])(object)new Plane[6];
+									}
+									GeometryUtility.CalculateFrustumPlanes(val, czMirPlanes);
+									return GeometryUtility.TestPlanesAABB(czMirPlanes, bounds);
+								}
+							}
+							return true;
+						}
+					}
+				}
+			}
+			return true;
+		}
+		public static void CzMirrorHD(Camera cam)
+		{
+			try
+			{
+				// HDRP types are reached by reflection, and the type is taken from the gameplay
+				// camera's component when Type.GetType cannot resolve it by name. Any step that is
+				// not found leaves the camera at its defaults.
+				Type type = Type.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData, Unity.RenderPipelines.HighDefinition.Runtime");
+				if ((object)type == null)
+				{
+					object obj2 = GameNetworkManager.Instance?.localPlayerController?.gameplayCamera?.gameObject.GetComponent("HDAdditionalCameraData");
+					if (obj2 == null)
+					{
+						NotFound("HDAdditionalCameraData type");
+						return;
+					}
+					type = obj2.GetType();
+				}
+				Type type2 = type;
+				Component val2 = ((Component)cam).gameObject.GetComponent(type2) ?? ((Component)cam).gameObject.AddComponent(type2);
+				if ((object)val2 == null)
+				{
+					NotFound("camera component");
+					return;
+				}
+				type2.GetField("hasPersistentHistory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(val2, true);
+				FieldInfo val4 = type2.GetField("renderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? type2.GetField("m_RenderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (val4 == null)
+				{
+					NotFound("renderingPathCustomFrameSettings");
+					return;
+				}
+				FieldInfo val5 = type2.GetField("renderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? type2.GetField("m_RenderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (val5 == null)
+				{
+					NotFound("renderingPathCustomFrameSettingsOverrideMask");
+					return;
+				}
+				FieldInfo val6 = val5.FieldType.GetField("mask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (val6 == null)
+				{
+					NotFound("mask");
+					return;
+				}
+				MethodInfo val7 = val4.FieldType.GetMethod("SetEnabled", BindingFlags.Instance | BindingFlags.Public);
+				if (val7 == null)
+				{
+					NotFound("SetEnabled");
+					return;
+				}
+				MethodInfo val8 = val6.FieldType.GetMethod("set_Item", BindingFlags.Instance | BindingFlags.Public);
+				if (val8 == null)
+				{
+					NotFound("set_Item");
+					return;
+				}
+				Type type4 = type2.Assembly.GetType("UnityEngine.Rendering.HighDefinition.FrameSettingsField");
+				if ((object)type4 == null)
+				{
+					NotFound("FrameSettingsField");
+					return;
+				}
+				object obj3 = val4.GetValue((object)val2);
+				object obj4 = val5.GetValue((object)val2);
+				object obj5 = val6.GetValue(obj4);
+				string[] array = new string[11]
+				{
+					"SSR", "TransparentSSR", "SSAO", "SSGI", "Volumetrics", "ReprojectionForVolumetrics", "ContactShadows", "ScreenSpaceShadows", "MotionVectors", "ObjectMotionVectors",
+					"TransparentsWriteMotionVector"
+				};
+				for (int i = 0; i < array.Length; i++)
+				{
+					if (Enum.IsDefined(type4, array[i]))
+					{
+						object obj6 = Enum.Parse(type4, array[i]);
+						// Each listed feature is turned off in the custom frame settings and its
+						// bit set in the override mask; names missing from this renderer's
+						// FrameSettingsField enum are skipped.
+						val7.Invoke(obj3, new object[2] { obj6, false });
+						val8.Invoke(obj5, new object[2] { Convert.ToUInt32(obj6), true });
+					}
+				}
+				// The mask and frame settings are value types fetched as boxed copies, so they are
+				// written back innermost first: mask into the override struct, then both onto the
+				// component.
+				val6.SetValue(obj4, obj5);
+				val5.SetValue((object)val2, obj4);
+				val4.SetValue((object)val2, obj3);
+				type2.GetField("customRenderingSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(val2, true);
+				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] HDRP mirror camera: persistent history + light frame settings");
+			}
+			catch (Exception ex)
+			{
+				CozyRoom.CozyRoomPlugin.Log.LogWarning((object)("[LCMirror] HDRP settings failed: " + ex.ToString()));
+			}
+
+			void NotFound(string text)
+			{
+				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)("[LCMirror] HDRP settings not found (left default) at: " + text));
+			}
+		}
+		/// <summary>
+		/// First frame index of each TV channel's loop, before the +3 offset added in CzFlipTick.
+		/// Values outside 0-7 give 1.
+		/// </summary>
+		public static int CzTvStart(int c)
+		{
+			if (c == 0)
+			{
+				return 0;
+			}
+			if (c == 1)
+			{
+				return 3;
+			}
+			if (c == 2)
+			{
+				return 7;
+			}
+			if (c == 3)
+			{
+				return 10;
+			}
+			if (c == 4)
+			{
+				return 13;
+			}
+			if (c == 5)
+			{
+				return 15;
+			}
+			if (c == 6)
+			{
+				return 21;
+			}
+			if (c == 7)
+			{
+				return 24;
+			}
+			return 1;
+		}
+		/// <summary>
+		/// Number of looping frames per channel; used as a modulus, so it must never return 0.
+		/// Values outside 0-7 give 1.
+		/// </summary>
+		public static int CzTvFrames(int c)
+		{
+			if (c == 0)
+			{
+				return 3;
+			}
+			if (c == 1)
+			{
+				return 4;
+			}
+			if (c == 2)
+			{
+				return 3;
+			}
+			if (c == 3)
+			{
+				return 3;
+			}
+			if (c == 4)
+			{
+				return 2;
+			}
+			if (c == 5)
+			{
+				return 6;
+			}
+			if (c == 6)
+			{
+				return 3;
+			}
+			if (c == 7)
+			{
+				return 2;
+			}
+			return 1;
+		}
+		public static void CzFlipTick(CozyRoom.CozyInteractiveDrawer d, int kind)
+		{
+			// Normalised open amount: any rise above the closed height is scaled by 1000 and
+			// clamped, so a lift of 0.001 units or more already reads as fully open (1.0).
+			float num = Mathf.Clamp01((((Component)d).transform.localPosition.y - d.closedLocalPos.y) * 1000f);
+			int num2 = -1;
+			int num3;
+			int num4;
+			int num5;
+			if (kind == 0)
+			{
+				num3 = 1;
+				num4 = 29;
+				num5 = d.isOpen ? 1 : 0;
+				if (d.isOpen)
+				{
+					if (num >= 0.999f)
+					{
+						// Only the low three bits of tableDrawerIndex choose the channel, so it is
+						// always 0-7 and matches the tables in CzTvStart and CzTvFrames.
+						int num6 = d.tableDrawerIndex & 7;
+						// Looping TV frame: frames 0-2 are the power-on flicker, so a channel's
+						// loop starts 3 later than CzTvStart. Channel 5 starts at 15+3=18 and
+						// cycles through 6 frames at 2.5 frames per second.
+						num2 = CzTvStart(num6) + 3 + (int)(Time.time * 2.5f) % CzTvFrames(num6);
+					}
+					else
+					{
+						// While switching on, progress is scaled to 0..0.75. Below 0.18 the first
+						// frame shows, up to 0.38 frames 1 and 2 alternate every 0.05, from 0.53
+						// the channel's first frame shows, and between 0.38 and 0.53 nothing is
+						// shown (num2 stays -1).
+						float num7 = num * 0.75f;
+						if (num7 < 0.18f)
+						{
+							num2 = 0;
+						}
+						else if (num7 < 0.38f)
+						{
+							num2 = ((((int)((num7 - 0.18f) * 20f)) & 1) + 1);
+						}
+						else if (num7 >= 0.53f)
+						{
+							int num8 = d.tableDrawerIndex & 7;
+							num2 = CzTvStart(num8) + 3;
+						}
+					}
+				}
+				else if (num > 0.001f && (1f - num) * 0.4f < 0.15f)
+				{
+					num2 = 0;
+				}
+			}
+			else
+			{
+				num3 = 4;
+				num4 = 26;
+				// The fireplace keeps its extra renderers on while it is still closing, not only
+				// while isOpen.
+				num5 = (d.isOpen || num > 0.001f) ? 1 : 0;
+				if (d.isOpen)
+				{
+					if (num >= 0.999f)
+					{
+						// Fireplace frames: 0-11 loop while fully open, 12-19 play while opening
+						// (num*8, capped at 7) and 20-25 play while closing, which is why num4 is
+						// 26.
+						num2 = (int)(Time.time * 5f) % 12;
+					}
+					else
+					{
+						num2 = Mathf.Min((int)(num * 8f), 7) + 12;
+					}
+				}
+				else if (num > 0.001f)
+				{
+					num2 = Mathf.Min((int)((1f - num) * 6f), 5) + 20;
+				}
+			}
+			int num9 = 0;
+			for (int j = 0; j < ((Component)d).transform.childCount; j++)
+			{
+				Renderer component = ((Component)((Component)((Component)d).transform.GetChild(j)).GetComponent<Transform>()).GetComponent<Renderer>();
+				if (!((Object)(object)component == (Object)null))
+				{
+					((Renderer)component).enabled = ((num9 < num3 * num4) ? ((int)((uint)num9 / (uint)num3) == num2) : (num5 != 0));
+					num9++;
+				}
+			}
+		}
+		public static bool CzLcFridgeGate(CozyRoom.CozyInteractiveDrawer d, InteractTrigger t, BoxCollider c)
+		{
+			string drawerName = d.drawerName;
+			if (drawerName == "노트북 화면")
+			{
+				// Laptop screen follows the shop UI: it is toggled only when the shop state
+				// changes and now differs from isOpen.
+				if (CozyRoom.CozyComputerUI.IsShopOpen != czLastShopOpen)
+				{
+					czLastShopOpen = CozyRoom.CozyComputerUI.IsShopOpen;
+					if (CozyRoom.CozyComputerUI.IsShopOpen != d.isOpen)
+					{
+						d.OnInteract(GameNetworkManager.Instance.localPlayerController);
+					}
+				}
+				return false;
+			}
+			if (drawerName == "피아노 건반")
+			{
+				object obj = GameNetworkManager.Instance;
+				if (obj != null)
+				{
+					object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+					if (localPlayerController != null && ((GameNetcodeStuff.PlayerControllerB)localPlayerController).inSpecialInteractAnimation && Vector3.Distance(((Component)localPlayerController).transform.position, ((Component)d).transform.position) <= 3.2f)
+					{
+						((GameNetcodeStuff.PlayerControllerB)localPlayerController).clampLooking = true;
+						((GameNetcodeStuff.PlayerControllerB)localPlayerController).minVerticalClamp = 75f;
+						((GameNetcodeStuff.PlayerControllerB)localPlayerController).maxVerticalClamp = -60f;
+						((GameNetcodeStuff.PlayerControllerB)localPlayerController).horizontalClamp = 100f;
+						if (CozyRoom.CozyComputerUI.NewKeyPressed("eKey"))
+						{
+							d.OnInteract(GameNetworkManager.Instance.localPlayerController);
+						}
+					}
+				}
+			}
+			// Earlier branches that do not return (the piano) continue into the checks below; the
+			// piano then ends in the final else and returns false.
+			if (drawerName == "LC 거울")
+			{
+				CzMirrorTick(d);
+				return true;
+			}
+			if (drawerName == "욕조 물" || drawerName == "세면대 물")
+			{
+				CzWaterTick(d);
+				return false;
+			}
+			if (drawerName == "TV 전원")
+			{
+				CzFlipTick(d, 0);
+				return false;
+			}
+			if (drawerName == "벽난로 불")
+			{
+				CzFlipTick(d, 1);
+				return false;
+			}
+			if (drawerName == "옷장 오른쪽 문" || drawerName == "옷장 왼쪽 문" || drawerName == "협탁 문" || drawerName == "새 냉장고 윗문" || drawerName == "새 냉장고 아랫문")
+			{
+				if (!d.isOpen)
+				{
+					return false;
+				}
+			}
+			else if (drawerName == "새 냉장고 야채칸")
+			{
+				CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = ((Component)d).transform.parent?.Find("CozyHingedDoor_새 냉장고 아랫문")?.GetComponent<CozyRoom.CozyInteractiveDrawer>();
+				// The crisper drawer is locked while the lower fridge door is missing or open, or
+				// while the drawer itself is open.
+				if ((object)cozyInteractiveDrawer == null || cozyInteractiveDrawer.isOpen || d.isOpen)
+				{
+					return false;
+				}
+			}
+			else
+			{
+				return false;
+			}
+			// Returning true after disabling the trigger and collider blocks interaction with this
+			// part.
+			if ((Object)(object)t != (Object)null)
+			{
+				t.interactable = false;
+			}
+			if ((Object)(object)c != (Object)null)
+			{
+				((Collider)c).enabled = false;
+			}
+			return true;
+		}
+		public static void CzLcDoorStop(CozyRoom.CozyInteractiveDrawer d)
+		{
+			if (d.drawerName == "새 냉장고 아랫문")
+			{
+				object parent = ((Component)d).transform.parent;
+				Transform val = (Transform)((parent is Transform) ? parent : null);
+				if (val != null)
+				{
+					object obj = val.Find("CozyDrawer_새 냉장고 야채칸");
+					if (obj != null)
+					{
+						obj = ((Component)(Transform)obj).GetComponent<CozyRoom.CozyInteractiveDrawer>();
+						if (obj != null)
+						{
+							CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = (CozyRoom.CozyInteractiveDrawer)obj;
+							if (d.isOpen)
+							{
+								CozyRoom.CozyInteractiveDrawer obj2 = d;
+								// Opening the lower door with the crisper out stops it at -50
+								// degrees about Y instead of its full swing.
+								obj2.closedLocalRotation = (cozyInteractiveDrawer.isOpen ? Quaternion.Euler(0f, -50f, 0f) : Quaternion.identity);
+							}
+							else if (d.closedLocalRotation.y != 0f && !cozyInteractiveDrawer.isOpen)
+							{
+								d.closedLocalRotation = Quaternion.identity;
+								d.isOpen = true;
+							}
+						}
+					}
+				}
+			}
+		}
+		public static AudioClip CzWaterClip(string name, int k)
+		{
+			// Sink clips sit two slots after the tub clips: k 0/1 is fill/drain, and anything
+			// outside 0-3 after the shift gives null.
+			if (!(name == "욕조 물"))
+			{
+				k += 2;
+			}
+			int num = k;
+			if (k == 0)
+			{
+				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_tub_fill.wav");
+			}
+			if (num == 1)
+			{
+				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_tub_drain.wav");
+			}
+			if (num == 2)
+			{
+				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_sink_fill.wav");
+			}
+			if (num == 3)
+			{
+				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_sink_drain.wav");
+			}
+			return null;
+		}
+		public static bool CzRemovedId(string id)
+		{
+			switch (id)
+			{
+			case "cozy_pink_bed":
+			case "cozy_basic_bed":
+			case "cozy_whitewood_bed":
+			case "cozy_2f_bed":
+			case "cozy_white_bed":
+			case "cozy_pink_sofa":
+			case "cozy_white_sofa":
+			case "cozy_sky_blue_sofa":
+			case "cozy_sofa_3230":
+			case "cozy_sofa_couch":
+			case "cozy_basic_sofa_new":
+			case "cozy_sofa_chair":
+			case "cozy_bean_bag":
+			case "furn_living_sofa":
+			case "cozy_retro_fridge":
+			case "store_kitchen_fridge":
+			case "cozy_bath":
+			case "cozy_toilet":
+			case "cozy_toilet_paper_holder":
+			case "cozy_washing_machine":
+			case "cozy_sink_with_cabinet":
+			case "cozy_sink_with_faucet":
+			case "cozy_pink_desk":
+			case "cozy_wood_desk":
+			case "cozy_white_desk":
+			case "cozy_office_desk":
+			case "cozy_white_rug":
+			case "cozy_white_rug_m":
+			case "cozy_white_rug_l":
+			case "cozy_blue_check_rug":
+			case "cozy_blue_check_rug_m":
+			case "cozy_blue_check_rug_l":
+			case "cozy_wrinkled_rug":
+			case "cozy_wrinkled_rug_m":
+			case "cozy_wrinkled_rug_l":
+			case "cozy_book_shelf_b":
+			case "cozy_room_shelves":
+			case "cozy_table_furniture":
+			case "cozy_wall_shelf":
+			case "cozy_white_shelf":
+			case "cozy_wooden_display_shelves":
+			case "cozy_computer_monitor":
+			case "cozy_keyboard":
+			case "cozy_table_fan":
+			case "cozy_table_lamp":
+				return true;
+			default:
+				return false;
+			}
+		}
+		public static void CzWaterTip(CozyRoom.CozyInteractiveDrawer d, InteractTrigger t)
+		{
+			if ((Object)(object)t == (Object)null)
+			{
+				return;
+			}
+			t.hoverIcon = CozyRoom.TeleportPatches.GetTransparentHoverSprite();
+			t.disabledHoverIcon = CozyRoom.TeleportPatches.GetTransparentHoverSprite();
+			if (d.drawerName == "피아노 건반")
+			{
+				t.hoverTip = "[E] 피아노 치기";
+				return;
+			}
+			if (d.drawerName == "벽등")
+			{
+				t.hoverTip = (d.isOpen ? "[E] 불 끄기" : "[E] 불 켜기");
+				return;
+			}
+			if (d.drawerName == "모니터 화면")
+			{
+				t.hoverTip = (d.isOpen ? "[E] 화면 끄기" : "[E] 화면 켜기");
+				return;
+			}
+			if (d.drawerName == "욕조 물" || d.drawerName == "세면대 물")
+			{
+				InteractTrigger obj = t;
+				string hoverTip;
+				if (!d.isOpen)
+				{
+					string text = "[E] 물 받기";
+					hoverTip = text;
+				}
+				else
+				{
+					string text = "[E] 물 빼기";
+					hoverTip = text;
+				}
+				obj.hoverTip = hoverTip;
+			}
+			else if (d.drawerName == "TV 전원")
+			{
+				InteractTrigger obj2 = t;
+				string hoverTip2;
+				if (!d.isOpen)
+				{
+					string text = "[E] TV 켜기";
+					hoverTip2 = text;
+				}
+				else
+				{
+					string text = "[E] TV 끄기";
+					hoverTip2 = text;
+				}
+				obj2.hoverTip = hoverTip2;
+			}
+			else if (d.drawerName == "벽난로 불")
+			{
+				InteractTrigger obj3 = t;
+				string hoverTip3;
+				if (!d.isOpen)
+				{
+					string text = "[E] 불 붙이기";
+					hoverTip3 = text;
+				}
+				else
+				{
+					string text = "[E] 불 끄기";
+					hoverTip3 = text;
+				}
+				obj3.hoverTip = hoverTip3;
+			}
+		}
+		public static bool CzWallFixture(string name, string prefix, int cmp)
+		{
+			if (name != null)
+			{
+				// True for names starting with the given prefix or with any of the bath mirror,
+				// wall shelf or sconce prefixes; null names give false. cmp is cast directly to
+				// StringComparison.
+				if (!name.StartsWith(prefix, (StringComparison)cmp) && !name.StartsWith("CozyNative_lc_bath_mirror_", (StringComparison)cmp) && !name.StartsWith("CozyNative_lc_wallshelf_", (StringComparison)cmp))
+				{
+					return name.StartsWith("CozyNative_lc_sconce_", (StringComparison)cmp);
+				}
+			}
+			else
+			{
+				return false;
+			}
+			return true;
+		}
+		public static void CzBathFix(GameObject root, string pivot, string door, float cx, float cy, float cz, float sx, float sy, float sz)
+		{
+			Transform val = root.transform.Find(pivot);
+			if (val != null)
+			{
+				Transform val2 = val.Find("CabinetDoor_Panel_E");
+				if (val2 != null)
+				{
+					Object.DestroyImmediate((Object)(object)((Component)val2).gameObject);
+				}
+				Renderer val4 = val.Find("Water_Water_0")?.GetComponent<Renderer>();
+				if ((object)val4 != null)
+				{
+					((Renderer)val4).material.SetColor("_BaseColor", new Color(0.42f, 0.68f, 0.86f, 0.62f));
+				}
+			}
+			val = root.transform.Find(door);
+			if (val != null)
+			{
+				val.localPosition = new Vector3(cx, cy, cz);
+				BoxCollider component = ((Component)val).GetComponent<BoxCollider>();
+				if ((Object)(object)component != (Object)null)
+				{
+					component.center = new Vector3(0f, 0f, 0f);
+					component.size = new Vector3(sx, sy, sz);
+				}
+			}
+		}
+		public static void CzFx(GameObject root, string prefix, float k, int transparent)
+		{
+			for (int i = 0; i < root.transform.childCount; i++)
+			{
+				Transform child = root.transform.GetChild(i);
+				if (!((Object)child).name.StartsWith(prefix, StringComparison.Ordinal))
+				{
+					continue;
+				}
+				Renderer component = ((Component)child).GetComponent<Renderer>();
+				Material val;
+				if ((Object)(object)component != (Object)null && (Object)(object)(val = ((Renderer)component).sharedMaterial) != (Object)null)
+				{
+					if (transparent != 0)
+					{
+						CzGlassFix(val);
+						val.SetColor("_BaseColor", Color.white);
+						val.SetFloat("_Smoothness", 0f);
+						val.SetFloat("_EnableBlendModePreserveSpecularLighting", 0f);
+						val.DisableKeyword("_BLENDMODE_PRESERVE_SPECULAR_LIGHTING");
+					}
+					// Emission is grey level k on the shared material, so every renderer using
+					// that material changes too.
+					val.SetColor("_EmissiveColor", new Color(k, k, k, 1f));
+				}
+			}
+		}
+		public static void CzKcDrop(GameObject group, string label, float py, float deg)
+		{
+			Transform val = group.transform.Find("CozyHingedDoor_" + label);
+			if ((Object)(object)val == (Object)null)
+			{
+				return;
+			}
+			CozyRoom.CozyInteractiveDrawer component = ((Component)val).GetComponent<CozyRoom.CozyInteractiveDrawer>();
+			if ((Object)(object)component == (Object)null)
+			{
+				return;
+			}
+			Vector3 val2 = new Vector3(0f, py, 0f);
+			// Children are moved down by py and the hinge moved up by py, so the door looks the
+			// same in place but now swings about a point py higher.
+			for (int i = 0; i < val.childCount; i++)
+			{
+				Transform child = val.GetChild(i);
+				child.localPosition -= val2;
+			}
+			val2 = val.localPosition + val2;
+			val.localPosition = val2;
+			// Closed and open positions both take the new hinge position, so the door only
+			// rotates, turning deg about X.
+			component.closedLocalPos = val2;
+			component.openLocalPos = val2;
+			component.openLocalRotation = Quaternion.Euler(deg, 0f, 0f);
+		}
+		public static void CzKcThinE(GameObject group, string label, float sx, float sy)
+		{
+			object obj = group.transform.Find("CozyDrawer_" + label);
+			if (obj != null)
+			{
+				obj = ((Transform)obj).Find("Drawer_Interact_E");
+				if (obj != null)
+				{
+					Transform val = (Transform)obj;
+					// The interact box is moved 0.03 towards local -Z and given a depth of 0.02.
+					val.localPosition -= new Vector3(0f, 0f, 0.03f);
+					obj = ((Component)val).GetComponent<BoxCollider>();
+					if (obj != null)
+					{
+						((BoxCollider)obj).size = new Vector3(sx, sy, 0.02f);
+					}
+				}
+			}
+		}
+	}
+}
