@@ -6,13 +6,13 @@ using System.Runtime.InteropServices;
 using GameNetcodeStuff;
 using UnityEngine;
 
-internal sealed partial class CozyRoomRuntime
+internal sealed partial class e
 {
     [StructLayout(LayoutKind.Explicit, Pack = 1, Size = 13056)]
-    internal partial struct CzState
+    internal partial struct cs
     {
         /// <summary>
-        /// All members of CzState are static, so none of them take space in the 13056-byte explicit
+        /// All members of cs are static, so none of them take space in the 13056-byte explicit
         /// layout. They are process-wide, shared by every instance, and persist across rounds until
         /// reset.
         /// </summary>
@@ -172,6 +172,36 @@ internal sealed partial class CozyRoomRuntime
         public static float czRisAt2;
         public static int czRisCnt;
 
+        /// <summary>
+        /// UI text in the current language: en when czEnglishUI is set, otherwise ko. id is the
+        /// stable number of the string pair; the texts themselves are the two literals at the call.
+        /// </summary>
+        public static string CzT(string ko, string en, int id)
+        {
+            return czEnglishUI ? en : ko;
+        }
+
+        /// <summary>
+        /// Binds the UI language setting once and sets the language state from it: czLangTab lists
+        /// the accepted values, czLang is the index of the chosen one (an unknown value counts as
+        /// the first) and czEnglishUI is true for English. A null config, or any call after the
+        /// first bind, leaves the state as it is.
+        /// </summary>
+        public static void CzLangInit(BepInEx.Configuration.ConfigFile config)
+        {
+            if (config == null || czLangTab != null)
+                return;
+            czLangTab = new string[] { "Korean", "English" };
+            string value = config.Bind("Language", "UILanguage", czLangTab[0], "Language of the shop and room texts: Korean or English.").Value;
+            czLang = 0;
+            for (int i = 0; i < czLangTab.Length; i++)
+            {
+                if (value != null && string.Equals(value.Trim(), czLangTab[i], StringComparison.OrdinalIgnoreCase))
+                    czLang = i;
+            }
+            czEnglishUI = czLang == 1;
+        }
+
         // st: [0] stream, [1] data start, [2] byte buffer, [3] data end, [4] block size.
         public static void CzWavRead(object[] st, float[] data)
         {
@@ -245,6 +275,76 @@ internal sealed partial class CozyRoomRuntime
             catch (Exception)
             {
             }
+        }
+
+        /// <summary>
+        /// Opens a 16-bit PCM WAV file as a streaming clip. Only the RIFF header is read here;
+        /// CzWavRead and CzWavSeek pull the samples from the open file while the clip plays, so the
+        /// file stays open for the clip's lifetime. Returns null when the file is missing, is not
+        /// 16-bit PCM, or anything fails, so the caller can fall back to a full load.
+        /// </summary>
+        public static object CzWavStream(string path, string id)
+        {
+            FileStream stream = null;
+            try
+            {
+                if (string.IsNullOrEmpty(path) || !File.Exists(path))
+                    return null;
+                stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                long dataStart = -1L, dataEnd = 0L;
+                int format = 0, channels = 0, rate = 0, blockAlign = 0, bits = 0;
+                using (var reader = new BinaryReader(stream, System.Text.Encoding.ASCII, true))
+                {
+                    if (stream.Length < 44L || new string(reader.ReadChars(4)) != "RIFF")
+                        return CzWavFail(stream);
+                    reader.ReadInt32();
+                    if (new string(reader.ReadChars(4)) != "WAVE")
+                        return CzWavFail(stream);
+                    // Chunks follow the 12-byte RIFF header; odd chunk sizes are padded to even.
+                    while (stream.Position + 8L <= stream.Length)
+                    {
+                        string chunk = new string(reader.ReadChars(4));
+                        long size = reader.ReadUInt32();
+                        long body = stream.Position;
+                        if (chunk == "fmt " && size >= 16L)
+                        {
+                            format = reader.ReadUInt16();
+                            channels = reader.ReadUInt16();
+                            rate = reader.ReadInt32();
+                            reader.ReadInt32();
+                            blockAlign = reader.ReadUInt16();
+                            bits = reader.ReadUInt16();
+                        }
+                        else if (chunk == "data")
+                        {
+                            dataStart = body;
+                            // A truncated file plays what it has.
+                            dataEnd = Math.Min(body + size, stream.Length);
+                            break;
+                        }
+                        stream.Position = body + size + (size & 1L);
+                    }
+                }
+                if (dataStart < 0L || format != 1 || bits != 16 || channels < 1 || rate < 1 || blockAlign != channels * 2)
+                    return CzWavFail(stream);
+                long frames = (dataEnd - dataStart) / blockAlign;
+                if (frames < 1L || frames > int.MaxValue)
+                    return CzWavFail(stream);
+                stream.Position = dataStart;
+                object[] st = new object[] { stream, dataStart, null, dataEnd, (long)blockAlign };
+                return AudioClip.Create(id, (int)frames, channels, rate, true, d => CzWavRead(st, d), p => CzWavSeek(st, p));
+            }
+            catch (Exception)
+            {
+                return CzWavFail(stream);
+            }
+        }
+
+        static object CzWavFail(Stream stream)
+        {
+            if (stream != null)
+                stream.Dispose();
+            return null;
         }
 
         /// <summary>

@@ -214,6 +214,33 @@ internal sealed partial class e
             }
             catch (System.Exception ex) { CzThemeErr(ex); }
         }
+        public static void CzPlanarUV1(Mesh mesh, Transform meshT, Transform roomRoot, bool floor)
+        {
+            try
+            {
+                Vector3[] v = mesh.vertices;
+                Vector3[] n = mesh.normals;
+                Vector2[] uv = mesh.uv;
+                // uv3 keeps the mesh's own UVs, padded with zeros when the mesh has fewer, so
+                // CzSetThemedMats can put them back on unthemed submeshes.
+                Vector2[] orig = new Vector2[v.Length];
+                for (int i = 0; i < orig.Length && i < uv.Length; i++) orig[i] = uv[i];
+                // uv2 is planar in room space, one UV unit per metre, so the theme pattern runs on
+                // across separate wall and floor pieces. Floors use XZ. A wall uses the plane it
+                // lies in: ZY when its normal points mostly along X, otherwise XY.
+                Vector2[] planar = new Vector2[v.Length];
+                for (int i = 0; i < v.Length; i++)
+                {
+                    Vector3 p = roomRoot.InverseTransformPoint(meshT.TransformPoint(v[i]));
+                    if (floor) { planar[i] = new Vector2(p.x, p.z); continue; }
+                    Vector3 d = i < n.Length ? roomRoot.InverseTransformDirection(meshT.TransformDirection(n[i])) : Vector3.forward;
+                    planar[i] = Mathf.Abs(d.x) > Mathf.Abs(d.z) ? new Vector2(p.z, p.y) : new Vector2(p.x, p.y);
+                }
+                mesh.uv3 = orig;
+                mesh.uv2 = planar;
+            }
+            catch (System.Exception ex) { CzThemeErr(ex); }
+        }
         public static void CzDoorTriggerInDoorway(GameObject target, GameObject root, CozyRoom.CozyInteractiveDrawer drawer, bool hinged)
         {
             if (!hinged || target == null || root == null) return;

@@ -41,6 +41,33 @@ internal sealed partial class e
 				}
 			}
 		}
+		/// <summary>
+		/// Turns a Lit material into alpha-blended glass with the recipe of the kitchen window glass
+		/// (CozySunlitWindows). The colour is left as the caller set it. Preserve-specular is
+		/// switched on; callers that do not want it switch it off afterwards.
+		/// </summary>
+		public static void CzGlassFix(Material m)
+		{
+			if ((Object)(object)m == (Object)null)
+			{
+				return;
+			}
+			m.SetFloat("_SurfaceType", 1f);
+			m.SetFloat("_BlendMode", 0f);
+			m.SetFloat("_AlphaCutoffEnable", 0f);
+			// In Unity's BlendMode enum 5 is SrcAlpha and 10 is OneMinusSrcAlpha.
+			m.SetFloat("_SrcBlend", 5f);
+			m.SetFloat("_DstBlend", 10f);
+			m.SetFloat("_ZWrite", 0f);
+			m.SetFloat("_EnableBlendModePreserveSpecularLighting", 1f);
+			m.SetOverrideTag("RenderType", "Transparent");
+			m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+			m.EnableKeyword("_BLENDMODE_ALPHA");
+			m.EnableKeyword("_BLENDMODE_PRESERVE_SPECULAR_LIGHTING");
+			// 3000 is the Transparent queue, after the opaque geometry.
+			m.renderQueue = 3000;
+			CozyRoom.CozyWindowMaterialUtility.ValidateHDRP(m);
+		}
 		public static void CzShellWall(GameObject root, float cx, float cy, float cz, float sx, float sy, float sz)
 		{
 			GameObject val = new GameObject("LcFridge_ShellCollider");
@@ -548,6 +575,7 @@ internal sealed partial class e
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).minVerticalClamp = 75f;
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).maxVerticalClamp = -60f;
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).horizontalClamp = 100f;
+						czPianoPose = true;
 						if (CozyRoom.CozyComputerUI.NewKeyPressed("eKey"))
 						{
 							d.OnInteract(GameNetworkManager.Instance.localPlayerController);
@@ -609,6 +637,35 @@ internal sealed partial class e
 				((Collider)c).enabled = false;
 			}
 			return true;
+		}
+		/// <summary>
+		/// Runs every frame from the seat camera's LateUpdate. While the local player plays a
+		/// piano, CzLcFridgeGate clamps the look and raises czPianoPose. Once the player is out
+		/// of the special animation the clamp is released here, once. Exceptions are swallowed,
+		/// so the per-frame caller never breaks.
+		/// </summary>
+		public static void CzPa_safeTick()
+		{
+			try
+			{
+				if (!czPianoPose)
+				{
+					return;
+				}
+				GameNetcodeStuff.PlayerControllerB playerControllerB = (GameNetworkManager.Instance != null) ? GameNetworkManager.Instance.localPlayerController : null;
+				if (playerControllerB != null && playerControllerB.inSpecialInteractAnimation)
+				{
+					return;
+				}
+				czPianoPose = false;
+				if (playerControllerB != null)
+				{
+					playerControllerB.clampLooking = false;
+				}
+			}
+			catch (Exception)
+			{
+			}
 		}
 		public static void CzLcDoorStop(CozyRoom.CozyInteractiveDrawer d)
 		{

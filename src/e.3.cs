@@ -72,6 +72,17 @@ internal sealed partial class e {
         /// </summary>
         public static TMP_FontAsset CzFontFind(CozyKoreanHudFont self) { if (Time.unscaledTime < czFontRetry) return null; var f = self.FindLckrlFont(); if (f == null) czFontRetry = Time.unscaledTime + 30f; return f; }
         public static string CzMall_asmLocation() { return typeof(CozyComputerUI).Assembly.Location; }
+        /// <summary>
+        /// The mod's own data folder, BepInEx/config/CozyRoom, under which callers keep "Saves",
+        /// "Purchases" and "SpecialPositions". The folder is created on the first call that
+        /// succeeds (czMall_cd_done). This never throws, as a static field initializer calls it:
+        /// without a config path it falls back to the game's persistent data folder.
+        /// </summary>
+        public static string CzMall_cd_root() {
+            string root = "CozyRoom";
+            try { string baseDir = BepInEx.Paths.ConfigPath; if (string.IsNullOrEmpty(baseDir)) baseDir = Application.persistentDataPath; if (!string.IsNullOrEmpty(baseDir)) root = Path.Combine(baseDir, "CozyRoom"); } catch (Exception) { }
+            if (!czMall_cd_done) { try { Directory.CreateDirectory(root); czMall_cd_done = true; } catch (Exception) { } }
+            return root; }
         public static Texture2D CzMall_dictGet(Dictionary<string, Texture2D> d, string k) {
             if (d == null) return null; Texture2D t; d.TryGetValue(k, out t); return t; }
         public static string CzMall_sub2(string s, int a, int b) { return s.Substring(a, b); }
@@ -270,5 +281,66 @@ internal sealed partial class e {
                 CzMall_icon(x + 35f, yi + 11f, 22f, 22f, ic, sel ? 3 : 1);
                 CzMall_lab(x + 10f, yi + 38f, 72f, 18f, nm, sel ? czMall_S_railSel : czMall_S_rail); }
             CzMall_fill(x + 92f, y + 1f, 1f, 798f, czMall_T_line); }
+        /// <summary>
+        /// Draws the shop for one OnGUI pass while it is open: a 1200 x 800 panel centred on the
+        /// screen, scaled down to fit (czMall_scl, the GUI matrix scale the music page's disc
+        /// pivot assumes), the rail, the page of ui.category and the status line. A page that
+        /// returns true has closed the shop, and nothing more is drawn this pass.
+        /// </summary>
+        public static void CzMall_draw(CozyComputerUI ui) {
+            if (!ui.opened) return;
+            ui.EnsureStyles(); CzMall_init(ui);
+            czMall_scl = Mathf.Clamp(Mathf.Min((Screen.width - 40f) / 1200f, (Screen.height - 40f) / 800f), 0.25f, 1f);
+            Matrix4x4 saved = GUI.matrix; GUI.matrix = Matrix4x4.Scale(new Vector3(czMall_scl, czMall_scl, 1f));
+            float x = Mathf.Round((Screen.width / czMall_scl - 1200f) * 0.5f), y = Mathf.Round((Screen.height / czMall_scl - 800f) * 0.5f);
+            try {
+                CzMall_box(x, y, 1200f, 800f, czMall_K_panel);
+                CzMall_rail(ui, x, y);
+                // Category values follow the rail order: 0 furniture, 1 music, 2 wallpaper, 3 flooring, 4 doors.
+                int cat = (int)ui.category; bool closed;
+                if (cat == 1) closed = CzMall_music(ui, x, y); else if (cat == 2 || cat == 3) closed = CzMall_styles(ui, x, y, cat); else if (cat == 4) closed = CzMall_doors(ui, x, y); else closed = CzMall_furniture(ui, x, y);
+                if (closed) return;
+                // The last purchase or notice, as a toast along the bottom edge of the panel.
+                if (!string.IsNullOrEmpty(ui.status)) { float w = Mathf.Min(CzMall_textw(czMall_S_toast, ui.status) + 40f, 1000f); CzMall_lab(x + (1200f - w) * 0.5f, y + 800f - 56f, w, 36f, ui.status, czMall_S_toast); }
+            } finally { GUI.matrix = saved; } }
+        /// <summary>
+        /// Draws the door page: a two-column grid of the door styles (CzShopList category 4, the
+        /// default first) and a preview with the buy or apply button. One style applies to every
+        /// door of the house. Returns true only when the header asks to leave.
+        /// </summary>
+        public static bool CzMall_doors(CozyComputerUI ui, float x, float y) {
+            if (CzMall_header(ui, x, y, CzT("문", "Doors", 50), CzT(CzSubhead(4), "Door shop  ·  applies to every door at once", 71))) return true;
+            List<ShopItem> view = CzShopList(CozyCatalog.AllItems, 4); int count = view.Count;
+            // Entering the page selects the door in use; czMall_wkey tells the styles page to
+            // reselect its own when the player goes back there.
+            if (czMall_wkey != "door") { czMall_wkey = "door"; czMall_wsel = ""; for (int i = 0; i < count; i++) if (CzDoorApplied(false, 4, view[i].id)) czMall_wsel = view[i].id; }
+            if (CzMall_findItem(czMall_wsel) == null && count > 0) czMall_wsel = view[0].id;
+            float gridY = y + 148f, gridHeight = 800f - 148f - 16f; int rows = (count + 1) / 2;
+            ui.scroll = GUI.BeginScrollView(new Rect(x + 115f, gridY, 626f, gridHeight), ui.scroll, new Rect(0f, 0f, 610f, Mathf.Max(gridHeight, rows * 180f)), false, false, GUIStyle.none, GUIStyle.none);
+            Color savedColor = GUI.color;
+            for (int i = 0; i < count; i++) {
+                ShopItem item = view[i]; float cx = (i % 2) * 318f, cy = (i / 2) * 180f; bool sel = item.id == czMall_wsel;
+                if (CzMall_btn(cx, cy, 306f, 168f, "", sel ? czMall_K_sel12 : czMall_K_card12)) { if (!sel) { CzMall_sfx(ui, 0); czMall_wsel = item.id; } }
+                // Door pictures sit with the furniture pictures (CzPicCat maps doors to category 0).
+                Texture2D pic = CzMall_pic(ui, item.id);
+                if (pic != null) CzMall_imgc(cx + 10f, cy + 10f, 286f, 118f, pic); else { CzMall_tint(item.themeColor); CzMall_fill(cx + 10f, cy + 10f, 286f, 118f, czMall_T_white); GUI.color = savedColor; }
+                CzMall_box(cx + 10f, cy + 10f, 286f, 118f, czMall_K_mask8w);
+                CzMall_lab(cx + 10f, cy + 124f + CzShopNameY(4), 200f, 22f, CzMall_koName(item), czMall_S_name14);
+                string price = item.priceCredits.ToString() + " C"; GUIStyle ps = czMall_S_price;
+                if (CzDoorApplied(false, 4, item.id)) { price = CzT("적용 중", "In use", 63); ps = czMall_S_priceG; } else if (item.priceCredits == 0) { price = CzT("무료", "Free", 64); ps = czMall_S_metaR; } else if (CzMall_unlocked(ui, item, 4)) { price = CzT("보유", "Owned", 45); ps = czMall_S_priceG; }
+                CzMall_lab(cx + 196f, cy + 124f + CzShopNameY(4), 100f, 22f, price, ps); }
+            GUI.EndScrollView();
+            ShopItem chosen = CzMall_findItem(czMall_wsel); if (chosen == null) return false;
+            float px = x + 770f; Texture2D big = CzMall_pic(ui, chosen.id);
+            if (big != null) CzMall_imgc(px, gridY, 390f, 300f, big); else { CzMall_tint(chosen.themeColor); CzMall_fill(px, gridY, 390f, 300f, czMall_T_white); GUI.color = savedColor; }
+            CzMall_box(px, gridY, 390f, 300f, czMall_K_mask14p);
+            CzMall_lab(px, gridY + 316f, 390f, 18f, "D O O R", czMall_S_eng);
+            CzMall_lab(px, gridY + 334f, 390f, 32f, CzMall_koName(chosen), czMall_S_big22);
+            CzMall_lab(px, gridY + 370f, 390f, 60f, CzMall_koDesc(chosen), czMall_S_desc);
+            if (CzDoorApplied(false, 4, chosen.id)) { CzMall_box(px, y + 724f, 390f, 48f, czMall_K_card10); CzMall_icon(px + 160f, y + 741f, 14f, 14f, czMall_T_check, 2); CzMall_lab(px + 180f, y + 724f, 120f, 48f, CzT("적용 중", "In use", 63), czMall_S_badgeG); return false; }
+            bool canBuy = CzMall_canBuy(ui, chosen, 4); bool was = GUI.enabled; GUI.enabled = canBuy;
+            string label = CzMall_unlocked(ui, chosen, 4) ? CzT("모든 문에 적용", "Apply to every door", 72) : chosen.priceCredits.ToString() + CzT(" C 구매하기", " C  Buy", 53);
+            if (CzMall_btn(px, y + 724f, 390f, 48f, label, canBuy ? czMall_B_rose : czMall_B_rosedis)) CzMall_buy(ui, chosen, 4);
+            GUI.enabled = was; return false; }
     }
 }

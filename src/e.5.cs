@@ -833,6 +833,99 @@ internal sealed partial class e
 		}
 
 		/// <summary>
+		/// English shop name for the catalog entries whose name is Korean, by exact, case-sensitive
+		/// id. Every other entry already has an English name, so any id not listed returns it.name.
+		/// </summary>
+		public static string CzEnName(ShopItem it)
+		{
+			switch (it.id)
+			{
+			case "furn_living_sofa": return "Marshmallow 3-Seat Fabric Sofa";
+			case "furn_master_bed": return "Hotel-Style Queen Double Bed";
+			case "furn_sub_bed": return "Cozy Single Daybed";
+			case "furn_master_vanity": return "LED Mirror Vanity Set";
+			case "furn_study_desk": return "Wide Wooden L-Shaped Computer Desk";
+			case "furn_gaming_chair": return "Ergonomic Reclining Gaming Chair";
+			case "furn_dining_island": return "Island Home Café Table & Bar Stools";
+			case "furn_living_table": return "Oval Wooden Living Room Tea Table";
+			case "furn_bathtub_luxury": return "French Antique Bubble Bathtub";
+			case "furn_bathroom_sink": return "Hotel-Style Marble Sink & Cabinet";
+			case "store_glass_showcase": return "LED 4-Tier Glass Showcase";
+			case "store_tool_wallrack": return "Magnetic Wall Tool Rack";
+			case "store_large_bookshelf": return "Wooden 5-Tier Open Bookshelf";
+			case "store_kitchen_fridge": return "Mint Pastel 2-Door Smart Fridge";
+			case "store_wardrobe_closet": return "Large White Wood Wardrobe";
+			case "store_treasure_chest": return "Antique Wooden Treasure Chest";
+			case "wall_warm_cream": return "Wallpaper: Cream Linen";
+			case "wall_pastel_pink": return "Wallpaper: Pastel Pink Linen";
+			case "wall_mint_sage": return "Wallpaper: Sage Mint Linen";
+			case "wall_cozy_wood": return "Wallpaper: Natural Wood Panel";
+			case "wall_starry_night": return "Wallpaper: Dreamland Stars";
+			case "floor_herringbone_wood": return "Floor: Herringbone Wood";
+			case "floor_white_marble": return "Floor: Beige Diagonal Tile";
+			case "floor_checker_retro": return "Floor: Retro Checkerboard Tile";
+			case "floor_cozy_tatami": return "Floor: Tatami Mat";
+			case "floor_plush_carpet": return "Floor: Cream Teddy Carpet";
+			case "bath_wall_white_subway": return "Bath Wall: White Subway Tile";
+			case "bath_wall_sage": return "Bath Wall: Sage Green Tile";
+			case "bath_wall_blue": return "Bath Wall: Dusty Blue Tile";
+			case "bath_wall_pink": return "Bath Wall: Blush Pink Tile";
+			case "bath_wall_cream": return "Bath Wall: Cream Beige Tile";
+			case "bath_floor_white": return "Bath Floor: White Diagonal Tile";
+			case "bath_floor_grey": return "Bath Floor: Grey Diagonal Tile";
+			case "bath_floor_mint": return "Bath Floor: Mint Mosaic";
+			case "bath_floor_terracotta": return "Bath Floor: Terracotta Pattern Tile";
+			case "deco_giant_teddy": return "Giant 2 m Teddy Bear";
+			case "deco_espresso_machine": return "Home Café Capsule Espresso Machine";
+			case "deco_sunset_lamp": return "Sunset Mood Lamp";
+			case "deco_monstera_plant": return "Large Air-Purifying Monstera Plant";
+			case "deco_retro_tv_console": return "Retro Game Console & CRT TV";
+			case "deco_turntable_audio": return "Vintage Wood Turntable Player";
+			case "wall_default": return "Wallpaper: Default";
+			case "floor_default": return "Floor: Default";
+			case "bath_wall_default": return "Bath Wall: Default Sky Blue Tile";
+			case "bath_floor_default": return "Bath Floor: Default";
+			case "wall_polka_peach": return "Wallpaper: Peach Polka Dot";
+			case "wall_gingham_strawberry": return "Wallpaper: Strawberry Milk Gingham";
+			case "wall_cloud_sky": return "Wallpaper: Fluffy Cloud Sky";
+			case "wall_stripe_mint": return "Wallpaper: Mint Stripe";
+			case "wall_floral_damask": return "Wallpaper: Floral Damask";
+			case "wall_white_shiplap": return "Wallpaper: White Shiplap";
+			case "wall_lavender_linen": return "Wallpaper: Lavender Linen";
+			case "wall_skyblue_linen": return "Wallpaper: Sky Blue Linen";
+			case "wall_white_brick": return "Wallpaper: White Brick";
+			case "wall_british_check": return "Wallpaper: British Check";
+			case "floor_walnut_plank": return "Floor: Dark Walnut Plank";
+			case "floor_light_oak": return "Floor: Light Oak Plank";
+			case "floor_whitewash_herringbone": return "Floor: Whitewash Herringbone";
+			case "floor_grey_stone": return "Floor: Grey Stone Tile";
+			case "floor_cream_tile": return "Floor: Cream Rectangle Tile";
+			case "floor_sage_diagonal": return "Floor: Sage Diagonal Tile";
+			case "floor_mint_hex": return "Floor: Mint Hexagon Tile";
+			case "floor_grey_teddy": return "Floor: Grey Teddy Carpet";
+			case "floor_pink_checker": return "Floor: Pink Checkerboard";
+			case "floor_pastel_patchwork": return "Floor: Pastel Patchwork";
+			case "bath_wall_lavender": return "Bath Wall: Lavender Subway Tile";
+			case "bath_wall_white_hex": return "Bath Wall: White Hexagon Tile";
+			case "bath_wall_peach_fishscale": return "Bath Wall: Peach Fish-Scale Tile";
+			case "bath_wall_sage_zellige": return "Bath Wall: Sage Zellige Tile";
+			case "bath_wall_lemon_square": return "Bath Wall: Lemon Square Tile";
+			case "bath_floor_penny_white": return "Bath Floor: White Penny Tile";
+			case "bath_floor_hex_flower": return "Bath Floor: Black & White Hex Mosaic";
+			case "bath_floor_blue_check": return "Bath Floor: Blue Check Tile";
+			case "bath_floor_pebble": return "Bath Floor: Pebbles";
+			case "bath_floor_terrazzo": return "Bath Floor: Beige Terrazzo";
+			case "door_default": return "Door: Default";
+			case "door_white_shaker": return "Door: White Shaker";
+			case "door_oak_arch": return "Door: Oak Arch";
+			case "door_glass_white": return "Door: Half-Glass White";
+			case "door_sage_heart": return "Door: Pastel Sage";
+			case "door_pink_porthole": return "Door: Pink Porthole";
+			default: return it.name;
+			}
+		}
+
+		/// <summary>
 		/// Builds the seat prompt. i is zero-based and shown one-based, so i = 0, n = 3 gives
 		/// "(1/3)".
 		/// </summary>

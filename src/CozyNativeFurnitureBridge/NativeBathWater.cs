@@ -648,4 +648,29 @@ namespace CozyNativeFurnitureBridge
         }
     }
 
+    /// <summary>
+    /// Outline of the water inside the bath, in bath-local units. The tub's inner cavity is the
+    /// one the shell walls in Plugin.ConfigureBathHollowCollision leave: 1.12 wide across x
+    /// (walls at ±0.66, 0.20 thick) and 3.16 long along z (walls at ±1.73, 0.30 thick). The water
+    /// is the ellipse inscribed in that cavity, the same at every height.
+    /// </summary>
+    internal static class NativeBathWaterContour
+    {
+        private const int Segments = 48;
+        private const float HalfWidth = 0.56f;
+        private const float HalfLength = 1.58f;
+
+        /// <summary>
+        /// Radius toward segment's direction, angle = 2π·segment/48 with x = sin and z = cos, so
+        /// segment 0 points along +z (1.58) and segment 12 along +x (0.56). y is not used: the
+        /// cavity walls are taken as upright.
+        /// </summary>
+        internal static float RadiusAt(int segment, float y)
+        {
+            float angle = Mathf.PI * 2f * segment / Segments;
+            float sx = Mathf.Sin(angle) * HalfLength;
+            float cz = Mathf.Cos(angle) * HalfWidth;
+            return HalfWidth * HalfLength / Mathf.Sqrt(sx * sx + cz * cz);
+        }
+    }
 }

@@ -44,7 +44,7 @@ namespace CozyRoom
   const string VanillaIdKey="BelbeZa_CozyRoom_SaveIdentity_v224";
   static bool vanillaIdWarningShown;
 
-  [Serializable] sealed class FurnitureSave
+  [Serializable] internal sealed class FurnitureSave
   {
    public string instanceId;
    public string productId;
@@ -63,6 +63,7 @@ namespace CozyRoom
    public Vector3 livingWindowLocalFacing;
    public bool studyWindowMoved;public Vector3 studyWindowLocalPosition;public Vector3 studyWindowLocalFacing;
    public string unlockedIds;public string[] wallpaper;public string[] flooring;
+   public List<FurnitureSave> purchasedFurniture;public List<FurnitureSave> builtInFurniture;public List<LooseItemSave> looseItems;
    public SlotData(){purchasedFurniture=new List<FurnitureSave>();builtInFurniture=new List<FurnitureSave>();looseItems=new List<LooseItemSave>();unlockedIds="";wallpaper=new string[CozyRoomThemes.RoomIds.Length];flooring=new string[CozyRoomThemes.RoomIds.Length];}
   }
 
@@ -535,7 +536,9 @@ namespace CozyRoom
    if(kind=="wall")state.wallpaper[i]=productId;else if(kind=="floor")state.flooring[i]=productId;else return;
    WriteSlot();
   }
-  public static void SavePurchaseCheckpoint(){}
+  // Arms the checkpoint that the plug-in's Update writes 2 s later. Purchases inside that window
+  // share the one write, and a pending checkpoint is never pushed further out.
+  public static void SavePurchaseCheckpoint(){if(e.cs.czCheckpointDue<=0f)e.cs.czCheckpointDue=Time.unscaledTime+2f;}
 
   // Shop items are paid with vanilla terminal credits; the host debits them and
   // syncs the new balance through the terminal's own RPC.
@@ -965,7 +968,7 @@ namespace CozyRoom
    SnapshotPlacedFurniture();FlushLooseItemPositions();WriteSlot();
   }
 
-  [Serializable] sealed class LooseItemSave
+  [Serializable] internal sealed class LooseItemSave
   {
    public string id;public int itemIndex;public int scrapValue;
    public Vector3 roomPosition;public Quaternion roomRotation;

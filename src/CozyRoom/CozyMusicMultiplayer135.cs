@@ -200,7 +200,7 @@ namespace CozyRoom
             if (!ReferenceEquals(mp, lastPlayer)) { lastPlayer = mp; lastAppliedTrack = null; }
             if (!requestedPlay)
             {
-                if (mp.isPowerOn) mp.StopPlayback(userChange: true);
+                if (mp.isPowerOn) mp.StopPlayback(networkState: true);
                 lastAppliedTrack = null; return;
             }
             // A requested track that this guest has not unlocked yet is skipped and retried on a

@@ -24,9 +24,14 @@ namespace CozyRoom
         /// </summary>
         public static bool IsReady => active != null && active.libraryList != null && active.registered.Count == 2;
 
+        /// <summary>
+        /// Set from the master switch at startup. While false, Register registers no build volume.
+        /// </summary>
+        public static bool RestoreEnabled = true;
+
         public static bool Register(GameObject room)
         {
-            if (room == null) return false;
+            if (room == null || !RestoreEnabled) return false;
             // Registering the same room again is a no-op once it is ready; otherwise registration
             // is retried.
             if (active != null && active.gameObject == room && IsReady) return true;

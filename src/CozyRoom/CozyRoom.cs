@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Unity.Netcode;
 using HarmonyLib;
-using HarmonyLib.Tools;
 using BepInEx.Bootstrap;
 using TMPro;
 using static UnityEngine.Object;

@@ -652,7 +652,7 @@ namespace CozyRoom
             interactTrigger.hoverIcon = TeleportPatches.GetTransparentHoverSprite();
             interactTrigger.disabledHoverIcon = TeleportPatches.GetTransparentHoverSprite();
 
-            CzRoomExtras.CzRegisterDoor(cozyDoor, interactTrigger);
+            e.cs.CzRegisterDoor(cozyDoor, interactTrigger);
         }
 
         private static void BuildOpenDoorFrame(GameObject parent, string name, Vector3 openingCenter,
@@ -733,7 +733,7 @@ namespace CozyRoom
             // furniture.
             mat.renderQueue = 3000;
 
-            CzRoomExtras.CzGlassFix(mat);
+            e.cs.CzGlassFix(mat);
             return mat;
         }
 
@@ -1253,7 +1253,7 @@ namespace CozyRoom
             // stands now.
             CozyRoomThemes.InitializeRoomSurfaces(room, wallObjects, woodFloorTex, tileTex);
             CozySunlitWindows.Install(room);
-            CzRoomExtras.CzBuildKitchenCabinetV8(room);
+            e.cs.CzBuildKitchenCabinetV8(room);
 
             CozyComputerManager.RegisterRoomFurniture(room);
             CozyComputerManager.RestorePurchasedFurniture();
@@ -1991,7 +1991,7 @@ namespace CozyRoom
                 CozyHudTip.Show(
                     "컴퓨터 쇼핑몰",
                     "함선 터미널에 COMPUTER를 입력하고 500크레딧으로 쇼핑몰 PC를 구매하세요.",
-                    no: false, ok: false, soundId: "LC_Tip1");
+                    isWarning: false, useSave: false, tipId: "LC_Tip1");
             });
 
             // Movable using Move Tool code
@@ -2166,7 +2166,7 @@ namespace CozyRoom
             {
                 if (CozyMusicPlayer.Instance != null)
                 {
-                    CozyMusicPlayer.Instance.NextTrack(player);
+                    CozyMusicPlayer.Instance.NextTrack();
                 }
             });
 
@@ -2424,7 +2424,7 @@ namespace CozyRoom
                 CozyHudTip.Show(
                     "🎉 미사이드 가구 배송 완료!",
                     item.name + "이(가) 배송되었습니다! [B]키를 눌러 원하는 방으로 옮길 수 있습니다.",
-                    no: false, ok: false, soundId: "LC_Tip1");
+                    isWarning: false, useSave: false, tipId: "LC_Tip1");
             }
 
             return go;

@@ -11,11 +11,10 @@ using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using TMPro;
 
-namespace CozyRoom
-{
-    internal sealed partial class CozyRoomPatches
+using CozyRoom;
+    internal sealed partial class e
     {
-        internal static partial class LCLobbySeatPatches
+        internal partial struct cs
         {
             internal static void CzTintGlass(GameObject root, string name, float r, float g, float b, float a)
             {
@@ -150,6 +149,19 @@ namespace CozyRoom
                     }
                     src.gameObject.SetActive(on);
                 }
+            }
+
+            /// <summary>
+            /// Runs at the start of ToggleDrawer, while isOpen still holds the old state, and
+            /// switches a lamp drawer to the state it is about to take. Only drawers with lamp
+            /// parts (a CzLampAdd light or a WashSrc part) are lamps; every other drawer is left
+            /// alone, since CzLampSet would switch its child renderers too.
+            /// </summary>
+            public static void CzFxPrep(CozyInteractiveDrawer d)
+            {
+                if (d == null) return;
+                if (d.transform.Find("CzLampLight") == null && d.transform.Find("WashSrc") == null) return;
+                CzLampSet(d, !d.isOpen);
             }
 
             /// <summary>
@@ -704,6 +716,32 @@ namespace CozyRoom
                     if (!m.name.StartsWith("Water", StringComparison.Ordinal) && m.sharedMesh != null)
                         m.gameObject.AddComponent<MeshCollider>().sharedMesh = m.sharedMesh;
             }
+
+            /// <summary>
+            /// Fits the working parts of an lc_ model after its meshes are built. Only the mirrors
+            /// are handled: their "Mirror_Mirror_0" part gets the "LC 거울" drawer that
+            /// CzMirrorTick turns into the mirror camera. The drawer is a direct child of root; its
+            /// closed pose is the camera pose (the middle of the glass's front face, looking out
+            /// along +z, the model's front) and openLocalPos carries the render texture size (512 px
+            /// wide, the glass's aspect) and Unity's default 60° field of view. Every other id, and
+            /// a mirror without that part, is left untouched.
+            /// </summary>
+            public static void CzAttachLcDoors(string id, GameObject root)
+            {
+                if (id == null || root == null) return;
+                if (!id.StartsWith("lc_bath_mirror_", StringComparison.Ordinal) && !id.StartsWith("lc_floormirror_", StringComparison.Ordinal)) return;
+                Transform glass = root.transform.Find("Mirror_Mirror_0");
+                MeshFilter mf = glass != null ? glass.GetComponent<MeshFilter>() : null;
+                if (mf == null || mf.sharedMesh == null || root.transform.Find("CozyDrawer_LC 거울") != null) return;
+                Bounds b = mf.sharedMesh.bounds;
+                if (b.size.x <= 0f || b.size.y <= 0f) return;
+                GameObject o = new GameObject("CozyDrawer_LC 거울");
+                o.transform.SetParent(root.transform, false);
+                CozyInteractiveDrawer d = o.AddComponent<CozyInteractiveDrawer>();
+                d.drawerName = "LC 거울";
+                d.closedLocalPos = glass.localRotation * Vector3.Scale(glass.localScale, new Vector3(b.center.x, b.center.y, b.max.z)) + glass.localPosition;
+                d.closedLocalRotation = Quaternion.identity;
+                d.openLocalPos = new Vector3(512f, Mathf.Clamp(Mathf.Round(512f * b.size.y / b.size.x), 128f, 1024f), 60f);
+            }
         }
     }
-}

@@ -9,11 +9,11 @@ using Object = UnityEngine.Object;
 namespace CozyRoom
 {
     /// <summary>
-    /// The version passed to BepInPlugin differs from PLUGIN_VERSION; BepInEx reports the attribute
-    /// value, so keep the two in step when bumping either.
+    /// The version passed to BepInPlugin (MyPluginInfo.PLUGIN_VERSION, "2.4.219") differs from
+    /// PLUGIN_VERSION; BepInEx reports the attribute value, so keep the two in step when bumping
+    /// either.
     /// </summary>
-    [BepInPlugin(PLUGIN_GUID, PLUGIN_NAME, "2.4.219")]
-    public class CozyRoomPlugin : BaseUnityPlugin
+    public partial class CozyRoomPlugin
     {
         public const string PLUGIN_GUID = "com.velnetro.cozyroom";
         public const string PLUGIN_NAME = "CozyRoom";
@@ -33,51 +33,14 @@ namespace CozyRoom
         
         private readonly Harmony harmony = new Harmony(PLUGIN_GUID);
 
-        private void Awake()
-        {
-            // Only the first plugin instance claims the singleton; a second Awake still replaces
-            // Log.
-            if (Instance == null)
-            {
-                Instance = this;
-            }
-            Log = base.Logger;
-
-            // Initialize new features
-            CozyComputerManager.Initialize(Config);
-            CozyMusicPlayer.Configure(Config);
-            CozySunlitWindows.ConfigureKitchenSunTest(Config);
-
-            gameObject.AddComponent<CozyKoreanHudFont>();
-            gameObject.AddComponent<CozyHudTip>();
-            gameObject.AddComponent<CozyInteriorIsolation135>();
-            gameObject.AddComponent<CozyRoomRenderBudget137>();
-            gameObject.AddComponent<CozyRadarGuard140>();
-
-            // Load AssetBundle dynamically from disk
-            LoadAssets();
-
-            // Apply Harmony Patches
-            try
-            {
-                // A failed PatchAll is logged instead of thrown so the assets and components set
-                // up above stay loaded.
-                harmony.PatchAll();
-            }
-            catch (Exception e)
-            {
-                Log.LogError($"[CozyRoom] Harmony PatchAll error: {e}");
-            }
-        }
-
         private void Update()
         {
             // A due time of zero means no checkpoint is pending; it is cleared before saving so a
             // failing save is not retried every frame.
-            if (CozyState.Instance.czCheckpointDue > 0f && Time.unscaledTime >= CozyState.Instance.czCheckpointDue)
+            if (e.cs.czCheckpointDue > 0f && Time.unscaledTime >= e.cs.czCheckpointDue)
             {
-                CozyState.Instance.czCheckpointDue = 0f;
-                CozyState.Instance.CzCheckpointNow();
+                e.cs.czCheckpointDue = 0f;
+                e.cs.CzCheckpointNow();
             }
             CozyComputerManager.UpdateComputerSpawn();
             CozyMultiplayer122.Tick();
@@ -88,10 +51,10 @@ namespace CozyRoom
         {
             // A pending checkpoint is written at quit so changes made inside the delay window are
             // kept.
-            if (CozyState.Instance.czCheckpointDue > 0f)
+            if (e.cs.czCheckpointDue > 0f)
             {
-                CozyState.Instance.czCheckpointDue = 0f;
-                CozyState.Instance.CzCheckpointNow();
+                e.cs.czCheckpointDue = 0f;
+                e.cs.CzCheckpointNow();
             }
             CozyComputerManager.FlushFurnitureState();
         }
@@ -133,11 +96,11 @@ namespace CozyRoom
             {
                 // The flag is raised only for the duration of the flushes so code they call can
                 // tell a vanilla save is in progress.
-                CozyState.Instance.czVanillaSaveOpen = true;
+                e.cs.czVanillaSaveOpen = true;
                 CozyComputerManager.FlushFurnitureState();
                 CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
                 CozyNativeFurnitureBridge.NativeSpecialFurniture.Flush();
-                CozyState.Instance.czVanillaSaveOpen = false;
+                e.cs.czVanillaSaveOpen = false;
             }
         }
 
@@ -147,11 +110,11 @@ namespace CozyRoom
             [HarmonyPostfix]
             static void AfterVanillaSave()
             {
-                CozyState.Instance.czVanillaSaveOpen = true;
+                e.cs.czVanillaSaveOpen = true;
                 CozyComputerManager.FlushFurnitureState();
                 CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
                 CozyNativeFurnitureBridge.NativeSpecialFurniture.Flush();
-                CozyState.Instance.czVanillaSaveOpen = false;
+                e.cs.czVanillaSaveOpen = false;
             }
         }
 

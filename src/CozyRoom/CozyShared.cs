@@ -1,11 +1,10 @@
 using System;
 using System.IO;
 using UnityEngine;
-namespace CozyRoom
-{
-    internal sealed partial class CozyShared
+using CozyRoom;
+    internal sealed partial class e
     {
-        internal partial struct ExtraCatalog
+        internal partial struct cs
         {
             /// <summary>
             /// Display name for the shop. Returns null for every id not listed, including null
@@ -220,4 +219,3 @@ namespace CozyRoom
             }
         }
     }
-}

@@ -48,7 +48,7 @@ public static class CozyStorageManager
         CozyComputerManager.SaveFurniturePlacement(obj, inStorage: true);
         if (obj.GetComponent<CozyComputerUI>() != null)
         {
-            CozyComputerManager.MarkStored(inStorage: true);
+            CozyComputerManager.MarkStored(true);
         }
         obj.gameObject.SetActive(false);
         CozyRoomPlugin.Log?.LogInfo("[CozyStorage] Stored object into terminal storage: " + obj.objectDisplayName);
@@ -419,7 +419,7 @@ public static class CozyStorageManager
             foundObj.gameObject.SetActive(true);
             if (foundObj.GetComponent<CozyComputerUI>() != null)
             {
-                CozyComputerManager.MarkStored(inStorage: false);
+                CozyComputerManager.MarkStored(false);
             }
             
             Transform spawnParent = StartOfRound.Instance != null ? StartOfRound.Instance.elevatorTransform : null;

@@ -82,7 +82,7 @@ namespace CozyRoom
             {
                 RegisterTrigger(foundTrigger);
             }
-            CozyRoomPlugin.CzRebindDoorTriggers(this);
+            e.cs.CzRebindDoorTriggers(this);
         }
         public void RegisterTrigger(InteractTrigger trig)
         {
@@ -113,9 +113,9 @@ namespace CozyRoom
 
         void Update()
         {
-            CozyRoomPlugin.CzDoorLetItemsThrough(this, interactionCollider);
+            e.cs.CzDoorLetItemsThrough(this, interactionCollider);
             // When the fridge gate handles this frame, the held-item rule below is skipped.
-            if (CozyRoomPlugin.CzLcFridgeGate(this, trigger, interactionCollider)) return;
+            if (e.cs.CzLcFridgeGate(this, trigger, interactionCollider)) return;
             if (!hideOpenTriggerWhileHoldingItem || trigger == null) return;
             PlayerControllerB localPlayer = GameNetworkManager.Instance == null ? null : GameNetworkManager.Instance.localPlayerController;
             bool holdsItem = localPlayer != null && localPlayer.currentlyHeldObjectServer != null;
@@ -128,13 +128,13 @@ namespace CozyRoom
 
         public void ToggleDrawer()
         {
-            CozyRoomPlugin.CzKcLimitDoor(this);
-            CozyRoomPlugin.CzLcDoorStop(this);
-            CozyRoomPlugin.CzFxPrep(this);
+            e.cs.CzKcLimitDoor(this);
+            e.cs.CzLcDoorStop(this);
+            e.cs.CzFxPrep(this);
             if (drawerName == "욕조 물" || drawerName == "세면대 물")
             {
-                openSound = CozyRoomPlugin.CzWaterClip(drawerName, 0);
-                closeSound = CozyRoomPlugin.CzWaterClip(drawerName, 1);
+                openSound = e.cs.CzWaterClip(drawerName, 0);
+                closeSound = e.cs.CzWaterClip(drawerName, 1);
                 // Water runs longer than a drawer slides: the tub takes 6 s to turn off and 7.5 s
                 // to turn on, the sink 3 s and 4 s. isOpen still holds the old state here, before
                 // the flip below.
@@ -192,10 +192,10 @@ namespace CozyRoom
             {
                 // Both branches use the short name, so the tip reads "[E] <name> 닫기" when open and
                 // "[E] <name> 열기" when closed.
-                trigger.hoverTip = isOpen ? "[E] " + CozyRoomPlugin.CzDrawerShortName(drawerName) + " 닫기" : "[E] " + CozyRoomPlugin.CzDrawerShortName(drawerName) + " 열기";
-                CozyRoomPlugin.CzWaterTip(this, trigger);
+                trigger.hoverTip = isOpen ? "[E] " + e.cs.CzDrawerShortName(drawerName) + " 닫기" : "[E] " + e.cs.CzDrawerShortName(drawerName) + " 열기";
+                e.cs.CzWaterTip(this, trigger);
             }
-            CozyRoomPlugin.CzCopyPanelTip(this, trigger);
+            e.cs.CzCopyPanelTip(this, trigger);
         }
     }
 
@@ -211,7 +211,7 @@ namespace CozyRoom
         bool inRoom;
         float nextScan;
 
-        static bool HasWeatherName(string name)
+        internal static bool HasWeatherName(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;
             foreach (string token in WeatherNames) if (name.IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0) return true;
@@ -266,20 +266,20 @@ namespace CozyRoom
                     Restore();
                 inRoom = false;
                 nextScan = 0f;
-                CozyRoomPlugin.czIsoPhase = 0;
+                e.cs.czIsoPhase = 0;
                 return;
             }
             inRoom = true;
             // The scan runs in phases over several frames: audio, then directional lights, then
             // weather particles, each in one frame. A new cycle starts at most every 15 s of
             // unscaled time.
-            if (CozyRoomPlugin.czIsoPhase == 0)
+            if (e.cs.czIsoPhase == 0)
             {
                 if (Time.unscaledTime < nextScan) return;
                 nextScan = Time.unscaledTime + 15f;
-                CozyRoomPlugin.czIsoPhase = 1;
+                e.cs.czIsoPhase = 1;
             }
-            if (CozyRoomPlugin.czIsoPhase == 1)
+            if (e.cs.czIsoPhase == 1)
             {
                 foreach (AudioSource source in FindObjectsOfType<AudioSource>())
                 {
@@ -300,9 +300,9 @@ namespace CozyRoom
                     if (!previousAudioMute.ContainsKey(source)) previousAudioMute[source] = source.mute;
                     source.mute = true;
                 }
-                CozyRoomPlugin.czIsoPhase = 2; return;
+                e.cs.czIsoPhase = 2; return;
             }
-            if (CozyRoomPlugin.czIsoPhase == 2)
+            if (e.cs.czIsoPhase == 2)
             {
                 GameObject room = CozyRoomPlugin.ActiveRoomInstance;
                 foreach (Light light in FindObjectsOfType<Light>())
@@ -314,7 +314,7 @@ namespace CozyRoom
                     if (!previousExteriorDirectional.ContainsKey(light)) previousExteriorDirectional[light] = light.enabled;
                     light.enabled = false;
                 }
-                CozyRoomPlugin.czIsoPhase = 3; return;
+                e.cs.czIsoPhase = 3; return;
             }
             foreach (ParticleSystemRenderer renderer in FindObjectsOfType<ParticleSystemRenderer>())
             {
@@ -328,7 +328,7 @@ namespace CozyRoom
                 renderer.enabled = false;
             }
             // Back to phase 0, which waits for nextScan before the next cycle.
-            CozyRoomPlugin.czIsoPhase = 0;
+            e.cs.czIsoPhase = 0;
         }
 
         void Restore()
@@ -411,7 +411,7 @@ namespace CozyRoom
             // glyph.
             if (korean == null || CountKoreanGlyphs(korean) == 0)
             {
-                korean = CozyRoomPlugin.CzFontFind(this);
+                korean = e.cs.CzFontFind(this);
                 if (korean == null)
                 {
                     // The warning is logged once, not every half second while waiting.

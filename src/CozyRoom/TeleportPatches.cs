@@ -216,7 +216,7 @@ namespace CozyRoom
 
         public static void BuildShipCuteDoorVisual(GameObject doorRoot)
         {
-            CzEntryDoorBuilder.CzEntryDoorBuild(doorRoot);
+            e.cs.CzEntryDoorBuild(doorRoot);
         }
 
         // ==========================================

@@ -6,8 +6,7 @@ using CozyNativeFurnitureBridge;
 using UnityEngine;
 using Unity.Netcode;
 using Object = UnityEngine.Object;
-
-namespace CozyRoom;
+using CozyRoom;
 
 internal sealed partial class e
 {
@@ -444,7 +443,7 @@ internal sealed partial class e
 						// be confirmed again.
 						normal = hits[nearest].point;
 						ghost.position = new Vector3(normal.x, ghost.position.y, normal.z);
-						NativePlacementAssist.SetConfirmation(manager, confirmed: false);
+						NativePlacementAssist.SetConfirmation(manager, false);
 					}
 				}
 			}
