@@ -35,8 +35,9 @@ namespace CozyRoom.Example
 
         private LineRecorder console;
 
-        /// <summary>Sets the data folder, starts the network host, loads the plug-ins, builds the scene and runs a few frames.</summary>
-        public static GameHost Start(string dataDir)
+        /// <summary>Sets the data folder, starts the network host, loads the plug-ins, builds the scene and runs a few frames.
+        /// With a port: hosts on 127.0.0.1:port, or joins that host as a guest when <paramref name="join"/> is set.</summary>
+        public static GameHost Start(string dataDir, int port = 0, bool join = false)
         {
             var host = new GameHost { DataDir = Path.GetFullPath(dataDir) };
             host.console = new LineRecorder(Console.Out);
@@ -57,8 +58,13 @@ namespace CozyRoom.Example
             if (host.Plugins.All(p => p.Info.Metadata.GUID == "evaisa.lethallib"))
                 Console.WriteLine("[host] No CozyRoom plug-in was loaded from " + Path.Combine(dir, "CozyRoom.dll"));
 
-            host.Network.StartHost();
-            host.BuildScene();
+            // A guest started alongside its host retries until the host listens (up to a minute).
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); join; System.Threading.Thread.Sleep(250))
+                try { host.Network.StartClient(port); break; }
+                catch (System.Net.Sockets.SocketException) when (clock.Elapsed.TotalSeconds < 60) { }
+            if (!join && port > 0) host.Network.StartHost(port);
+            else if (!join) host.Network.StartHost();
+            host.BuildScene(port > 0);
             SceneManager.RaiseSceneLoaded(SceneName);
             StubEngine.RunFrames(5);
             return host;
@@ -71,7 +77,7 @@ namespace CozyRoom.Example
             return go;
         }
 
-        private void BuildScene()
+        private void BuildScene(bool twoPlayers)
         {
             var environment = new GameObject("Environment");
             var ship = new GameObject("HangarShip");
@@ -101,6 +107,8 @@ namespace CozyRoom.Example
             Round.shipInnerRoomBounds = bounds;
             var teleporter = Template("Teleporter");
             teleporter.AddComponent<ShipTeleporter>().teleporterBeamUpSFX = AudioClip.Create("TeleporterBeamUp", 4410, 1, 44100, false);
+            // Like every ship furniture, it is placeable in build mode and sounds when put down.
+            teleporter.AddComponent<PlaceableShipObject>().placeObjectSFX = AudioClip.Create("PlaceShipObject", 4410, 1, 44100, false);
             Round.unlockablesList.unlockables.Add(new UnlockableItem
             {
                 unlockableName = "Teleporter", unlockableType = 1, prefabObject = teleporter, spawnPrefab = true,
@@ -109,9 +117,16 @@ namespace CozyRoom.Example
             Round.allItemsList.itemsList.Add(ItemDefinition("Large axle", scrap: true, twoHanded: true));
             Round.allItemsList.itemsList.Add(ItemDefinition("Flashlight", scrap: false, twoHanded: false));
 
-            Player = BuildPlayer(spawns[0].position);
-            Round.allPlayerScripts = new[] { Player };
-            Round.ClientPlayerList[0] = 0;
+            // Over the network: the host plays slot 0, the guest (the first client, id 1) slot 1; both sides have both players.
+            Round.allPlayerScripts = new PlayerControllerB[twoPlayers ? 2 : 1];
+            int mine = Network.IsServer ? 0 : 1;
+            for (int i = 0; i < Round.allPlayerScripts.Length; i++)
+            {
+                PlayerControllerB p = Round.allPlayerScripts[i] = BuildPlayer(spawns[i].position, i == mine);
+                p.actualClientId = p.playerClientId = (ulong)i;
+                Round.ClientPlayerList[(ulong)i] = i;
+            }
+            Player = Round.allPlayerScripts[mine];
             GameNetwork.localPlayerController = Player;
 
             var terminalObject = new GameObject("TerminalScript");
@@ -142,13 +157,13 @@ namespace CozyRoom.Example
             systems.AddComponent<IngamePlayerSettings>();
         }
 
-        private PlayerControllerB BuildPlayer(Vector3 position)
+        private PlayerControllerB BuildPlayer(Vector3 position, bool local)
         {
-            var body = new GameObject("Player");
+            var body = new GameObject(local ? "Player" : "RemotePlayer");
             body.transform.position = position;
             var controller = body.AddComponent<CharacterController>();
             var camera = new GameObject("MainCamera");
-            camera.tag = "MainCamera";
+            if (local) camera.tag = "MainCamera";
             camera.transform.SetParent(body.transform, false);
             camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             var visor = new GameObject("LocalVisor").transform;
@@ -211,6 +226,8 @@ namespace CozyRoom.Example
                 case "frames":
                     Frames(int.Parse(arg, CultureInfo.InvariantCulture));
                     return "ran " + arg + " frames";
+                case "wait":
+                    return Wait(arg);
                 case "key":
                     StubInput.Press(arg);
                     StubEngine.RunFrame();
@@ -219,10 +236,16 @@ namespace CozyRoom.Example
                     StubInput.Click(arg);
                     StubEngine.RunFrame();
                     return "clicked " + arg;
+                case "slide":
+                    StubInput.Slide(float.Parse(arg, CultureInfo.InvariantCulture));
+                    StubEngine.RunFrame();
+                    return "slid to " + arg;
                 case "buttons":
                     return "buttons: " + string.Join(" | ", StubInput.LastButtons);
                 case "interact":
                     return Interact(arg);
+                case "look":
+                    return Look(arg);
                 case "terminal":
                     string shown = Terminal.SubmitText(arg);
                     StubEngine.RunFrame();
@@ -234,16 +257,62 @@ namespace CozyRoom.Example
                     Player.TeleportPlayer(new Vector3(xyz[0], xyz[1], xyz[2]), false, 0f, false, true);
                     StubEngine.RunFrame();
                     return "player at " + Player.transform.position;
+                case "face":
+                    float[] py = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                    Player.transform.rotation = Quaternion.Euler(0f, py[1], 0f);
+                    Player.gameplayCamera.transform.localRotation = Quaternion.Euler(py[0], 0f, 0f);
+                    StubEngine.RunFrame();
+                    return "facing pitch " + py[0] + " yaw " + py[1];
                 case "save":
                     GameNetwork.SaveGame();
                     StubEngine.RunFrame();
                     return "saved " + GameNetwork.currentSaveFileName;
+                case "leave":
+                    // The ship's lever: the ship leaves and the round ends.
+                    Round.ShipLeave();
+                    StubEngine.RunFrames(3);
+                    return "the ship left";
+                case "fired":
+                    // The game's part when the crew misses its quota: saved values and the ship start over.
+                    GameNetwork.ResetSavedGameValues();
+                    Round.ResetShip();
+                    StubEngine.RunFrame();
+                    return "fired; credits " + Terminal.groupCredits;
                 case "quit":
                     Quit();
                     return "quit";
                 default:
                     return "unknown action: " + line;
             }
+        }
+
+        // Runs frames for up to the given real seconds (the other side of a network game keeps playing meanwhile);
+        // with a text after the seconds, stops as soon as a log line (not an action or its answer) contains it or an active object has that name.
+        private string Wait(string arg)
+        {
+            string[] parts = arg.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+            double seconds = double.Parse(parts[0], CultureInfo.InvariantCulture);
+            string until = parts.Length > 1 ? parts[1] : null;
+            int seen = 0;
+            float step = StubEngine.FrameStep;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            try
+            {
+                for (double last = 0, now; (now = clock.Elapsed.TotalSeconds) < seconds; last = now)
+                {
+                    // Game time follows the real clock here (at most a quarter second per frame).
+                    StubEngine.FrameStep = Mathf.Clamp((float)(now - last), step, 0.25f);
+                    StubEngine.RunFrame();
+                    System.Threading.Thread.Sleep(5);
+                    if (until == null) continue;
+                    if (GameObject.Find(until) != null) return "found " + until + " after " + now.ToString("0.0", CultureInfo.InvariantCulture) + " s";
+                    lock (console.Lines)
+                        for (; seen < console.Lines.Count; seen++)
+                            if (console.Lines[seen].Contains(until) && !console.Lines[seen].StartsWith("> ") && !console.Lines[seen].StartsWith("[host] ")) return "saw \"" + until + "\" after " + now.ToString("0.0", CultureInfo.InvariantCulture) + " s";
+                }
+            }
+            finally { StubEngine.FrameStep = step; }
+            return until == null ? "waited " + parts[0] + " s" : "did not see \"" + until + "\" in " + parts[0] + " s";
         }
 
         private string Interact(string name)
@@ -258,6 +327,19 @@ namespace CozyRoom.Example
             trigger.Interact(Player.transform);
             StubEngine.RunFrame();
             return "interacted with " + trigger.gameObject.name;
+        }
+
+        // What the player sees of an object: where it is, its hover tip, and the tip on screen.
+        private string Look(string name)
+        {
+            GameObject target = GameObject.Find(name);
+            if (target == null) return "nothing named " + name;
+            InteractTrigger trigger = target.GetComponentInParent<InteractTrigger>();
+            Collider collider = target.GetComponent<Collider>();
+            return name + " at " + target.transform.position + " rotation " + target.transform.eulerAngles
+                + (collider == null ? "" : collider.enabled ? ", solid" : ", collider off")
+                + (trigger == null ? "" : "; tip: " + trigger.hoverTip + (trigger.interactable ? "" : " (disabled)"))
+                + "; screen: " + string.Join(" | ", StubInput.LastLabels);
         }
 
         private string Hold(string itemName)

@@ -7,16 +7,21 @@ namespace CozyRoom.Example
     public static class Program
     {
         private const string Usage =
-            "actions, one per line: frames N | key <name> | click <label> | buttons | interact <objectName> | " +
-            "terminal <text> | hold <itemName> | goto <x> <y> <z> | save | quit";
+            "actions, one per line: frames N | wait <seconds> [text] | key <name> | click <label> | slide <value> | buttons | interact <objectName> | look <objectName> | " +
+            "terminal <text> | hold <itemName> | goto <x> <y> <z> | face <pitch> <yaw> | save | leave | fired | quit";
 
         public static int Main(string[] args)
         {
             string data = Path.Combine(Directory.GetCurrentDirectory(), "run-data");
+            int port = 0;
+            bool join = false;
             for (int i = 0; i + 1 < args.Length; i++)
+            {
                 if (args[i] == "--data") data = args[i + 1];
+                if (args[i] == "--host" || args[i] == "--join") { port = int.Parse(args[i + 1]); join = args[i] == "--join"; }
+            }
 
-            GameHost host = GameHost.Start(data);
+            GameHost host = GameHost.Start(data, port, join);
             Console.WriteLine("[host] data folder " + host.DataDir + "; " + host.Plugins.Count + " plug-in(s) loaded");
             Console.WriteLine("[host] " + Usage);
             string line;

@@ -370,11 +370,17 @@ internal sealed partial class e
                 }
                 // Order matters. The vanilla values are saved first. Zeroing nextSlotRefresh then
                 // forces EnsureSlot to refresh the slot right away instead of waiting for its
-                // timer. Pending mall deliveries are flushed last, after the slot is current.
+                // timer. Pending mall deliveries are flushed last, after the slot is current; the
+                // save stays open for both so a new save's first ID and ledger reach disk.
                 saveValues.Invoke(GameNetworkManager.Instance, null);
                 CozyRoom.CozyComputerManager.nextSlotRefresh = 0f;
-                CozyRoom.CozyComputerManager.EnsureSlot();
-                CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
+                czVanillaSaveOpen = true;
+                try
+                {
+                    CozyRoom.CozyComputerManager.EnsureSlot();
+                    CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
+                }
+                finally { czVanillaSaveOpen = false; }
                 CozyRoom.CozyRoomPlugin.Log?.LogInfo((object)("[SaveFix2498] Furniture purchase checkpoint requested for " + CozyRoom.CozyComputerManager.activeSlot));
             }
             catch (Exception e)

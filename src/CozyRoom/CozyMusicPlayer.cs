@@ -243,7 +243,8 @@ namespace CozyRoom
             {
                 CozyHudTip.Show("턴테이블 재생", GetCurrentTrackName(), false, false, "LC_Tip1");
             }
-            else
+            // With a song bought, a failed start has already shown PlayTrack's missing-file tip.
+            else if (TrackIDs.Count == 0)
             {
                 CozyHudTip.Show("턴테이블", "노래를 구매하고 턴테이블을 배치하세요.", false, false, "LC_Tip1");
             }

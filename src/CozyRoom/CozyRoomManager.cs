@@ -350,7 +350,7 @@ namespace CozyRoom
             go.layer = 0;
             // Wallpaper repeats once per 2 m with a minimum of one repeat. A 16.4 m by 4.5 m wall
             // gets 8.2 by 2.25 repeats.
-            go.GetComponent<Renderer>().material = CreateHDRPMaterial(Color.white, wallpaperTex, new Vector2(Mathf.Max(1f, scale.x * 0.5f), Mathf.Max(1f, scale.y * 0.5f)));
+            go.GetComponent<Renderer>().material = CreateHDRPMaterial(Color.white, wallpaperTex, new Vector2(Mathf.Max(1f, Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z)) * 0.5f), Mathf.Max(1f, scale.y * 0.5f)));
             wallObjects.Add(go);
             return go;
         }
@@ -2350,9 +2350,10 @@ namespace CozyRoom
             });
 
             // Portal collider in the door slot (CozyPortalTrigger — not the [E] prompt box)
+            // Parented to the room, not the scaled solid leaf, so the zone reaches past the leaf's faces.
             GameObject portalZone = new GameObject("Return_WalkThroughPortal");
-            portalZone.transform.SetParent(mitaDoorLeaf.transform);
-            portalZone.transform.localPosition = Vector3.zero;
+            portalZone.transform.SetParent(parent.transform);
+            portalZone.transform.localPosition = mitaDoorLeaf.transform.localPosition;
             portalZone.layer = 0;
             BoxCollider portHole = portalZone.AddComponent<BoxCollider>();
             portHole.isTrigger = true;

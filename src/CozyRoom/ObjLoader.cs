@@ -46,7 +46,7 @@ namespace CozyRoom
                     return null;
                 }
 
-                GameObject deskObj = new GameObject("Cute_Desk_Setup_GalroTia");
+                GameObject deskObj = new GameObject("Cute_Desk_Setup_PolyDavid");
                 deskObj.transform.SetParent(parent);
                 deskObj.transform.localPosition = localPos;
                 deskObj.transform.localRotation = Quaternion.Euler(0, rotY, 0);

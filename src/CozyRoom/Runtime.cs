@@ -576,6 +576,10 @@ namespace CozyRoom
                 // naming.
                 if (ledIndicator.material.HasProperty("_BaseColor")) ledIndicator.material.SetColor("_BaseColor", ledColor);
                 if (ledIndicator.material.HasProperty("_Color")) ledIndicator.material.SetColor("_Color", ledColor);
+                // The pip is made emissive (green x 2.5), so the glow follows the state too.
+                Color glow = isOn ? ledColor * 2.5f : Color.black;
+                if (ledIndicator.material.HasProperty("_EmissiveColor")) ledIndicator.material.SetColor("_EmissiveColor", glow);
+                if (ledIndicator.material.HasProperty("_EmissionColor")) ledIndicator.material.SetColor("_EmissionColor", glow);
             }
         }
 

@@ -25,7 +25,8 @@ namespace CozyRoom
 
         private InteractTrigger interactTrigger;
 
-        private void Awake()
+        // Start, not Awake: the spawner sets furnitureName after AddComponent, and the tip uses it.
+        private void Start()
         {
             SetupInteractTrigger();
         }
@@ -41,7 +42,7 @@ namespace CozyRoom
             }
 
             interactTrigger.hoverIcon = TeleportPatches.GetTransparentHoverSprite();
-            // Runs on every Awake, so a trigger already on the object also gets this tip and
+            // Runs on every Start, so a trigger already on the object also gets this tip and
             // settings.
             interactTrigger.hoverTip = "[E] " + furnitureName + "에 아이템 보관/꺼내기";
             interactTrigger.interactable = true;

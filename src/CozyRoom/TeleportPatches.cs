@@ -131,7 +131,7 @@ namespace CozyRoom
                 if (storedObj != null)
                 {
                     TerminalNode node = ScriptableObject.CreateInstance<TerminalNode>();
-                    node.displayText = $"\n\n========================================\n📦 [Storage] {storedObj.objectDisplayName}을(를) 보관함에서 꺼냈습니다!\n\n플레이어 앞 바닥에 가구가 배치되었습니다.\n[B] 키로 원하는 위치 어디든 자유롭게 이동/회전할 수 있습니다!\n========================================\n\n";
+                    node.displayText = $"\n\n========================================\n📦 [CozyRoom STORAGE] {storedObj.objectDisplayName}을(를) 보관함에서 꺼냈습니다!\n\n플레이어 앞 바닥에 가구가 배치되었습니다.\n[B] 키로 원하는 위치 어디든 자유롭게 이동/회전할 수 있습니다!\n========================================\n\n";
                     node.clearPreviousText = true;
                     __result = node;
                     return false;
@@ -142,7 +142,7 @@ namespace CozyRoom
             if (input == "cozystorage" || input == "코지보관함")
             {
                 TerminalNode node = ScriptableObject.CreateInstance<TerminalNode>();
-                node.displayText = $"\n\n========================================\n🌸 [코지룸 가구 보관함 목록]\n\n{CozyStorageManager.GetStoredItemsListString()}\n* 꺼내기: STORAGE 목록에 표시된 각 가구의 꺼내기 명령어 입력\n* 삭제: DEL → 번호 → YES/NO\n========================================\n\n";
+                node.displayText = $"\n\n========================================\n🌸 [CozyRoom STORAGE] [코지룸 가구 보관함 목록]\n\n{CozyStorageManager.GetStoredItemsListString()}\n* 꺼내기: STORAGE 목록에 표시된 각 가구의 꺼내기 명령어 입력\n* 삭제: DEL → 번호 → YES/NO\n========================================\n\n";
                 node.clearPreviousText = true;
                 __result = node;
                 return false;

@@ -521,18 +521,18 @@ internal sealed partial class e
 				}
 				string otherName;
 				float direction;
-				if (drawer.drawerName == "주방 수납장 오른쪽 문")
+				if (drawer.drawerName == "끝 수납장 문")
 				{
-					otherName = "레인지 옆 왼쪽 문";
+					otherName = "오븐 옆 수납장 왼쪽 문";
 					direction = -1f;
 				}
 				else
 				{
-					if (!(drawer.drawerName == "레인지 옆 왼쪽 문"))
+					if (!(drawer.drawerName == "오븐 옆 수납장 왼쪽 문"))
 					{
 						return;
 					}
-					otherName = "주방 수납장 오른쪽 문";
+					otherName = "끝 수납장 문";
 					direction = 1f;
 				}
 				float otherAngle = 0f;

@@ -74,12 +74,16 @@ public class GameNetworkManager : MonoBehaviour
         ES3.Save("shipGrabbableItemPos", positions.ToArray(), slot);
     }
 
-    // A fired crew starts over: the slot's save file is removed.
+    // A fired crew starts over in the same save file: starting credits, no unlocks, no ship items.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetSavedGameValues()
     {
-        string path = Path.Combine(Application.persistentDataPath, currentSaveFileName);
-        if (File.Exists(path)) File.Delete(path);
+        string slot = currentSaveFileName;
+        if (!File.Exists(Path.Combine(Application.persistentDataPath, slot))) return;
+        ES3.Save("GroupCredits", 60, slot);
+        ES3.DeleteKey("UnlockedShipObjects", slot);
+        ES3.DeleteKey("shipGrabbableItemIDs", slot);
+        ES3.DeleteKey("shipGrabbableItemPos", slot);
     }
 
     // Leaving the lobby: the local player no longer plays in this session.

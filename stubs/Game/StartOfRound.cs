@@ -46,6 +46,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
+        if (IsServer) connectedPlayersAmount = NetworkManager.Singleton.ConnectedClientsIds.Count - 1;
         foreach (PlayerControllerB p in allPlayerScripts)
         {
             if (p == null || !p.isPlayerControlled || shipInnerRoomBounds == null) continue;

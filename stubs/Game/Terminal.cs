@@ -65,7 +65,17 @@ public class Terminal : NetworkBehaviour
     {
         string slot = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.currentSaveFileName : null;
         if (IsServer && !string.IsNullOrEmpty(slot) && ES3.KeyExists("GroupCredits", slot)) groupCredits = ES3.Load<int>("GroupCredits", slot);
+        NetworkManager net = NetworkManager.Singleton;
+        if (net != null && net.IsListening && !net.IsServer)
+            net.CustomMessagingManager.RegisterNamedMessageHandler(CreditsMessage, (sender, reader) =>
+            {
+                reader.ReadValueSafe(out groupCredits);
+                reader.ReadValueSafe(out numberOfItemsInDropship);
+            });
     }
+
+    // The game's client RPC that gives every guest the host's balance, carried here as a named message.
+    const string CreditsMessage = "Terminal.SyncGroupCreditsClientRpc";
 
     static TerminalKeyword Keyword(string word, TerminalNode result)
     {
@@ -168,5 +178,12 @@ public class Terminal : NetworkBehaviour
     {
         groupCredits = newGroupCredits;
         numberOfItemsInDropship = numItemsInShip;
+        NetworkManager net = NetworkManager.Singleton;
+        if (net == null || !net.IsListening || !net.IsServer) return;
+        var writer = new FastBufferWriter(8, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe(newGroupCredits);
+        writer.WriteValueSafe(numItemsInShip);
+        foreach (ulong client in net.ConnectedClientsIds)
+            if (client != NetworkManager.ServerClientId) net.CustomMessagingManager.SendNamedMessage(CreditsMessage, client, writer);
     }
 }

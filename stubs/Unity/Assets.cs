@@ -7,6 +7,9 @@
 //   part NAME TYPE px py pz sx sy sz [r g b [a]]      child of the current prefab: GameObject.CreatePrimitive(TYPE)
 //                                                     (Cube, Sphere, Capsule, Cylinder, Plane, Quad) at local
 //                                                     position p, local scale s, optional material colour
+//   component TYPE [field=value ...]                  adds the component TYPE (full type name, looked up in the
+//                                                     loaded assemblies) to the last part, or to the prefab before
+//                                                     any part, and sets its public fields (bool, int, float, string)
 // Numbers use '.' as decimal point. Names may not contain spaces.
 using System;
 using System.Collections.Generic;
@@ -35,7 +38,7 @@ namespace UnityEngine
             holder.SetActive(false);
             Object.DontDestroyOnLoad(holder);
             var bundle = new AssetBundle { name = Path.GetFileName(path) };
-            GameObject current = null;
+            GameObject current = null, last = null;
             try
             {
                 foreach (string line in lines.Skip(1))
@@ -46,6 +49,7 @@ namespace UnityEngine
                         current = new GameObject(t[1]);
                         current.transform.SetParent(holder.transform, false);
                         bundle.m_Prefabs.Add(current);
+                        last = current;
                     }
                     else if (t[0] == "part" && current != null && (t.Length == 9 || t.Length == 12 || t.Length == 13))
                     {
@@ -56,6 +60,7 @@ namespace UnityEngine
                         part.transform.SetParent(current.transform, false);
                         part.transform.localPosition = new Vector3(n[0], n[1], n[2]);
                         part.transform.localScale = new Vector3(n[3], n[4], n[5]);
+                        last = part;
                         if (n.Length >= 9)
                         {
                             Material mat = new Material(Shader.Find("HDRP/Lit")) { name = t[1] };
@@ -63,6 +68,18 @@ namespace UnityEngine
                             mat.SetColor("_BaseColor", c);
                             mat.color = c;
                             part.GetComponent<Renderer>().sharedMaterial = mat;
+                        }
+                    }
+                    else if (t[0] == "component" && last != null && t.Length >= 2)
+                    {
+                        Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(t[1], false)).FirstOrDefault(x => x != null)
+                            ?? throw new InvalidDataException("Unknown component type: " + t[1]);
+                        Component c = last.AddComponent(type);
+                        foreach (string pair in t.Skip(2))
+                        {
+                            int eq = pair.IndexOf('=');
+                            var field = type.GetField(pair.Substring(0, eq)) ?? throw new InvalidDataException("Unknown field: " + pair);
+                            field.SetValue(c, Convert.ChangeType(pair.Substring(eq + 1), field.FieldType, CultureInfo.InvariantCulture));
                         }
                     }
                     else throw new InvalidDataException("Bad bundle line: " + line);

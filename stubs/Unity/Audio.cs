@@ -91,7 +91,9 @@ namespace UnityEngine
         public void Pause() { if (isPlaying) { isPlaying = false; m_Paused = true; } }
         public void UnPause() { if (m_Paused) { isPlaying = true; m_Paused = false; } }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) StubLastOneShot = clip; }
+        /// <summary>Host-program view: the clip of the latest PlayOneShot on this source (nothing is heard).</summary>
+        public AudioClip StubLastOneShot { get; private set; }
 
         /// <summary>Plays the clip from a temporary object at the position, destroyed after the clip's length.</summary>
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)

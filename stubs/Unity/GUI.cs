@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): plain working replacement for running the plug-in outside the game.
 // Immediate-mode GUI: nothing is drawn; buttons answer StubInput.Click and are listed in StubInput.LastButtons.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -127,34 +128,66 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, GUIContent content) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, string text, GUIStyle style) => StubInput.Text(text, ScreenRect(position));
+        public static void Box(Rect position, string text, GUIStyle style) => StubInput.Text(text, ScreenRect(position));
+        public static void Box(Rect position, GUIContent content) => StubInput.Text(content?.text, ScreenRect(position));
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => StubInput.Text(content?.text, ScreenRect(position));
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
         /// <summary>True once, in the Repaint pass, when StubInput.Click named this button.</summary>
-        public static bool Button(Rect position, string text, GUIStyle style) => StubInput.Button(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => StubInput.Button(text, ScreenRect(position));
 
+        /// <summary>The value, or the one StubInput.Slide gave for the next frame's first enabled slider, kept in range.</summary>
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
-            => Math.Clamp(value, MathF.Min(leftValue, rightValue), MathF.Max(leftValue, rightValue));
+            => Math.Clamp(StubInput.Slider(value), MathF.Min(leftValue, rightValue), MathF.Max(leftValue, rightValue));
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
             => HorizontalSlider(position, value, leftValue, rightValue);
 
-        // Groups only move the origin of what is drawn, and nothing is drawn.
-        public static void BeginGroup(Rect position) { }
-        public static void EndGroup() { }
+        // Groups and scroll views move the origin of what is drawn inside them and clip it to their visible screen area.
+        static readonly Stack<(Vector2 origin, Rect clip)> areas = new Stack<(Vector2, Rect)>();
+        static Vector2 origin;
+        static Rect clip = new Rect(-1e6f, -1e6f, 2e6f, 2e6f);
+
+        public static void BeginGroup(Rect position) => Enter(position, Vector2.zero);
+        public static void EndGroup() => Leave();
 
         /// <summary>Returns the scroll position kept inside the scrollable range of viewRect.</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal,
             bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
-            => new Vector2(Math.Clamp(scrollPosition.x, 0f, MathF.Max(0f, viewRect.width - position.width)),
-                           Math.Clamp(scrollPosition.y, 0f, MathF.Max(0f, viewRect.height - position.height)));
+        {
+            var scroll = new Vector2(Math.Clamp(scrollPosition.x, 0f, MathF.Max(0f, viewRect.width - position.width)),
+                                     Math.Clamp(scrollPosition.y, 0f, MathF.Max(0f, viewRect.height - position.height)));
+            Enter(position, scroll);
+            return scroll;
+        }
 
-        public static void EndScrollView() { }
+        public static void EndScrollView() => Leave();
+
+        static void Enter(Rect position, Vector2 scroll)
+        {
+            areas.Push((origin, clip));
+            Rect r = ScreenRect(position);
+            clip = new Rect(r.x, r.y, r.width, r.height);
+            origin = new Vector2(origin.x + position.x - scroll.x, origin.y + position.y - scroll.y);
+        }
+
+        static void Leave() { if (areas.Count > 0) (origin, clip) = areas.Pop(); }
+
+        /// <summary>Forgets unbalanced groups at the start of a frame.</summary>
+        internal static void ResetAreas() { areas.Clear(); origin = Vector2.zero; clip = new Rect(-1e6f, -1e6f, 2e6f, 2e6f); }
+
+        /// <summary>Where a rect of the current group lands on screen (through GUI.matrix), cut to the visible area.</summary>
+        internal static Rect ScreenRect(Rect r)
+        {
+            Vector3 a = matrix.MultiplyPoint3x4(new Vector3(r.x + origin.x, r.y + origin.y, 0f));
+            Vector3 b = matrix.MultiplyPoint3x4(new Vector3(r.xMax + origin.x, r.yMax + origin.y, 0f));
+            float x0 = MathF.Max(MathF.Min(a.x, b.x), clip.xMin), y0 = MathF.Max(MathF.Min(a.y, b.y), clip.yMin);
+            float x1 = MathF.Min(MathF.Max(a.x, b.x), clip.xMax), y1 = MathF.Min(MathF.Max(a.y, b.y), clip.yMax);
+            return new Rect(x0, y0, MathF.Max(0f, x1 - x0), MathF.Max(0f, y1 - y0));
+        }
     }
 
     public static class GUIUtility

@@ -23,9 +23,12 @@ namespace UnityEngine
     {
         static readonly HashSet<string> queued = new HashSet<string>();
         static readonly HashSet<string> down = new HashSet<string>();
-        static readonly List<string> drawn = new List<string>();
+        static readonly List<(string text, Rect rect)> drawn = new List<(string, Rect)>(), texts = new List<(string, Rect)>();
+        static List<(string text, Rect rect)> lastDrawn = new List<(string, Rect)>(), lastTexts = new List<(string, Rect)>();
         static List<string> lastButtons = new List<string>();
         static string queuedClick, click;
+        static Vector2? queuedPoint, point;
+        static float? queuedSlide, slide;
         internal static Vector2 frameDelta, frameScroll;
 
         static StubInput()
@@ -39,11 +42,43 @@ namespace UnityEngine
 
         /// <summary>
         /// The first GUI.Button of the next frame whose text contains label (case-insensitive) returns true, once.
+        /// When no button of the previous frame has that text, the click lands where a label or box with that text
+        /// (exact first, else containing it) was drawn over a button, and the first enabled button there returns true.
         /// </summary>
-        public static void Click(string label) => queuedClick = label;
+        public static void Click(string label)
+        {
+            queuedClick = label;
+            queuedPoint = null;
+            // "#N" clicks the N-th button of the previous frame (as LastButtons lists a button with no text at all).
+            if (label != null && label.StartsWith("#", StringComparison.Ordinal) && int.TryParse(label.Substring(1), out int n)
+                && n >= 1 && n <= lastDrawn.Count)
+            {
+                queuedClick = null;
+                queuedPoint = lastDrawn[n - 1].rect.center;
+                return;
+            }
+            if (label == null || lastDrawn.Exists(b => Has(b.text, label))) return;
+            foreach (bool exact in new[] { true, false })
+                foreach (var t in lastTexts)
+                    if ((exact ? string.Equals(t.text.Trim(), label.Trim(), StringComparison.OrdinalIgnoreCase) : Has(t.text, label))
+                        && lastDrawn.Exists(b => b.rect.Contains(t.rect.center)))
+                    {
+                        queuedPoint = t.rect.center;
+                        return;
+                    }
+        }
 
-        /// <summary>Texts of the GUI buttons drawn in the previous frame, in drawing order.</summary>
+        /// <summary>The first enabled GUI.HorizontalSlider of the next frame is dragged to value.</summary>
+        public static void Slide(float value) => queuedSlide = value;
+
+        /// <summary>
+        /// Texts of the GUI buttons drawn in the previous frame, in drawing order; a button without text is shown by the
+        /// labels drawn over it, or as "#N" (its place in the list) when there are none.
+        /// </summary>
         public static IReadOnlyList<string> LastButtons => lastButtons;
+
+        /// <summary>Texts of the GUI labels drawn in the previous frame (what is on screen), in drawing order.</summary>
+        public static IReadOnlyList<string> LastLabels => lastTexts.ConvertAll(t => t.text);
 
         /// <summary>Mouse.current.delta during the next frame (then zero again).</summary>
         public static Vector2 MouseDelta { get; set; }
@@ -59,14 +94,31 @@ namespace UnityEngine
             return k.Length > 3 && k.EndsWith("key", StringComparison.Ordinal) ? k.Substring(0, k.Length - 3) : k;
         }
 
-        internal static bool Button(string text)
+        static bool Has(string text, string part) => text != null && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+
+        internal static bool Button(string text, Rect screen)
         {
             // Buttons count in the Repaint pass only, so each is listed and can fire once per frame.
             if (Event.current != null && Event.current.type != EventType.Repaint) return false;
-            drawn.Add(text ?? "");
-            if (click == null || !GUI.enabled || text == null || text.IndexOf(click, StringComparison.OrdinalIgnoreCase) < 0) return false;
+            drawn.Add((text ?? "", screen));
+            if (!GUI.enabled || !(point.HasValue ? screen.Contains(point.Value) : click != null && Has(text, click))) return false;
             click = null;
+            point = null;
             return true;
+        }
+
+        internal static void Text(string text, Rect screen)
+        {
+            if (Event.current != null && Event.current.type != EventType.Repaint) return;
+            if (!string.IsNullOrEmpty(text) && screen.width > 0f && screen.height > 0f) texts.Add((text, screen));
+        }
+
+        internal static float Slider(float value)
+        {
+            if (Event.current != null && Event.current.type != EventType.Repaint || !GUI.enabled || !slide.HasValue) return value;
+            value = slide.Value;
+            slide = null;
+            return value;
         }
 
         static void BeginFrame()
@@ -76,21 +128,38 @@ namespace UnityEngine
             queued.Clear();
             click = queuedClick;
             queuedClick = null;
+            point = queuedPoint;
+            queuedPoint = null;
+            slide = queuedSlide;
+            queuedSlide = null;
+            GUI.ResetAreas();
             frameDelta = MouseDelta;
             frameScroll = Scroll;
             MouseDelta = Vector2.zero;
             Scroll = Vector2.zero;
             drawn.Clear();
+            texts.Clear();
         }
 
         static void EndFrame()
         {
             down.Clear();
             click = null;
+            point = null;
+            slide = null;
             frameDelta = Vector2.zero;
             frameScroll = Vector2.zero;
-            lastButtons = new List<string>(drawn);
+            lastButtons = new List<string>();
+            foreach (var b in drawn)
+            {
+                string shown = b.text.Length > 0 ? b.text
+                    : string.Join(" ", texts.FindAll(t => b.rect.Contains(t.rect.center)).ConvertAll(t => t.text));
+                lastButtons.Add(shown.Length > 0 ? shown : "#" + (lastButtons.Count + 1));
+            }
+            lastDrawn = new List<(string, Rect)>(drawn);
+            lastTexts = new List<(string, Rect)>(texts);
             drawn.Clear();
+            texts.Clear();
         }
     }
 }

@@ -47,7 +47,7 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t = 0f)
         {
             if (IsNull(obj)) return;
-            StubEngine.ScheduleDestroy(obj, Time.time + t);
+            StubEngine.ScheduleDestroy(obj, Time.s_Time + t);
         }
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
         {

@@ -210,28 +210,27 @@ namespace UnityEngine
         internal static void StepTriggers()
         {
             ignored.RemoveWhere(p => p.Item1 == null || p.Item2 == null);
-            var live = new List<(Collider, PhysShape)>();
+            // Each live collider once, with its rigidbody; a pair needs a trigger and a mover (rigidbody or controller).
+            var live = new List<(Collider c, PhysShape s, Bounds box, Rigidbody rb, bool mover)>();
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 if (!IsLive(c)) continue;
                 Rigidbody rb = c.attachedRigidbody;
                 if (rb != null && !rb.detectCollisions) continue;
                 PhysShape s = c.Shape();
-                if (s != null) live.Add((c, s));
+                if (s != null) live.Add((c, s, s.Bounds(), rb, rb != null || c is CharacterController));
             }
             var now = new HashSet<(Collider, Collider)>();
-            for (int i = 0; i < live.Count; i++)
+            foreach (var m in live)
             {
-                for (int j = i + 1; j < live.Count; j++)
+                if (!m.mover) continue;
+                foreach (var o in live)
                 {
-                    var (a, sa) = live[i];
-                    var (b, sb) = live[j];
-                    if (!a.isTrigger && !b.isTrigger) continue;
-                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-                    if (!(a is CharacterController) && !(b is CharacterController) && ra == null && rb == null) continue;
-                    if (a.gameObject == b.gameObject || (ra != null && ra == rb)) continue;
-                    if (ignored.Contains((a, b)) || !PhysShape.Overlap(sa, sb)) continue;
-                    now.Add(a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a));
+                    if (o.c == m.c || (!m.c.isTrigger && !o.c.isTrigger)) continue;
+                    if (o.mover && o.c.GetInstanceID() < m.c.GetInstanceID()) continue; // mover pairs once
+                    if (m.c.gameObject == o.c.gameObject || (m.rb != null && m.rb == o.rb)) continue;
+                    if (!m.box.Intersects(o.box) || ignored.Contains((m.c, o.c)) || !PhysShape.Overlap(m.s, o.s)) continue;
+                    now.Add(m.c.GetInstanceID() < o.c.GetInstanceID() ? (m.c, o.c) : (o.c, m.c));
                 }
             }
             HashSet<(Collider, Collider)> before = touching;
