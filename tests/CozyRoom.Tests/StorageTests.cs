@@ -214,10 +214,8 @@ namespace CozyRoom.Tests
         [Fact]
         public void FridgeLowerDoorSwingsOpenAndOnlyThenUnlocksTheCrisperAndItsShelves() => InRoom(() =>
         {
-            ShopItem product = CozyCatalog.AllItems.Find(i => i.id == "cozy_retro_fridge");
-            host.Terminal.groupCredits = 1000;
-            Assert.True(CozyComputerManager.TryCharge(product.priceCredits));     // paid as the shop's buy button does
-            GameObject fridge = CozyRoomManager.SpawnFurnitureObject(product, true);
+            // No longer sold (the mall hides it): a fridge of an older save comes back through this spawn.
+            GameObject fridge = CozyRoomManager.SpawnFurnitureObject(CozyCatalog.AllItems.Find(i => i.id == "cozy_retro_fridge"), false);
             GrabbableObject item = null;
             try
             {
