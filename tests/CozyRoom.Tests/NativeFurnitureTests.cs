@@ -36,15 +36,6 @@ namespace CozyRoom.Tests
             return go;
         }
 
-        // Points the player's view at a world point.
-        private void Aim(Vector3 target)
-        {
-            Vector3 d = target - game.Host.Player.gameplayCamera.transform.position;
-            float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-            float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-            game.Host.Run(FormattableString.Invariant($"face {pitch} {yaw}"));
-        }
-
         // Walks into the room 2.5 m in front of the piece and takes it up in build mode (build bounds on, as the master
         // setting does). Deliveries share one spot, so the piece is taken directly rather than by the B ray.
         private PlaceableShipObject PickUp(GameObject piece)
@@ -57,7 +48,7 @@ namespace CozyRoom.Tests
             var placeable = piece.GetComponentInChildren<PlaceableShipObject>();
             Vector3 c = placeable.transform.position;
             game.Host.Player.TeleportPlayer(new Vector3(c.x, piece.transform.position.y - 0.1f, c.z - 2.5f));
-            Aim(c);
+            game.Host.Aim(c);
             Assert.True(BuildMode.BeginPlacing(placeable));
             return placeable;
         }
@@ -155,7 +146,7 @@ namespace CozyRoom.Tests
             {
                 PlaceableShipObject placeable = PickUp(piece);
                 Vector3 floorSpot = piece.transform.position + new Vector3(-1.5f, -0.1f, -1f);
-                Aim(floorSpot);
+                game.Host.Aim(floorSpot);
                 game.Host.Frames(2);
                 Assert.True(BuildMode.CanConfirmPosition);
                 Assert.InRange(BuildMode.ghostObject.position.y - placeable.yOffset - floorSpot.y, -0.001f, 0.05f);
@@ -170,7 +161,7 @@ namespace CozyRoom.Tests
                 GameObject small = Buy(Item("cozy_white_desk"));
                 PlaceableShipObject smallPlaceable = PickUp(small);
                 Collider top = piece.GetComponentsInChildren<Collider>().First(c => !c.isTrigger && c.gameObject.layer != 26);
-                Aim(top.bounds.center + Vector3.up * top.bounds.extents.y);
+                game.Host.Aim(top.bounds.center + Vector3.up * top.bounds.extents.y);
                 game.Host.Frames(2);
                 Assert.True(BuildMode.CanConfirmPosition);
                 Assert.InRange(BuildMode.ghostObject.position.y - smallPlaceable.yOffset - top.bounds.max.y, -0.001f, 0.05f);
@@ -197,7 +188,7 @@ namespace CozyRoom.Tests
                 normal.y = 0f;
                 normal.Normalize();
                 game.Host.Player.TeleportPlayer(new Vector3(onWall.x, c.y - 0.1f, onWall.z) + normal * 2f);
-                Aim(onWall + Vector3.up * 1.5f);
+                game.Host.Aim(onWall + Vector3.up * 1.5f);
                 game.Host.Frames(2);
                 Assert.True(BuildMode.CanConfirmPosition);
                 Assert.True(Vector3.Angle(BuildMode.ghostObject.forward, normal) < 1f, BuildMode.ghostObject.forward + " vs " + normal);
@@ -252,7 +243,7 @@ namespace CozyRoom.Tests
             {
                 TeleportPatches.TeleportPlayerToHideout(game.Host.Player);
                 game.Host.Player.TeleportPlayer(desk.transform.position + new Vector3(0f, 0f, -2f));
-                Aim(desk.transform.position + Vector3.up * 0.6f);
+                game.Host.Aim(desk.transform.position + Vector3.up * 0.6f);
                 game.Host.Run("key B");
                 Assert.False(mover.isBeingMoved);
                 Assert.Null(MovableCozyObject.CurrentlyMovingObject);

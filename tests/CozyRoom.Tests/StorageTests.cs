@@ -33,12 +33,6 @@ namespace CozyRoom.Tests
 
         private void Goto(Vector3 p) => host.Run(FormattableString.Invariant($"goto {p.x} {p.y} {p.z}"));
 
-        private void Aim(Vector3 p)
-        {
-            Vector3 d = p - host.Player.gameplayCamera.transform.position;
-            host.Run(FormattableString.Invariant($"face {-Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg} {Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg}"));
-        }
-
         private GrabbableObject Hold()
         {
             host.Run("hold Flashlight");
@@ -199,7 +193,7 @@ namespace CozyRoom.Tests
             Assert.Equal("drawer_open", drawer.GetComponent<AudioSource>().StubLastOneShot?.name);
             Assert.Equal("[E] 오른쪽 윗칸 닫기", handle.hoverTip);
 
-            Aim(drawer.transform.TransformPoint(store.localShelfCenter));
+            host.Aim(drawer.transform.TransformPoint(store.localShelfCenter));
             Hold();
             Assert.False(handle.interactable);               // open and holding: E stores instead of closing
             Press(store, 10);
@@ -225,7 +219,7 @@ namespace CozyRoom.Tests
                 CozyCabinetStorageSide shelf = fridge.GetComponentsInChildren<CozyCabinetStorageSide>().First(s => s.side == "fridge_lower_1");
                 InteractTrigger crisperE = crisper.GetComponentInChildren<InteractTrigger>();
                 Goto(fridge.transform.TransformPoint(new Vector3(1.6f, 0f, 0f)));
-                Aim(fridge.transform.TransformPoint(shelf.localShelfCenter));
+                host.Aim(fridge.transform.TransformPoint(shelf.localShelfCenter));
                 item = Hold();
                 Press(shelf, 10);
                 Assert.Same(item, host.Player.currentlyHeldObjectServer);    // closed door: the compartment refuses
@@ -260,7 +254,7 @@ namespace CozyRoom.Tests
                 CozyCabinetStorageSide side = piece.GetComponentsInChildren<CozyCabinetStorageSide>().First();
                 Vector3 spot = side.visualRoot.TransformPoint(side.localShelfCenter);
                 Goto(spot + side.visualRoot.forward * 1.2f + Vector3.down * 1.4f);
-                Aim(spot);
+                host.Aim(spot);
                 item = Hold();
                 Assert.Equal(tip, side.GetComponent<InteractTrigger>().hoverTip);
                 Press(side, 10);
