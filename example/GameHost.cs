@@ -240,6 +240,12 @@ namespace CozyRoom.Example
                     StubInput.Slide(float.Parse(arg, CultureInfo.InvariantCulture));
                     StubEngine.RunFrame();
                     return "slid to " + arg;
+                case "scroll":
+                    // Wheel notches of 120 units; positive notches turn the wheel toward the player (down the list).
+                    float notches = float.Parse(arg, CultureInfo.InvariantCulture);
+                    StubInput.Scroll = new Vector2(0f, -120f * notches);
+                    StubEngine.RunFrame();
+                    return "scrolled " + arg;
                 case "buttons":
                     return "buttons: " + string.Join(" | ", StubInput.LastButtons);
                 case "interact":

@@ -7,7 +7,7 @@ namespace CozyRoom.Example
     public static class Program
     {
         private const string Usage =
-            "actions, one per line: frames N | wait <seconds> [text] | key <name> | click <label> | slide <value> | buttons | interact <objectName> | look <objectName> | " +
+            "actions, one per line: frames N | wait <seconds> [text] | key <name> | click <label> | slide <value> | scroll <notches> | buttons | interact <objectName> | look <objectName> | " +
             "terminal <text> | hold <itemName> | goto <x> <y> <z> | face <pitch> <yaw> | save | leave | fired | quit";
 
         public static int Main(string[] args)

@@ -718,17 +718,38 @@ using CozyRoom;
             }
 
             /// <summary>
-            /// Fits the working parts of an lc_ model after its meshes are built. Only the mirrors
-            /// are handled: their "Mirror_Mirror_0" part gets the "LC 거울" drawer that
-            /// CzMirrorTick turns into the mirror camera. The drawer is a direct child of root; its
-            /// closed pose is the camera pose (the middle of the glass's front face, looking out
-            /// along +z, the model's front) and openLocalPos carries the render texture size (512 px
-            /// wide, the glass's aspect) and Unity's default 60° field of view. Every other id, and
-            /// a mirror without that part, is left untouched.
+            /// Fits the working parts of an lc_ model after its meshes are built. A tub's or
+            /// vanity's "Water_Water_0" part becomes the "욕조 물" / "세면대 물" water drawer that
+            /// CzWaterTick fills. The tree holds no fill height or E box for it, so both come from
+            /// the part's bounds: closed (empty) it sits its own height lower, open (full) at its
+            /// place, and CzBathFix gives its E box the part's bounds. A mirror's
+            /// "Mirror_Mirror_0" part gets the "LC 거울" drawer that CzMirrorTick turns into the
+            /// mirror camera. That drawer is a direct child of root; its closed pose is the camera
+            /// pose (the middle of the glass's front face, looking out along +z, the model's
+            /// front) and openLocalPos carries the render texture size (512 px wide, the glass's
+            /// aspect) and Unity's default 60° field of view. Every other id, and a piece without
+            /// its part, is left untouched.
             /// </summary>
             public static void CzAttachLcDoors(string id, GameObject root)
             {
                 if (id == null || root == null) return;
+                bool tub = id.StartsWith("lc_bath_tub_", StringComparison.Ordinal);
+                if (tub || id.StartsWith("lc_bath_vanity_", StringComparison.Ordinal))
+                {
+                    string label = tub ? "욕조 물" : "세면대 물";
+                    Transform water = root.transform.Find("Water_Water_0");
+                    MeshFilter wf = water != null ? water.GetComponent<MeshFilter>() : null;
+                    if (wf == null || wf.sharedMesh == null || wf.sharedMesh.bounds.size.y <= 0f) return;
+                    Bounds wb = wf.sharedMesh.bounds;
+                    CozyDrawerSetup.AttachHingedFromNames(root, label, 0f, 0f, 0f, "Water_Water_0");
+                    Transform pivot = root.transform.Find("CozyHingedDoor_" + label);
+                    if (pivot == null) return;
+                    CozyInteractiveDrawer wd = pivot.GetComponent<CozyInteractiveDrawer>();
+                    wd.closedLocalPos = pivot.localPosition = new Vector3(0f, -wb.size.y, 0f);
+                    CzBathFix(root, pivot.name, "CozyDoorE_" + pivot.name,
+                        wb.center.x, wb.center.y, wb.center.z, wb.size.x, wb.size.y, wb.size.z);
+                    return;
+                }
                 if (!id.StartsWith("lc_bath_mirror_", StringComparison.Ordinal) && !id.StartsWith("lc_floormirror_", StringComparison.Ordinal)) return;
                 Transform glass = root.transform.Find("Mirror_Mirror_0");
                 MeshFilter mf = glass != null ? glass.GetComponent<MeshFilter>() : null;

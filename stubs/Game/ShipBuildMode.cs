@@ -79,6 +79,23 @@ public class ShipBuildModeManager : NetworkBehaviour
         placementMaskAndBlockers = LayerMask.GetMask("Default", "Room", "Props") | (1 << PlaceableLayer);
     }
 
+    // A guest takes the host's placements (the game's client RPC, carried here as a named message).
+    void Start()
+    {
+        NetworkManager net = NetworkManager.Singleton;
+        if (net != null && net.IsListening && !net.IsServer)
+            net.CustomMessagingManager.RegisterNamedMessageHandler(PlaceMessage, (sender, reader) =>
+            {
+                reader.ReadValueSafe(out Vector3 position);
+                reader.ReadValueSafe(out Vector3 rotation);
+                reader.ReadValueSafe(out NetworkObjectReference objectRef);
+                reader.ReadValueSafe(out int playerWhoMoved);
+                PlaceShipObjectClientRpc(position, rotation, objectRef, playerWhoMoved);
+            });
+    }
+
+    const string PlaceMessage = "ShipBuildModeManager.PlaceShipObjectClientRpc";
+
     static PlayerControllerB LocalPlayer => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
 
     static Transform Eye(PlayerControllerB player) => player.gameplayCamera != null ? player.gameplayCamera.transform : player.transform;
@@ -189,8 +206,14 @@ public class ShipBuildModeManager : NetworkBehaviour
     public void ConfirmBuildMode_performed(InputAction.CallbackContext context)
     {
         if (!context.performed || !InBuildMode || placingObject == null || !CanConfirmPosition) return;
-        PlaceShipObject(ghostObject.position, ghostObject.eulerAngles, placingObject, true);
+        PlaceableShipObject placed = placingObject;
+        Vector3 position = ghostObject.position, rotation = ghostObject.eulerAngles;
+        PlaceShipObject(position, rotation, placed, true);
         CancelBuildMode();
+        // The host's move reaches every guest.
+        NetworkObject net = placed.GetComponentInParent<NetworkObject>();
+        PlayerControllerB player = LocalPlayer;
+        if (IsServer && net != null && net.IsSpawned && player != null) PlaceShipObjectClientRpc(position, rotation, net, (int)player.playerClientId);
     }
 
     // Moves the object so that its placeable part lands at the given pose, and records the move on its unlockable.
@@ -225,9 +248,20 @@ public class ShipBuildModeManager : NetworkBehaviour
         p.parentObject.rotationOffset = (Quaternion.Inverse(ship.rotation) * rootRotation).eulerAngles;
     }
 
-    // Another player moved an object: it is placed here too.
+    // Another player moved an object: it is placed here too. Called on the host, it also goes to every guest.
     public void PlaceShipObjectClientRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved)
     {
+        NetworkManager nm = NetworkManager.Singleton;
+        if (nm != null && nm.IsListening && nm.IsServer)
+        {
+            var writer = new FastBufferWriter(36, Unity.Collections.Allocator.Temp);
+            writer.WriteValueSafe(newPosition);
+            writer.WriteValueSafe(newRotation);
+            writer.WriteValueSafe(objectRef); // its network object id
+            writer.WriteValueSafe(playerWhoMoved);
+            foreach (ulong client in nm.ConnectedClientsIds)
+                if (client != NetworkManager.ServerClientId) nm.CustomMessagingManager.SendNamedMessage(PlaceMessage, client, writer);
+        }
         if (!objectRef.TryGet(out NetworkObject net) || net == null) return;
         PlaceableShipObject p = net.GetComponentInChildren<PlaceableShipObject>(true);
         if (p != null) PlaceShipObject(newPosition, newRotation, p, false);

@@ -38,7 +38,7 @@ namespace UnityEngine
         }
         static MonoBehaviour[] Ordered() => MonoBehaviour.s_Behaviours.ToArray().OrderBy(b => ExecutionOrder(b.GetType())).ToArray();
 
-        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, OnGUI (Layout then Repaint), end-of-frame coroutines, destroys.</summary>
+        /// <summary>Runs one frame: Start, Update, coroutines, LateUpdate, OnGUI (ScrollWheel when the wheel turned, Layout, Repaint), end-of-frame coroutines, destroys.</summary>
         public static void RunFrame()
         {
             Time.Advance(FrameStep);
@@ -52,11 +52,16 @@ namespace UnityEngine
             foreach (MonoBehaviour b in all)
                 if (b.m_Live && b.m_Started) b.SendStubMessage("LateUpdate");
             MonoBehaviour[] gui = all.Where(b => b.HasMessage("OnGUI")).ToArray();
-            foreach (EventType type in new[] { EventType.Layout, EventType.Repaint })
+            // A wheel turn this frame is a ScrollWheel event first; 120 units (one notch) are 3 lines, positive delta.y is down.
+            Vector2 wheel = StubInput.frameScroll;
+            var wheelEvent = new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, -wheel.y / 40f) };
+            EventType[] passes = wheel.y != 0f ? new[] { EventType.ScrollWheel, EventType.Layout, EventType.Repaint }
+                                               : new[] { EventType.Layout, EventType.Repaint };
+            foreach (EventType type in passes)
                 foreach (MonoBehaviour b in gui)
                     if (b.m_Live && b.m_Started)
                     {
-                        Event.current = new Event { type = type };
+                        Event.current = type == EventType.ScrollWheel ? wheelEvent : new Event { type = type };
                         b.SendStubMessage("OnGUI");
                     }
             Event.current = null;
@@ -238,12 +243,16 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum EventType { ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
 
     public sealed class Event
     {
         /// <summary>The event being processed by OnGUI (set by the frame loop; null outside OnGUI).</summary>
         public static Event current { get; set; }
         public EventType type { get; set; }
+        /// <summary>For ScrollWheel: the wheel turn in lines (positive y = down).</summary>
+        public Vector2 delta { get; set; }
+        /// <summary>Marks the event taken, so nothing else acts on it.</summary>
+        public void Use() => type = EventType.Used;
     }
 }

@@ -154,12 +154,17 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) => Enter(position, Vector2.zero);
         public static void EndGroup() => Leave();
 
-        /// <summary>Returns the scroll position kept inside the scrollable range of viewRect.</summary>
+        /// <summary>Returns the scroll position, moved by a ScrollWheel event (20 px a line), kept inside the scrollable range of viewRect.</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal,
             bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar)
         {
+            float room = MathF.Max(0f, viewRect.height - position.height);
+            // The stand-in has no pointer: it is taken to rest over the first scroll view drawn that has room to scroll.
+            bool wheel = Event.current != null && Event.current.type == EventType.ScrollWheel && room > 0f;
+            if (wheel) scrollPosition.y += Event.current.delta.y * 20f;
             var scroll = new Vector2(Math.Clamp(scrollPosition.x, 0f, MathF.Max(0f, viewRect.width - position.width)),
-                                     Math.Clamp(scrollPosition.y, 0f, MathF.Max(0f, viewRect.height - position.height)));
+                                     Math.Clamp(scrollPosition.y, 0f, room));
+            if (wheel) Event.current.Use();
             Enter(position, scroll);
             return scroll;
         }

@@ -161,6 +161,26 @@ namespace CozyRoom.Tests
         }
 
         [Fact]
+        public void TheWheelScrollsTheBathListToTheToiletsWhichCanBeBought()
+        {
+            try
+            {
+                Credits = 1000;
+                OpenMall();
+                Click("가구");
+                Click("욕실");
+                Assert.DoesNotContain("변기", Buttons);
+                game.Host.Run("scroll 20");
+                Click("세이지 변기");
+                Click("60 C 구매하기");
+                Assert.Equal(940, Credits);
+                Assert.Contains("Sage Toilet 배송 완료", Screen);
+                Assert.Contains(GameObject.FindObjectsOfType<Transform>(), t => t.name == "CozyNative_lc_bath_toilet_sage");
+            }
+            finally { CloseMall(); }
+        }
+
+        [Fact]
         public void RestylingARoomChargesOnceAndKeepsTheChoicePerRoom()
         {
             try
@@ -266,24 +286,24 @@ namespace CozyRoom.Tests
             Assert.False(player.audioSource.isPlaying);
 
             // A bought song whose file is gone (and nothing loaded yet): E shows the missing-file tip and plays nothing.
-            CozyComputerManager.MarkUnlocked("track_still_love");
-            CozyMusicPlayer.UnlockTrack("track_still_love", "Music 2");
+            CozyComputerManager.MarkUnlocked("track_island_starlight_lighthouse");
+            CozyMusicPlayer.UnlockTrack("track_island_starlight_lighthouse", "Music 3");
             AudioClip loaded = player.audioSource.clip;
             int index = player.currentTrackIndex;
             try
             {
                 player.audioSource.clip = null;
-                player.currentTrackIndex = CozyMusicPlayer.TrackIDs.IndexOf("track_still_love");
+                player.currentTrackIndex = CozyMusicPlayer.TrackIDs.IndexOf("track_island_starlight_lighthouse");
                 WaitASecond();
                 game.Host.Run("interact Turntable_E_PlayStop");
                 game.Host.Frames(1);
-                Assert.Contains("음악 파일을 찾을 수 없습니다: Music 2", Screen);
+                Assert.Contains("음악 파일을 찾을 수 없습니다: Music 3", Screen);
                 Assert.False(player.isPowerOn);
                 Assert.False(player.audioSource.isPlaying);
             }
             finally
             {
-                CozyMusicPlayer.TrackIDs.Remove("track_still_love");
+                CozyMusicPlayer.TrackIDs.Remove("track_island_starlight_lighthouse");
                 player.currentTrackIndex = index;
                 player.audioSource.clip = loaded;
             }

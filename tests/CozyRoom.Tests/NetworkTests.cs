@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -10,13 +11,19 @@ namespace CozyRoom.Tests
     public class NetworkTests
     {
         // Both sides play at once; the guest joins the host's port (its start retries until the host listens).
-        private static (string host, string guest) Play(string[] hostActions, string[] guestActions)
+        private static (string host, string guest) Play(string[] hostActions, string[] guestActions, string hostSettings = null)
         {
+            string hostData = ExampleProcess.NewDataDir();
+            if (hostSettings != null)
+            {
+                Directory.CreateDirectory(Path.Combine(hostData, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(hostData, "BepInEx", "config", "com.velnetro.cozyroom.cfg"), hostSettings);
+            }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
             probe.Stop();
-            Task<string> host = Task.Run(() => ExampleProcess.Run(ExampleProcess.NewDataDir(), hostActions, "--host", port));
+            Task<string> host = Task.Run(() => ExampleProcess.Run(hostData, hostActions, "--host", port));
             Task<string> guest = Task.Run(() => ExampleProcess.Run(ExampleProcess.NewDataDir(), guestActions, "--join", port));
             return (host.Result.Replace("\r", ""), guest.Result.Replace("\r", ""));
         }
@@ -81,7 +88,7 @@ namespace CozyRoom.Tests
             {
                 "frames 5", "terminal house", "terminal confirm", "terminal computer", "terminal confirm", "wait 60 Guest purchase accepted",
                 // Into the room, then B on the delivered turntable and X to store it.
-                "wait 2", "interact CozyDoorE_CozyHingedDoor_현관문", "frames 5", "goto 2005 120.15 2002.5", "aim 2005 120.6 2004.25",
+                "wait 2", "interact CozyDoorE_CozyHingedDoor_현관문", "frames 5", "goto 2005 120.15 2002.5",
                 "key b", "frames 2", "key x", "frames 3", "wait 90 Guest N retrieval", "wait 3", "quit",
             }, new[]
             {
@@ -98,6 +105,27 @@ namespace CozyRoom.Tests
             Assert.Contains("방장에게 코지룸 가구 N1 꺼내기를 요청했습니다.", guest);
             Assert.Contains("Guest N retrieval sender=1 n=1 success=True", host);
             Assert.Contains("CozyNativeTest_v1_cozy_turntable(Clone) at", guest.Substring(stored));
+        }
+
+        [Fact]
+        public void APieceTheHostMovesWithBStandsAtTheHostsPoseOnTheGuest()
+        {
+            const string turntable = "look CozyNativeTest_v1_cozy_turntable(Clone)";
+            var (host, guest) = Play(new[]
+            {
+                // Build volumes on (the master setting), buy a turntable at the computer, give the guest time to see it.
+                "frames 5", "terminal house", "terminal confirm", "terminal computer", "terminal confirm", "wait 90 Guest message handshake",
+                "interact Computer_E_Interact", "click 음악", "click 턴테이블", "frames 1", "click 80 C 구매", "frames 5", "key escape", "wait 5",
+                // Into the room, B on the turntable, B again on the floor to its front left.
+                "interact CozyDoorE_CozyHingedDoor_현관문", "frames 5", "goto 2005 120.15 2002.5", "face 33 0", "key b", "frames 2",
+                "face 45 -30", "frames 2", "key b", "frames 3", "look CozyNative_cozy_turntable", "wait 20", "quit",
+            }, new[] { "wait 90 CozyNativeTest_v1_cozy_turntable(Clone)", turntable, "wait 25", turntable, "quit" }, "[Cozy Apartment]\nCozyMasterSetting = true\n");
+            string moved = host.Split('\n').Single(l => l.StartsWith("[host] CozyNative_cozy_turntable at "));
+            string pose = moved.Substring(moved.IndexOf(" at "), moved.IndexOf(';') - moved.IndexOf(" at ")); // position and rotation
+            Assert.DoesNotContain("(2005.00, 120.10, 2004.25)", pose); // moved off its delivery spot
+            int spawned = guest.IndexOf("CozyNativeTest_v1_cozy_turntable(Clone) at (2005.00, 120.10, 2004.25)");
+            Assert.True(spawned >= 0, guest);
+            Assert.True(guest.IndexOf("CozyNativeTest_v1_cozy_turntable(Clone)" + pose, spawned) > spawned, pose + "\n" + guest);
         }
 
         [Fact]

@@ -256,5 +256,31 @@ namespace CozyRoom.Tests
             Assert.False(mirrorCamera.enabled);
             Done(mirror);
         }
+
+        [Fact]
+        public void EFillsABoughtTubAndEAgainDrainsIt()
+        {
+            GameObject tub = Deliver("lc_bath_tub_sage", true);
+            var water = tub.GetComponentsInChildren<CozyInteractiveDrawer>().Single(d => d.drawerName == "욕조 물");
+            Renderer surface = water.transform.Find("Water_Water_0").GetComponent<Renderer>();
+            InteractTrigger e = tub.GetComponentsInChildren<InteractTrigger>().Single(t => t.name == "CozyDoorE_CozyHingedDoor_욕조 물");
+            Place(tub.transform.position + tub.transform.forward * 1.5f);
+            Assert.False(surface.enabled);
+            Assert.Equal("[E] 물 받기", e.hoverTip);
+
+            e.Interact(Host.Player.transform);
+            Seconds(7f);
+            Assert.True(surface.enabled);
+            Assert.True(water.transform.localPosition.y < water.openLocalPos.y - 0.001f);
+            Seconds(1f);
+            Assert.Equal(water.openLocalPos.y, water.transform.localPosition.y, 3);
+            Assert.Equal("[E] 물 빼기", e.hoverTip);
+
+            e.Interact(Host.Player.transform);
+            Seconds(6.5f);
+            Assert.False(surface.enabled);
+            Assert.Equal("[E] 물 받기", e.hoverTip);
+            Done(tub);
+        }
     }
 }
