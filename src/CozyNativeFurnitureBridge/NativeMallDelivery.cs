@@ -1433,9 +1433,9 @@ internal static class NativeMallDelivery
         string binary = filePath + ".recovery";
         Ledger target = ReadRecoveryLedger(binary, ledger.slot, ledger.identity);
         Ledger good = ReadRecoveryLedger(binary + ".good", ledger.slot, ledger.identity);
-        // Never accept fewer records into an existing journal.
-        if ((target != null && LedgerCount(target) > LedgerCount(ledger)) ||
-            (good != null && LedgerCount(good) > LedgerCount(ledger)))
+        // Never accept fewer records into an existing journal, except during a certified repair.
+        if (!certifiedResetRepair138 && ((target != null && LedgerCount(target) > LedgerCount(ledger)) ||
+            (good != null && LedgerCount(good) > LedgerCount(ledger))))
             throw new System.IO.IOException("Blocked smaller recovery journal overwrite");
 
         byte[] bytes;
@@ -1494,9 +1494,9 @@ internal static class NativeMallDelivery
         var verified = ReadRecoveryLedger(binary, ledger.slot, ledger.identity);
         if (verified == null || verified.revision != ledger.revision || LedgerCount(verified) != LedgerCount(ledger))
             throw new System.IO.IOException("Binary recovery parse mismatch");
-        // The .good copy is refreshed only for a non-empty ledger, so an empty write never
-        // replaces the last known good journal.
-        if (LedgerCount(verified) > 0) System.IO.File.Copy(binary, binary + ".good", true);
+        // The .good copy is refreshed only for a non-empty ledger or a certified repair, so an
+        // empty write never replaces the last known good journal unless a repair emptied it.
+        if (LedgerCount(verified) > 0 || certifiedResetRepair138) System.IO.File.Copy(binary, binary + ".good", true);
     }
 
     private static Ledger ReadLocalLedger(string path, string slot, string identity)

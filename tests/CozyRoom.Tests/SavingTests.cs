@@ -74,6 +74,35 @@ namespace CozyRoom.Tests
         }
 
         [Fact]
+        public void CertifiedResetRepairDropsInheritedRecordsAndKeepsSaving()
+        {
+            string data = ExampleProcess.NewDataDir();
+            Run(data, BuyComputer, BuyTable, new[] { "save", "frames 120", "save", "quit" });
+            string id = (string)Es3(data)["BelbeZa_CozyRoom_SaveIdentity_v224"], old = "00000000000000000000000000000001";
+            string purchases = Path.Combine(Root(data), "Purchases"), ledger = Path.Combine(purchases, Slot + "_" + id + ".json");
+            // 22 records inherited from an old company stand in this company's ledger; a start writes them into every copy.
+            JsonObject current = JsonNode.Parse(File.ReadAllText(ledger)).AsObject();
+            JsonArray furniture = current["furniture"].AsArray(), inherited = new JsonArray();
+            string[] ids = Enumerable.Range(1, 22).Select(i => "inherited" + i).ToArray();
+            foreach (string rid in ids) { JsonNode row = furniture[0].DeepClone(); row["id"] = rid; furniture.Add(row); inherited.Add(row.DeepClone()); }
+            File.WriteAllText(ledger, current.ToJsonString());
+            Run(data, new[] { "frames 60", "save", "frames 120", "quit" });
+            Assert.Equal(23, JsonNode.Parse(File.ReadAllText(ledger))["furniture"].AsArray().Count);
+
+            // A support repair proves them the old company's: the repair drops them and the journal of 23 takes the smaller ledger.
+            File.WriteAllText(Path.Combine(purchases, Slot + "_" + old + ".json"), new JsonObject { ["slot"] = Slot, ["identity"] = old, ["furniture"] = inherited }.ToJsonString());
+            string backup = Path.Combine(data, "repair-backup");
+            Directory.CreateDirectory(backup);
+            File.WriteAllText(Path.Combine(backup, "vanilla.bak"), "{}");
+            File.WriteAllText(Path.Combine(purchases, "ResetRepair138_" + Slot + "_" + id + ".json"), new JsonObject { ["slot"] = Slot, ["identity"] = id,
+                ["oldIdentity"] = old, ["backupPath"] = backup, ["removeIds"] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray()) }.ToJsonString());
+            string[] repaired = Run(data, new[] { "frames 60", "save", "frames 120", "quit" });
+            Assert.Contains(repaired, l => l.Contains("[ResetRepair138] Validated reset; dropped 22 inherited furniture records, retained 1"));
+            Assert.DoesNotContain(repaired, l => l.Contains("Save failed"));
+            Assert.Single(JsonNode.Parse(File.ReadAllText(ledger))["furniture"].AsArray());
+        }
+
+        [Fact]
         public void FiredCompanyStartsOverWithANewIdentity()
         {
             string data = ExampleProcess.NewDataDir();
