@@ -672,8 +672,8 @@ namespace CozyRoom
   }
   /// <summary>
   /// A candidate matches only with the same slot, a known schema, a non-retired ID and a vanilla ID
-  /// equal to the current one; with no current vanilla ID nothing matches, so the birth argument
-  /// plays no part.
+  /// equal to the current one; with no current vanilla ID the save creation time must agree within
+  /// one second instead.
   /// </summary>
   static bool MatchesSave(SlotData candidate,string slot,string id,long birth)
   {
@@ -681,7 +681,7 @@ namespace CozyRoom
    if(candidate.schemaVersion!=224 && candidate.schemaVersion!=225 && candidate.schemaVersion!=226)return false;
    if(IsRetiredCompanySaveId(slot,candidate.vanillaSaveId)) return false;
    if(!string.IsNullOrEmpty(id)){if(!string.IsNullOrEmpty(candidate.vanillaSaveId)&&string.Equals(candidate.vanillaSaveId,id,StringComparison.Ordinal))return true;return false;}
-   return false;
+   return birth>0L && candidate.originalSaveCreatedTicks>0L && Math.Abs(candidate.originalSaveCreatedTicks-birth)<=10000000L;
   }
 
   /// <summary>
