@@ -107,7 +107,7 @@ namespace CozyRoom
                 // The center is stored in local space so CheckWallCollision can rotate it along
                 // with the object. The extents are world-axis bounds, taken at the rotation the
                 // object had when this ran.
-                this.boxCenterOffset = transform.InverseTransformPoint(combinedBounds.center);
+                this.boxCenterOffset = Quaternion.Inverse(transform.rotation) * (combinedBounds.center - transform.position);
                 this.boxHalfExtents = combinedBounds.extents;
                 
                 // Each half-extent is clamped to 0.35–1.6 m. This keeps very thin or huge
