@@ -100,11 +100,11 @@ namespace CozyRoom
             {
                 var localPlayer = GameNetworkManager.Instance?.localPlayerController;
                 // Unlike the ShipLeave and EndOfGame prefixes, this does not require being in the
-                // hideout; any living local player stops the full despawn.
+                // hideout to clear allPlayersDead; only a living local player in the hideout stops the full despawn.
                 if (localPlayer != null && !localPlayer.isPlayerDead)
                 {
                     StartOfRound.Instance.allPlayersDead = false;
-                    despawnAllItems = false;
+                    if (TeleportPatches.IsInHideout) despawnAllItems = false;
                 }
 
                 // Aggressive protection before props are despawned

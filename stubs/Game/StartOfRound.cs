@@ -186,7 +186,7 @@ public class StartOfRound : NetworkBehaviour
             if (u == null || u.alreadyUnlocked) continue;
             u.hasBeenUnlockedByPlayer = u.inStorage = u.hasBeenMoved = false;
         }
-        foreach (GrabbableObject item in Object.FindObjectsOfType<GrabbableObject>()) Despawn(item.gameObject);
+        if (RoundManager.Instance != null) RoundManager.Instance.DespawnPropsAtEndOfRound(true);
         Terminal terminal = Object.FindObjectOfType<Terminal>();
         if (terminal != null) terminal.SyncGroupCreditsServerRpc(60, 0);
     }

@@ -106,8 +106,10 @@ namespace CozyRoom.Tests
         public void FiredCompanyStartsOverWithANewIdentity()
         {
             string data = ExampleProcess.NewDataDir();
-            string[] first = Run(data, BuyComputer, BuyTable, new[] { "save", "frames 120", "fired", "frames 60", "save", "quit" });
+            string[] first = Run(data, BuyComputer, BuyTable, new[] { "save", "frames 120", "hold Large axle", "fired", "frames 60", "look Large axle(Clone)", "save", "quit" });
             Assert.Contains(first, l => l.Contains("[VanillaLifecycle0326] Rotated CozyRoom save GUID after firing"));
+            // The player is alive on the ship, not in the hideout: the firing's full despawn takes his scrap too.
+            Assert.Contains("[host] nothing named Large axle(Clone)", first);
             string retired = File.ReadAllText(Path.Combine(Root(data), "Saves", "RetiredCompanyIDs_" + Slot + ".txt")).Trim();
             Assert.Matches("^[0-9a-f]{32}$", retired);
             Assert.NotEqual(retired, (string)Es3(data)["BelbeZa_CozyRoom_SaveIdentity_v224"]);
