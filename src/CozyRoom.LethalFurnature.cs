@@ -26,6 +26,7 @@ internal sealed partial class e
         public static bool czVanillaSaveOpen;
         public static bool czPianoPose;
         internal static Vector3 czPcLastPos;
+        internal static Vector3 czPcLastEuler;
         public static Dictionary<string, Material> czThemeCache;
         public static string czDoorGuest;
         public static float czTtSpin;

@@ -84,10 +84,11 @@ internal sealed partial class e
                 UnlockableItem ui;
                 if (!CozyNativeFurnitureBridge.NativeSpecialFurniture.definitions.TryGetValue("shopping_computer", out ui)) return;
                 if (ui == null || !ui.hasBeenMoved) return;
-                // A save happens only when the placed position differs from the last one written.
-                // This avoids a flush on every call.
-                if (ui.placedPosition == czPcLastPos) return;
+                // A save happens only when the placed position or rotation differs from the last one
+                // written. This avoids a flush on every call.
+                if (ui.placedPosition == czPcLastPos && ui.placedRotation == czPcLastEuler) return;
                 czPcLastPos = ui.placedPosition;
+                czPcLastEuler = ui.placedRotation;
                 CozyNativeFurnitureBridge.NativeSpecialFurniture.SavedPose pose = default(CozyNativeFurnitureBridge.NativeSpecialFurniture.SavedPose);
                 pose.localPosition = ui.placedPosition;
                 pose.localEuler = ui.placedRotation;
