@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 5: the apartment build, presence isolation, HUD tips, windows and lights, moving a window, config.</summary>
+    /// <summary>The apartment build, presence isolation, HUD tips, windows and lights, moving a window, config.</summary>
     [Collection(GameCollection.Name)]
     public class ApartmentTests
     {

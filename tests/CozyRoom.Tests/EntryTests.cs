@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 6: the door and shop PC unlockables, entering and leaving the hideout, cozystorage, protections.</summary>
+    /// <summary>The door and shop PC unlockables, entering and leaving the hideout, cozystorage, protections.</summary>
     [Collection(GameCollection.Name)]
     public class EntryTests
     {

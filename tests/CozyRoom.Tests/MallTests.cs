@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 7: the shopping computer's mall, purchases, room styles, music and the turntable, played by label.</summary>
+    /// <summary>The shopping computer's mall, purchases, room styles, music and the turntable, played by label.</summary>
     [Collection(GameCollection.Name)]
     public class MallTests
     {

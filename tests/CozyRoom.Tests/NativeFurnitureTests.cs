@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 8: native furniture registration, delivery, build mode, per-piece storage, the legacy mover.</summary>
+    /// <summary>Native furniture registration, delivery, build mode, per-piece storage, the legacy mover.</summary>
     [Collection(GameCollection.Name)]
     public class NativeFurnitureTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 12: a host and a guest, two example processes on 127.0.0.1, each reading the other's effects in its log.</summary>
+    /// <summary>A host and a guest, two example processes on 127.0.0.1, each reading the other's effects in its log.</summary>
     public class NetworkTests
     {
         // Both sides play at once; the guest joins the host's port (its start retries until the host listens).

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CozyRoom.Tests
 {
-    /// <summary>Issue 10: legacy and native seats, the toilet, the bath, the special furniture behaviours.</summary>
+    /// <summary>Legacy and native seats, the toilet, the bath, the special furniture behaviours.</summary>
     [Collection(GameCollection.Name)]
     public class SeatsTests
     {
