@@ -6,10 +6,10 @@ using System.Runtime.InteropServices;
 using GameNetcodeStuff;
 using UnityEngine;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
     [StructLayout(LayoutKind.Explicit, Pack = 1, Size = 13056)]
-    internal partial struct cs
+    internal partial struct CzState
     {
         /// <summary>
         /// All members of cs are static, so none of them take space in the 13056-byte explicit

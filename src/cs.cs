@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-    internal partial struct cs
+    internal partial struct CzState
     {
         public static void CzAddDoorPanelTrigger(GameObject target, CozyRoom.CozyInteractiveDrawer drawer)
         {

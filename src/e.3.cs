@@ -10,8 +10,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using CozyRoom;
 
-internal sealed partial class e {
-    internal partial struct cs {
+internal sealed partial class CozyRoomRuntime {
+    internal partial struct CzState {
         public static void CzTubIgnore(CozyRoom.CozyInteractiveDrawer d) {
             // Runs only every 45th frame and only for the drawer with this exact name; every other
             // drawer returns at once.

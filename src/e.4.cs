@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using CozyRoom;
 using UnityEngine;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-    internal partial struct cs
+    internal partial struct CzState
     {
         /// <summary>
         /// Draws the furniture tab: group tabs, a scrolling item list on the left and a preview

@@ -6,9 +6,9 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-	internal partial struct cs
+	internal partial struct CzState
 	{
 		/// <summary>
 		/// Maps a shop item id to its English description by exact, case-sensitive comparison.

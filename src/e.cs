@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-    internal partial struct cs {
+    internal partial struct CzState {
         public static List<CozyRoom.ShopItem> CzHideOldBeds(List<CozyRoom.ShopItem> src) {
             // A null list is returned as-is rather than replaced with an empty list.
             if (src == null) return src;

@@ -114,7 +114,7 @@ internal static class NativeMallDelivery
         return !string.IsNullOrEmpty(id) && (
             id.IndexOf("sofa", StringComparison.OrdinalIgnoreCase) >= 0 ||
             id.IndexOf("couch", StringComparison.OrdinalIgnoreCase) >= 0 ||
-            e.cs.CzSeatCanon(id) == "cozy_toilet");
+            CozyRoomRuntime.CzState.CzSeatCanon(id) == "cozy_toilet");
     }
 
     /// <summary>
@@ -413,7 +413,7 @@ internal static class NativeMallDelivery
             if (networkObject == null) throw new InvalidOperationException("Missing NetworkObject on native instance");
             if (!networkObject.IsSpawned) {
                 networkObject.Spawn(false);
-                e.cs.CzSyncPlaced(networkObject);
+                CozyRoomRuntime.CzState.CzSyncPlaced(networkObject);
             }
             if (!networkObject.IsSpawned) throw new InvalidOperationException("NetworkObject.Spawn did not complete");
             
@@ -633,7 +633,7 @@ internal static class NativeMallDelivery
             RestoreForRoom(room);
             for (int i = active.Count - 1; i >= 0; i--) {
                 var live = active[i];
-                if (live == null || live.entry == null || !e.cs.CzRemovedId(live.entry.productId)) continue;
+                if (live == null || live.entry == null || !CozyRoomRuntime.CzState.CzRemovedId(live.entry.productId)) continue;
                 StoreNativeInstance(active[i].gameObject);
             }
         }
@@ -840,7 +840,7 @@ internal static class NativeMallDelivery
         var sb = new System.Text.StringBuilder();
         int n = 0;
         foreach (var i in ledger.furniture) {
-            if (i != null && i.inStorage && !e.cs.CzRemovedId(i.productId)) {
+            if (i != null && i.inStorage && !CozyRoomRuntime.CzState.CzRemovedId(i.productId)) {
                 if (n == 0) sb.Append("\n--- 코지룸 보관함 (개별 가구) ---\n");
                 n++;
                 sb.Append("N").Append(n).Append("  ")
@@ -856,7 +856,7 @@ internal static class NativeMallDelivery
         var result = new System.Collections.Generic.List<string>();
         if (ledger == null || ledger.furniture == null) return result;
         foreach (var item in ledger.furniture) {
-            if (item != null && item.inStorage && !e.cs.CzRemovedId(item.productId)) result.Add(item.productId);
+            if (item != null && item.inStorage && !CozyRoomRuntime.CzState.CzRemovedId(item.productId)) result.Add(item.productId);
         }
         return result;
     }
@@ -871,7 +871,7 @@ internal static class NativeMallDelivery
         if (ledger == null || ledger.furniture == null) return null;
         int index = 0; Entry found = null;
         foreach (var item in ledger.furniture) {
-            if (item == null || !item.inStorage || e.cs.CzRemovedId(item.productId)) continue;
+            if (item == null || !item.inStorage || CozyRoomRuntime.CzState.CzRemovedId(item.productId)) continue;
             index++; if (index == number) { found = item; break; }
         }
         if (found == null) return null;
@@ -901,7 +901,7 @@ internal static class NativeMallDelivery
     /// </summary>
     private static bool CaptureCurrentPositions(GameObject room)
     {
-        e.cs.CzKcSave();
+        CozyRoomRuntime.CzState.CzKcSave();
         bool changed = false;
         if (room == null) return false;
         foreach (var item in active) {
@@ -1262,7 +1262,7 @@ internal static class NativeMallDelivery
             if (ledger.slot == slot && ledger.identity == vanillaId) SaveLedger();
         }
 
-        string dir = System.IO.Path.Combine(e.cs.CzMall_cd_root(), "Purchases");
+        string dir = System.IO.Path.Combine(CozyRoomRuntime.CzState.CzMall_cd_root(), "Purchases");
         System.IO.Directory.CreateDirectory(dir);
         string file = System.IO.Path.Combine(
             dir, MakeSafe(slot) + "_" + MakeSafe(vanillaId) + ".json");
@@ -1570,7 +1570,7 @@ internal static class NativeMallDelivery
     /// </summary>
     internal static void ResetForNewGame()
     {
-        e.cs.CzKcDelete();
+        CozyRoomRuntime.CzState.CzKcDelete();
         if (ledger != null && !string.IsNullOrEmpty(ledger.identity) && !ledger.identity.StartsWith("SESSION_", StringComparison.Ordinal))
             resetBlockedIdentity = ledger.identity;
         RemoveCompanyES3FurnitureKey();
@@ -1647,7 +1647,7 @@ internal static class NativeMallDelivery
     {
         // While the vanilla save is not open, nothing is written and success is reported, so
         // callers keep the purchase in memory.
-        if (!e.cs.czVanillaSaveOpen) return true;
+        if (!CozyRoomRuntime.CzState.czVanillaSaveOpen) return true;
         if (ledger == null) return false;
         // Without a file path the ledger is session-only. It counts as saved only when its
         // identity carries the SESSION_ prefix. Any other identity without a path reports failure,

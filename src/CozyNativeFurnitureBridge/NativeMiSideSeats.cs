@@ -108,7 +108,7 @@ namespace CozyNativeFurnitureBridge
         /// </summary>
         internal static bool PreparePrefab(GameObject prefab, string id)
         {
-            e.cs.czSeatId = id; id = e.cs.CzSeatCanon(id);
+            CozyRoomRuntime.CzState.czSeatId = id; id = CozyRoomRuntime.CzState.CzSeatCanon(id);
             if (prefab == null || string.IsNullOrEmpty(id)) return false;
             bool toiletSeat = id == "cozy_toilet";
             bool multiSeat = id == "cozy_sofa_3230" || id == "cozy_sofa_couch" ||
@@ -182,7 +182,7 @@ namespace CozyNativeFurnitureBridge
                     // targetSeat.
                     Vector3 originalSeat = original.transform.InverseTransformPoint(triggers[0].transform.position);
                     Vector3 targetSeat = new Vector3(0f,
-                        e.cs.CzSeatDimR(0.88f, 11), e.cs.CzSeatDimR(0.27f, 12));
+                        CozyRoomRuntime.CzState.CzSeatDimR(0.88f, 11), CozyRoomRuntime.CzState.CzSeatDimR(0.27f, 12));
                     original.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
                     original.transform.localPosition = targetSeat - original.transform.localRotation * originalSeat;
                 }
@@ -204,10 +204,10 @@ namespace CozyNativeFurnitureBridge
                                   id == "cozy_sofa_couch" ? 0.62f : 0.60f;
                     float seatZ = id == "cozy_bean_bag" ? 0.15f :
                                   id == "cozy_sofa_chair" ? 0.17f : -0.15f;
-                    modelWidth = e.cs.CzSeatDim(e.cs.czSeatId, 0, modelWidth);
-                    transferZ = e.cs.CzSeatDim(e.cs.czSeatId, 1, transferZ);
-                    seatY = e.cs.CzSeatDim(e.cs.czSeatId, 2, seatY);
-                    seatZ = e.cs.CzSeatDim(e.cs.czSeatId, 3, seatZ);
+                    modelWidth = CozyRoomRuntime.CzState.CzSeatDim(CozyRoomRuntime.CzState.czSeatId, 0, modelWidth);
+                    transferZ = CozyRoomRuntime.CzState.CzSeatDim(CozyRoomRuntime.CzState.czSeatId, 1, transferZ);
+                    seatY = CozyRoomRuntime.CzState.CzSeatDim(CozyRoomRuntime.CzState.czSeatId, 2, seatY);
+                    seatZ = CozyRoomRuntime.CzState.CzSeatDim(CozyRoomRuntime.CzState.czSeatId, 3, seatZ);
                     // These are the ray depths derived from the seat span. For example, transferZ
                     // 1.52 gives frontZ -0.98, backZ 0.94 and endedZ -0.91.
                     frontZ = -transferZ * 0.5f - 0.22f;
@@ -225,10 +225,10 @@ namespace CozyNativeFurnitureBridge
                     {
                         Vector3 otherSeat = original.transform.InverseTransformPoint(triggers[1].transform.position);
                         float originalSpacing = Mathf.Abs(otherSeat.x - anchor.x);
-                        float targetSpacing = modelWidth * e.cs.CzSeatDimR(0.48f, 9);
+                        float targetSpacing = modelWidth * CozyRoomRuntime.CzState.CzSeatDimR(0.48f, 9);
                         if (originalSpacing > 0.1f)
                             xStretch = Mathf.Clamp(targetSpacing / originalSpacing,
-                                e.cs.CzSeatDimR(0.9f, 10), 2.5f);
+                                CozyRoomRuntime.CzState.CzSeatDimR(0.9f, 10), 2.5f);
                         pivot = (anchor + otherSeat) * 0.5f;
                     }
                     Vector3 rigScale = new Vector3(xStretch, 1f, 1f);
@@ -276,9 +276,9 @@ namespace CozyNativeFurnitureBridge
                         float seatX = prefab.transform.InverseTransformPoint(
                             trigger.transform.position).x;
                         float rayX = doubleWide ? 1.60f : id == "cozy_bean_bag" ? 1.30f : 0.94f;
-                        float rayWidth = doubleWide ? seatWidth * e.cs.CzSeatDimR(1.00f,6) :
+                        float rayWidth = doubleWide ? seatWidth * CozyRoomRuntime.CzState.CzSeatDimR(1.00f,6) :
                                          id == "cozy_bean_bag" ? 1.46f :
-                                         e.cs.CzSeatDimR(0.68f,8);
+                                         CozyRoomRuntime.CzState.CzSeatDimR(0.68f,8);
                         float rayTop = doubleWide ? 0.93f :
                                        prefab.transform.InverseTransformPoint(
                                        trigger.transform.position).y + 0.16f;
@@ -292,14 +292,14 @@ namespace CozyNativeFurnitureBridge
                         BoxCollider seatZone = trigger.gameObject.AddComponent<BoxCollider>();
                         Vector3 sittingZone = prefab.transform.TransformPoint(
                             new Vector3(seatX, id == "cozy_bean_bag" ? 0.78f :
-                                               e.cs.CzSeatDimR(0.76f,4),
+                                               CozyRoomRuntime.CzState.CzSeatDimR(0.76f,4),
                                         id == "cozy_bean_bag" ? -0.04f :
-                                        e.cs.CzSeatDimR(-0.08f,5)));
+                                        CozyRoomRuntime.CzState.CzSeatDimR(-0.08f,5)));
                         seatZone.center = trigger.transform.InverseTransformPoint(sittingZone);
                         seatZone.size = new Vector3(rayWidth * .95f, doubleWide ? .28f : .24f,
                             doubleWide ? transferZ * .68f :
                             id == "cozy_bean_bag" ? 1.30f :
-                            e.cs.CzSeatDimR(0.58f,7));
+                            CozyRoomRuntime.CzState.CzSeatDimR(0.58f,7));
                         seatZone.isTrigger = true;
                         recognizedSeatRays.Add(seatZone);
                         if (doubleWide || id == "cozy_bean_bag")

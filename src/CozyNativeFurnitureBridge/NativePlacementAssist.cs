@@ -116,14 +116,14 @@ namespace CozyNativeFurnitureBridge
             Transform ghost = Get(manager, "ghostObject") as Transform;
             BoxCollider selectionBox = Get(manager, "currentCollider") as BoxCollider;
             if (ghost == null || selectionBox == null) return null;
-            if (e.cs.CzWallFixture(selected.gameObject.name, "CozyNative_cozy_wall_shelf_", 4))
+            if (CozyRoomRuntime.CzState.CzWallFixture(selected.gameObject.name, "CozyNative_cozy_wall_shelf_", 4))
                 return EvaluateWallShelf(manager, selected, ghost, selectionBox, player, room, confirming);
             // Other wall-mountable items are left to vanilla; only the shelf prefix above gets the
             // custom wall logic.
             if (selected.AllowPlacementOnWalls) return null;
             // Runs before the bounds check, so the bounds, floor and blocker tests below see the
             // ghost position it leaves.
-            e.cs.CzAimFurnitureTop(manager, ghost, selected, player);
+            CozyRoomRuntime.CzState.CzAimFurnitureTop(manager, ghost, selected, player);
 
             if (!InsideBuildBounds(room, ghost.position))
             {

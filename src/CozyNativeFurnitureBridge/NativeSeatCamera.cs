@@ -26,7 +26,7 @@ namespace CozyNativeFurnitureBridge{
   /// <summary>
   /// Returns early unless an orbit is active and the player saved at Enable is still in our seat.
   /// </summary>
-  internal static void LateUpdate(){ e.cs.CzPa_safeTick();
+  internal static void LateUpdate(){ CozyRoomRuntime.CzState.CzPa_safeTick();
    if(orbitCamera==null||seatedPlayer==null||!IsOurSeat(seatedPlayer))return;
    // Reapplied every frame because other code may hide the body again after Enable.
    if(body!=null){body.enabled=true;body.forceRenderingOff=false;body.shadowCastingMode=ShadowCastingMode.On;body.updateWhenOffscreen=true;}
@@ -49,7 +49,7 @@ namespace CozyNativeFurnitureBridge{
   try{body=modelBody;arms=player.thisPlayerModelArms;bodyEnabled=body.enabled;bodyForceOff=body.forceRenderingOff;bodyOffscreen=body.updateWhenOffscreen;bodyShadowMode=body.shadowCastingMode;armsEnabled=arms!=null&&arms.enabled;gameplayCamera=physical;gameplayWasEnabled=physical.enabled;seatedPlayer=player;
    // Depth one above the gameplay camera makes the orbit camera draw over it; the body layer is
    // added to the culling mask so the suit shows.
-   orbitCamera=new GameObject("CozyRoom_MiSide_V_FullBody_OrbitCamera_Local").AddComponent<Camera>();orbitCamera.CopyFrom(physical);orbitCamera.targetTexture=null;orbitCamera.nearClipPlane=.08f;orbitCamera.depth=physical.depth+1f;orbitCamera.cullingMask=e.cs.CzMaskWithoutVisor(orbitCamera.cullingMask|1<<body.gameObject.layer,player);yaw=player.transform.eulerAngles.y;pitch=18f;distance=3.25f;body.enabled=true;body.forceRenderingOff=false;body.shadowCastingMode=ShadowCastingMode.On;body.updateWhenOffscreen=true;if(arms!=null)arms.enabled=false;LateUpdate();
+   orbitCamera=new GameObject("CozyRoom_MiSide_V_FullBody_OrbitCamera_Local").AddComponent<Camera>();orbitCamera.CopyFrom(physical);orbitCamera.targetTexture=null;orbitCamera.nearClipPlane=.08f;orbitCamera.depth=physical.depth+1f;orbitCamera.cullingMask=CozyRoomRuntime.CzState.CzMaskWithoutVisor(orbitCamera.cullingMask|1<<body.gameObject.layer,player);yaw=player.transform.eulerAngles.y;pitch=18f;distance=3.25f;body.enabled=true;body.forceRenderingOff=false;body.shadowCastingMode=ShadowCastingMode.On;body.updateWhenOffscreen=true;if(arms!=null)arms.enabled=false;LateUpdate();
    // The gameplay camera is disabled last, so a failure earlier leaves it running and Restore
    // rolls back the partial setup.
    physical.enabled=false;}catch(Exception e){log?.LogError("[SeatCamera0324] Orbit initialization failed: "+e);Restore();}

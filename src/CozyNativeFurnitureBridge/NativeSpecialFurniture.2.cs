@@ -30,7 +30,7 @@ namespace CozyNativeFurnitureBridge
         {
             // The cache is cleared on spawn and despawn so lookups rebuild with the current set of
             // instances.
-            e.cs.czNsiCache = null;
+            CozyRoomRuntime.CzState.czNsiCache = null;
             base.OnNetworkSpawn();
             gameObject.hideFlags = HideFlags.None;
             SetNetworkVisuals(true);
@@ -39,7 +39,7 @@ namespace CozyNativeFurnitureBridge
 
         public override void OnNetworkDespawn()
         {
-            e.cs.czNsiCache = null;
+            CozyRoomRuntime.CzState.czNsiCache = null;
             SetNetworkVisuals(false);
             NativeSpecialFurniture.UnlinkInstance(this);
             base.OnNetworkDespawn();
@@ -109,7 +109,7 @@ namespace CozyNativeFurnitureBridge
         private static string StoragePath(string slot, string identity)
         {
             foreach (var c in System.IO.Path.GetInvalidFileNameChars()) { slot = slot.Replace(c, '_'); identity = identity.Replace(c, '_'); }
-            return System.IO.Path.Combine(e.cs.CzMall_cd_root(), "SpecialPositions", slot + "_" + identity + ".json");
+            return System.IO.Path.Combine(CozyRoomRuntime.CzState.CzMall_cd_root(), "SpecialPositions", slot + "_" + identity + ".json");
         }
         private static void RefreshIdentity()
         {
@@ -231,7 +231,7 @@ namespace CozyNativeFurnitureBridge
         {
             // Nothing is written unless the vanilla save is open, the layout changed, a durable
             // path exists and this peer is the host.
-            if (!e.cs.czVanillaSaveOpen) return;
+            if (!CozyRoomRuntime.CzState.czVanillaSaveOpen) return;
             if (!dirty || string.IsNullOrEmpty(filePath) || !Host()) return;
             long oldRevision = layout.revision;
             try

@@ -339,7 +339,7 @@ internal static class NativeSpecialFurniture
     /// </summary>
     private static NativeSpecialInstance[] AllLiveSpecials(string key)
     {
-        return e.cs.CzFindSpecials().Where(x => x != null &&
+        return CozyRoomRuntime.CzState.CzFindSpecials().Where(x => x != null &&
             x.gameObject != null &&
             x.gameObject.scene.IsValid() &&
             x.gameObject.scene.isLoaded &&
@@ -377,7 +377,7 @@ internal static class NativeSpecialFurniture
     {
         if (!IsServer) return;
         int removed = 0;
-        foreach (var x in e.cs.CzFindSpecials())
+        foreach (var x in CozyRoomRuntime.CzState.CzFindSpecials())
         {
             if (x == null || x.key != key || x.gameObject == null || !x.gameObject.scene.IsValid() || !x.gameObject.scene.isLoaded ||
                 x.NetworkObject == null || x.NetworkObject.IsSpawned) continue;
@@ -456,7 +456,7 @@ internal static class NativeSpecialFurniture
         if(Time.unscaledTime<nextGhostSweep)return;
         nextGhostSweep=Time.unscaledTime+9f;
         int disabled=0;
-        foreach(var x in e.cs.CzFindSpecials())
+        foreach(var x in CozyRoomRuntime.CzState.CzFindSpecials())
         {
             if(x==null||x.gameObject==null||!x.gameObject.scene.IsValid()||!x.gameObject.scene.isLoaded||x.NetworkObject==null||x.NetworkObject.IsSpawned)continue;
             if(x.key!=Door&&x.key!=Pc)continue;
@@ -778,7 +778,7 @@ internal static class NativeSpecialFurniture
     {
         // Strict Vanilla++ rule: never open/close or mutate the company ES3
         // slot unless this exact GameNetworkManager.SaveGameValues call is live.
-        if(!e.cs.czVanillaSaveOpen) return;
+        if(!CozyRoomRuntime.CzState.czVanillaSaveOpen) return;
         if(!NativeReady||!IsServer||pending.Count==0)return;
         string? slot=Slot;if(string.IsNullOrEmpty(slot)||!File.Exists(Path.Combine(Application.persistentDataPath,slot!)))return;
         // Iterating over a copy lets entries be removed inside the loop.

@@ -37,7 +37,7 @@ namespace CozyNativeFurnitureBridge {
                 NativePlacementSound.Install(LogSource);
                 NativeShipAnchorGuard.Install(LogSource);
                 NativeSpecialFurniture.Install(LogSource);
-                e.cs.czNativePhase = 1;
+                CozyRoomRuntime.CzState.czNativePhase = 1;
                 RegisterNativePrefabs();
                 NativeBathToiletSync135.Install(LogSource);
                 LegacyPlacementGuard.Install(LogSource);
@@ -109,7 +109,7 @@ namespace CozyNativeFurnitureBridge {
                 // Only items the catalog reports as buyable are registered. Any other item is
                 // skipped without a log line.
                 if (!(bool)purchasable.Invoke(null, new object[] { item })) continue;
-                if (e.cs.CzNativeSkip(id)) continue;
+                if (CozyRoomRuntime.CzState.CzNativeSkip(id)) continue;
                 bool deskModel = id == "cozy_pink_desk";
                 bool woodDeskModel = id == "cozy_wood_desk";
                 bool turntableModel = id == "cozy_turntable";

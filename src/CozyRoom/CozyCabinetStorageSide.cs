@@ -478,7 +478,7 @@ namespace CozyRoom
                 return item == null ? Quaternion.identity :
                     Quaternion.Inverse(visualRoot.rotation) * item.transform.rotation;
             Vector3 e = item.itemProperties.restingRotation;
-            Quaternion world = Quaternion.Euler(e.x, global::e.cs.CzVanillaFloorYaw(item), e.z);
+            Quaternion world = Quaternion.Euler(e.x, global::CozyRoomRuntime.CzState.CzVanillaFloorYaw(item), e.z);
             return Quaternion.Inverse(visualRoot.rotation) * world;
         }
 
@@ -609,9 +609,9 @@ namespace CozyRoom
             // let it be handled once the grab completes.
             if (player && player.isGrabbingObjectAnimation)
             {
-                e.cs.czGwStore = this;
-                e.cs.czGwPlayer = player;
-                e.cs.czGwUntil = Time.unscaledTime + 1.5f;
+                CozyRoomRuntime.CzState.czGwStore = this;
+                CozyRoomRuntime.CzState.czGwPlayer = player;
+                CozyRoomRuntime.CzState.czGwUntil = Time.unscaledTime + 1.5f;
                 return;
             }
             CozyMultiplayer122.MarkGuestInteraction();

@@ -13,7 +13,7 @@ namespace CozyRoom
  public static partial class CozyComputerManager
  {
   public const int ComputerPrice=500;
-  static readonly string saveFolder=Path.Combine(e.cs.CzMall_cd_root(),"Saves");
+  static readonly string saveFolder=Path.Combine(CozyRoomRuntime.CzState.CzMall_cd_root(),"Saves");
   static ConfigFile config;
   internal static SlotData state;
   internal static string activeSlot;
@@ -360,7 +360,7 @@ namespace CozyRoom
   }
   internal static void WriteSlot(){
    // Nothing is written while the vanilla save is not open.
-   if(!e.cs.czVanillaSaveOpen) return;
+   if(!CozyRoomRuntime.CzState.czVanillaSaveOpen) return;
    if(state==null || string.IsNullOrEmpty(savePath))return;
    try{
     Directory.CreateDirectory(saveFolder);
@@ -538,7 +538,7 @@ namespace CozyRoom
   }
   // Arms the checkpoint that the plug-in's Update writes 2 s later. Purchases inside that window
   // share the one write, and a pending checkpoint is never pushed further out.
-  public static void SavePurchaseCheckpoint(){if(e.cs.czCheckpointDue<=0f)e.cs.czCheckpointDue=Time.unscaledTime+2f;}
+  public static void SavePurchaseCheckpoint(){if(CozyRoomRuntime.CzState.czCheckpointDue<=0f)CozyRoomRuntime.CzState.czCheckpointDue=Time.unscaledTime+2f;}
 
   // Shop items are paid with vanilla terminal credits; the host debits them and
   // syncs the new balance through the terminal's own RPC.
@@ -596,7 +596,7 @@ namespace CozyRoom
   public static void BuildShoppingComputerVisual(GameObject root)
   {
    // The bundle model is used when present, otherwise the built-in laptop desk.
-   if(TrySpawnCustomModel(root.transform)==null)e.cs.CzLaptopDesk(root.transform);
+   if(TrySpawnCustomModel(root.transform)==null)CozyRoomRuntime.CzState.CzLaptopDesk(root.transform);
    root.AddComponent<CozyShopUISound>();
    CozyComputerUI ui=root.AddComponent<CozyComputerUI>();
 

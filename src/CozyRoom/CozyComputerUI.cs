@@ -27,7 +27,7 @@ namespace CozyRoom {
         readonly Dictionary<string, Texture2D> uiTextures = new Dictionary<string, Texture2D>();
         readonly Dictionary<string, Texture2D> roomPictures = new Dictionary<string, Texture2D>();
         internal readonly Dictionary<string, Texture2D> furniturePictures = new Dictionary<string, Texture2D>();
-        static readonly string[] furnitureGroupNames = { e.cs.CzT("침대", "Bed", 27), e.cs.CzT("소파", "Sofa", 28), e.cs.CzT("러그", "Rug", 29), e.cs.CzT("선반", "Shelf", 30), e.cs.CzT("주방", "Kitchen", 31), e.cs.CzT("욕실", "Bath", 32), e.cs.CzT("테이블", "Table", 33), e.cs.CzT("기타", "Etc.", 34) };
+        static readonly string[] furnitureGroupNames = { CozyRoomRuntime.CzState.CzT("침대", "Bed", 27), CozyRoomRuntime.CzState.CzT("소파", "Sofa", 28), CozyRoomRuntime.CzState.CzT("러그", "Rug", 29), CozyRoomRuntime.CzState.CzT("선반", "Shelf", 30), CozyRoomRuntime.CzState.CzT("주방", "Kitchen", 31), CozyRoomRuntime.CzState.CzT("욕실", "Bath", 32), CozyRoomRuntime.CzState.CzT("테이블", "Table", 33), CozyRoomRuntime.CzState.CzT("기타", "Etc.", 34) };
         static readonly HashSet<string> CozyBathroomIds = new HashSet<string>(StringComparer.Ordinal) {
             "cozy_bath", "cozy_toilet_paper_holder", "cozy_toilet", "cozy_washing_machine",
             "cozy_sink_with_cabinet", "cozy_sink_with_faucet"
@@ -51,23 +51,23 @@ namespace CozyRoom {
         /// </summary>
         internal static int FurnitureGroupFor(string id) {
             if (id != null) {
-                if (id.StartsWith("lc_bed_", StringComparison.Ordinal)) return e.cs.CzGroupMap(1, id);
-                if (id.StartsWith("lc_fridge_", StringComparison.Ordinal)) return e.cs.CzGroupMap(5, id);
-                if (id.StartsWith("lc_bath_", StringComparison.Ordinal)) return e.cs.CzGroupMap(6, id);
-                if (id.StartsWith("lc_sofa2_", StringComparison.Ordinal) || id.StartsWith("lc_chair_", StringComparison.Ordinal)) return e.cs.CzGroupMap(2, id);
+                if (id.StartsWith("lc_bed_", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(1, id);
+                if (id.StartsWith("lc_fridge_", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(5, id);
+                if (id.StartsWith("lc_bath_", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(6, id);
+                if (id.StartsWith("lc_sofa2_", StringComparison.Ordinal) || id.StartsWith("lc_chair_", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(2, id);
             }
             // An extra-furniture id that equals its canonical id maps through group 8, and any
             // other form maps through group 7.
-            if (e.cs.CzExtraFurnitureStem(id) != null) return e.cs.CzExtraCanonicalId(id) == id ? e.cs.CzGroupMap(8, id) : e.cs.CzGroupMap(7, id);
-            if (string.IsNullOrEmpty(id)) return e.cs.CzGroupMap(0, id);
-            if (CozyBathroomIds.Contains(id)) return e.cs.CzGroupMap(6, id);
-            if (CozyTableSurfaceSetup.IsTable(id)) return e.cs.CzGroupMap(7, id);
-            if (CozyKitchenIds.Contains(id)) return e.cs.CzGroupMap(5, id);
-            if (CozyShelfIds.Contains(id)) return e.cs.CzGroupMap(4, id);
-            if (id.IndexOf("_rug", StringComparison.Ordinal) >= 0) return e.cs.CzGroupMap(3, id);
-            if (CozySofaIds.Contains(id) || id.EndsWith("_sofa", StringComparison.Ordinal)) return e.cs.CzGroupMap(2, id);
-            if (id.EndsWith("_bed", StringComparison.Ordinal)) return e.cs.CzGroupMap(1, id);
-            return e.cs.CzGroupMap(0, id);
+            if (CozyRoomRuntime.CzState.CzExtraFurnitureStem(id) != null) return CozyRoomRuntime.CzState.CzExtraCanonicalId(id) == id ? CozyRoomRuntime.CzState.CzGroupMap(8, id) : CozyRoomRuntime.CzState.CzGroupMap(7, id);
+            if (string.IsNullOrEmpty(id)) return CozyRoomRuntime.CzState.CzGroupMap(0, id);
+            if (CozyBathroomIds.Contains(id)) return CozyRoomRuntime.CzState.CzGroupMap(6, id);
+            if (CozyTableSurfaceSetup.IsTable(id)) return CozyRoomRuntime.CzState.CzGroupMap(7, id);
+            if (CozyKitchenIds.Contains(id)) return CozyRoomRuntime.CzState.CzGroupMap(5, id);
+            if (CozyShelfIds.Contains(id)) return CozyRoomRuntime.CzState.CzGroupMap(4, id);
+            if (id.IndexOf("_rug", StringComparison.Ordinal) >= 0) return CozyRoomRuntime.CzState.CzGroupMap(3, id);
+            if (CozySofaIds.Contains(id) || id.EndsWith("_sofa", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(2, id);
+            if (id.EndsWith("_bed", StringComparison.Ordinal)) return CozyRoomRuntime.CzState.CzGroupMap(1, id);
+            return CozyRoomRuntime.CzState.CzGroupMap(0, id);
         }
         /// <summary>
         /// Rug families sort in the order white, blue check, wrinkled, then everything else. Within
@@ -121,7 +121,7 @@ namespace CozyRoom {
                 }
             }
             // Door pictures go into the same dictionary, so OnDestroy frees them with the rest.
-            e.cs.CzLoadDoorPics(furniturePictures);
+            CozyRoomRuntime.CzState.CzLoadDoorPics(furniturePictures);
         }
         bool roomPicturesLoaded;
         void LoadRoomPictures() {
@@ -155,9 +155,9 @@ namespace CozyRoom {
         /// The order follows room indices. Index 1 is the bathroom, which the cu/cv filters depend
         /// on.
         /// </summary>
-        internal static readonly string[] roomCaptionLines = { e.cs.CzT("거실", "Living Room", 35), e.cs.CzT("화장실", "Bathroom", 36), e.cs.CzT("서재", "Study", 37),
-                                                     e.cs.CzT("안방", "Bedroom", 38), e.cs.CzT("작은방", "Small Room", 39), e.cs.CzT("드레스룸", "Dressing Room", 40),
-                                                     e.cs.CzT("2층 거실", "Upstairs Lounge", 41), e.cs.CzT("주방", "Kitchen", 31), e.cs.CzT("현관", "Entrance", 42) };
+        internal static readonly string[] roomCaptionLines = { CozyRoomRuntime.CzState.CzT("거실", "Living Room", 35), CozyRoomRuntime.CzState.CzT("화장실", "Bathroom", 36), CozyRoomRuntime.CzState.CzT("서재", "Study", 37),
+                                                     CozyRoomRuntime.CzState.CzT("안방", "Bedroom", 38), CozyRoomRuntime.CzState.CzT("작은방", "Small Room", 39), CozyRoomRuntime.CzState.CzT("드레스룸", "Dressing Room", 40),
+                                                     CozyRoomRuntime.CzState.CzT("2층 거실", "Upstairs Lounge", 41), CozyRoomRuntime.CzState.CzT("주방", "Kitchen", 31), CozyRoomRuntime.CzState.CzT("현관", "Entrance", 42) };
 
         static Color Color32(int r, int g, int b) { return new Color(r / 255f, g / 255f, b / 255f); }
         Texture2D PanelTexture(string key, Color bg, int radius) {
@@ -251,10 +251,10 @@ namespace CozyRoom {
             bool hasTracks = CozyMusicPlayer.TrackIDs.Count > 0;
             bool playing = available && player.isPowerOn && player.audioSource.isPlaying;
             string track = available && player.audioSource.clip != null
-                ? player.GetCurrentTrackName() : e.cs.CzT("재생 중인 곡 없음", "Nothing playing", 0);
-            string state = playing ? e.cs.CzT("현재 재생 중", "Now playing", 2)
-                                   : e.cs.CzT("현재 상태 · 멈춤", "Status · Stopped", 1);
-            e.cs.CzMusicHeader(this, new Rect(x + 44f, top + 10f, 182f, 30f), state, subhead);
+                ? player.GetCurrentTrackName() : CozyRoomRuntime.CzState.CzT("재생 중인 곡 없음", "Nothing playing", 0);
+            string state = playing ? CozyRoomRuntime.CzState.CzT("현재 재생 중", "Now playing", 2)
+                                   : CozyRoomRuntime.CzState.CzT("현재 상태 · 멈춤", "Status · Stopped", 1);
+            CozyRoomRuntime.CzState.CzMusicHeader(this, new Rect(x + 44f, top + 10f, 182f, 30f), state, subhead);
             var trackStyle = new GUIStyle(mutedText) { fontSize = 15, wordWrap = true, alignment = TextAnchor.MiddleLeft };
             L(new Rect(x + 230f, top + 10f, w - 274f, 30f), track, trackStyle);
 
@@ -262,24 +262,24 @@ namespace CozyRoom {
             // Turning GUI off covers the null player, so the button handlers below can use player
             // without checking it.
             GUI.enabled = wasEnabled & available & hasTracks;
-            if (GUI.Button(new Rect(x + 44f, top + 52f, 104f, 40f), e.cs.CzT("멈춤", "Stopped", 3), normalButton)) {
+            if (GUI.Button(new Rect(x + 44f, top + 52f, 104f, 40f), CozyRoomRuntime.CzState.CzT("멈춤", "Stopped", 3), normalButton)) {
                 Sfx?.PlayClick();
                 player.StopPlayback(false);
-                status = e.cs.CzT("음악을 정지했습니다.", "Music stopped.", 4);
+                status = CozyRoomRuntime.CzState.CzT("음악을 정지했습니다.", "Music stopped.", 4);
             }
-            if (GUI.Button(new Rect(x + 160f, top + 52f, 104f, 40f), e.cs.CzT("재생", "Play", 5), primaryButton)) {
+            if (GUI.Button(new Rect(x + 160f, top + 52f, 104f, 40f), CozyRoomRuntime.CzState.CzT("재생", "Play", 5), primaryButton)) {
                 Sfx?.PlayClick();
-                status = player.ResumePlayback() ? e.cs.CzT("재생 중 (반복): ", "Playing (repeat): ", 7) + player.GetCurrentTrackName()
-                                               : e.cs.CzT("재생할 노래를 구매해 주세요.", "Buy a song to play.", 6);
+                status = player.ResumePlayback() ? CozyRoomRuntime.CzState.CzT("재생 중 (반복): ", "Playing (repeat): ", 7) + player.GetCurrentTrackName()
+                                               : CozyRoomRuntime.CzState.CzT("재생할 노래를 구매해 주세요.", "Buy a song to play.", 6);
             }
-            if (GUI.Button(new Rect(x + 276f, top + 52f, 104f, 40f), e.cs.CzT("다음 곡", "Next", 8), normalButton)) {
+            if (GUI.Button(new Rect(x + 276f, top + 52f, 104f, 40f), CozyRoomRuntime.CzState.CzT("다음 곡", "Next", 8), normalButton)) {
                 Sfx?.PlayClick();
                 player.NextTrack(false);
-                status = e.cs.CzT("다음 곡 (반복): ", "Next song (repeat): ", 9) + player.GetCurrentTrackName();
+                status = CozyRoomRuntime.CzState.CzT("다음 곡 (반복): ", "Next song (repeat): ", 9) + player.GetCurrentTrackName();
             }
             GUI.enabled = wasEnabled;
 
-            L(new Rect(x + 404f, top + 59f, 61f, 26f), e.cs.CzT("볼륨", "Volume", 10), boldText);
+            L(new Rect(x + 404f, top + 59f, 61f, 26f), CozyRoomRuntime.CzState.CzT("볼륨", "Volume", 10), boldText);
             float sliderX = x + 462f;
             float sliderWidth = Mathf.Max(80f, w - 572f);
             float oldVol = CozyMusicPlayer.Volume;
@@ -294,9 +294,9 @@ namespace CozyRoom {
             L(new Rect(x + w - 99f, top + 58f, 67f, 27f), Mathf.RoundToInt(CozyMusicPlayer.Volume * 100f).ToString() + "%", boldText);
 
             L(new Rect(x + 44f, top + 100f, w - 87f, 20f),
-              available ? (hasTracks ? e.cs.CzT("구매한 음악만 재생 · 곡이 끝나면 자동 반복", "Plays songs you bought · repeats automatically", 13)
-                                     : e.cs.CzT("노래를 구매하면 재생할 수 있어요", "Buy songs to play them", 12))
-                        : e.cs.CzT("턴테이블을 먼저 구매해서 배치해 주세요", "Buy and place a turntable first", 11),
+              available ? (hasTracks ? CozyRoomRuntime.CzState.CzT("구매한 음악만 재생 · 곡이 끝나면 자동 반복", "Plays songs you bought · repeats automatically", 13)
+                                     : CozyRoomRuntime.CzState.CzT("노래를 구매하면 재생할 수 있어요", "Buy songs to play them", 12))
+                        : CozyRoomRuntime.CzState.CzT("턴테이블을 먼저 구매해서 배치해 주세요", "Buy and place a turntable first", 11),
               mutedText);
         }
 
@@ -400,14 +400,14 @@ namespace CozyRoom {
                 Open(false);
             }
         }
-        void OnGUI() { e.cs.CzMall_draw(this); }
+        void OnGUI() { CozyRoomRuntime.CzState.CzMall_draw(this); }
 
         bool ChargeIfNecessary(string id, int price) {
             // Items already unlocked and free items do not charge again, and a zero price is never
             // marked unlocked.
             if (CozyComputerManager.HasUnlocked(id) || price == 0) return true;
             if (!CozyComputerManager.TryCharge(price)) {
-                status = e.cs.CzT("구매 실패: 크레딧 부족 또는 호스트가 아님", "Purchase failed: not enough credits or not the host", 14);
+                status = CozyRoomRuntime.CzState.CzT("구매 실패: 크레딧 부족 또는 호스트가 아님", "Purchase failed: not enough credits or not the host", 14);
                 return false;
             }
             CozyComputerManager.MarkUnlocked(id);
@@ -423,7 +423,7 @@ namespace CozyRoom {
             else CozyRoomThemes.ApplyFloor(room, item.id);
             // The status uses chosenRoom for the name, not the room argument, so the two are
             // expected to match.
-            status = CozyRoomThemes.RoomNames[chosenRoom] + e.cs.CzT("에 ", ": ", 15) + item.name + e.cs.CzT(" 적용 완료.", " applied.", 16);
+            status = CozyRoomThemes.RoomNames[chosenRoom] + CozyRoomRuntime.CzState.CzT("에 ", ": ", 15) + item.name + CozyRoomRuntime.CzState.CzT(" 적용 완료.", " applied.", 16);
         }
         bool ct(ShopItem item) { return item.category == ItemCategory.Furniture && CozyCatalog.IsFurnitureAvailableInShop(item) && FurnitureGroupFor(item.id) == furnitureGroup; }
         // The bathroom shows only the "bath_" stock; every other room hides it.
@@ -435,7 +435,7 @@ namespace CozyRoom {
         internal void BuyMusic(string id, string name, int price) {
             // Checked before charging, so a track with no audio file is never paid for.
             if (!CozyMusicPlayer.IsTrackAudioAvailable(id)) {
-                status = e.cs.CzT("음원 파일이 아직 준비되지 않았습니다: ", "Audio file not ready yet: ", 17) + name;
+                status = CozyRoomRuntime.CzState.CzT("음원 파일이 아직 준비되지 않았습니다: ", "Audio file not ready yet: ", 17) + name;
                 return;
             }
             if (!ChargeIfNecessary(id, price)) return;
@@ -443,17 +443,17 @@ namespace CozyRoom {
             // A track can be unlocked and paid for even with no player around. The message then
             // points the player to placing a turntable.
             if (CozyMusicPlayer.Instance != null && CozyMusicPlayer.Instance.PlayPurchasedTrack(id)) {
-                status = e.cs.CzT("재생 선택 (무한 반복): ", "Selected (repeat): ", 18) + name + e.cs.CzT(" · 코지룸 안에서 들을 수 있어요.", " · You can hear it inside the Cozy Room.", 19);
+                status = CozyRoomRuntime.CzState.CzT("재생 선택 (무한 반복): ", "Selected (repeat): ", 18) + name + CozyRoomRuntime.CzState.CzT(" · 코지룸 안에서 들을 수 있어요.", " · You can hear it inside the Cozy Room.", 19);
             } else {
-                status = e.cs.CzT("구매 완료: ", "Purchased: ", 20) + name + e.cs.CzT(" · 턴테이블을 배치한 뒤 재생하세요.", " · Place a turntable and press play.", 21);
+                status = CozyRoomRuntime.CzState.CzT("구매 완료: ", "Purchased: ", 20) + name + CozyRoomRuntime.CzState.CzT(" · 턴테이블을 배치한 뒤 재생하세요.", " · Place a turntable and press play.", 21);
             }
         }
         internal void BuyFurniture(ShopItem item) {
             // Door picks apply instantly (no delivery) and change every door in the house.
             if (item.id.StartsWith("door_", StringComparison.Ordinal)) {
                 if (ChargeIfNecessary(item.id, item.priceCredits)) {
-                    e.cs.CzSetDoor(item.id);
-                    status = item.name + e.cs.CzT(" 적용 완료. 모든 방문이 바뀌었어요.", " applied. Every door in the house changed.", 22);
+                    CozyRoomRuntime.CzState.CzSetDoor(item.id);
+                    status = item.name + CozyRoomRuntime.CzState.CzT(" 적용 완료. 모든 방문이 바뀌었어요.", " applied. Every door in the house changed.", 22);
                 }
                 return;
             }
@@ -462,14 +462,14 @@ namespace CozyRoom {
             if (item.id == "cozy_turntable" &&
                 (UnityEngine.Object.FindObjectsOfType<CozyMusicPlayer>().Length > 0
                  || CozyNativeFurnitureBridge.NativeMallDelivery.StoredProductIds().Contains("cozy_turntable"))) {
-                status = e.cs.CzT("턴테이블은 하나만 가질 수 있어요. (배치된 것·보관함 포함)",
+                status = CozyRoomRuntime.CzState.CzT("턴테이블은 하나만 가질 수 있어요. (배치된 것·보관함 포함)",
                     "You can only own one turntable (placed or stored).", 23);
                 return;
             }
             // Furniture is charged every time with no unlock record, so each purchase delivers a
             // new copy.
             if (!CozyComputerManager.TryCharge(item.priceCredits)) {
-                status = e.cs.CzT("가구 구매 실패: 크레딧 부족 또는 호스트가 아님", "Furniture purchase failed: not enough credits or not the host", 24);
+                status = CozyRoomRuntime.CzState.CzT("가구 구매 실패: 크레딧 부족 또는 호스트가 아님", "Furniture purchase failed: not enough credits or not the host", 24);
                 return;
             }
 
@@ -478,8 +478,8 @@ namespace CozyRoom {
             // the credits already charged.
             if (spawned != null) CozyComputerManager.SavePurchaseCheckpoint();
             status = spawned != null
-                ? item.name + e.cs.CzT(" 배송 완료. 코지룸에서 B로 위치를 조정할 수 있어.", " delivered. Press B in the Cozy Room to move it.", 26)
-                : item.name + e.cs.CzT(" 배송 실패: 원본 모델을 읽지 못했습니다.", " delivery failed: could not read the model.", 25);
+                ? item.name + CozyRoomRuntime.CzState.CzT(" 배송 완료. 코지룸에서 B로 위치를 조정할 수 있어.", " delivered. Press B in the Cozy Room to move it.", 26)
+                : item.name + CozyRoomRuntime.CzState.CzT(" 배송 실패: 원본 모델을 읽지 못했습니다.", " delivery failed: could not read the model.", 25);
         }
 
         class CozyRoomUIAssetMarker { }

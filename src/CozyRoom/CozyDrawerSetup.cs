@@ -421,7 +421,7 @@ namespace CozyRoom
             }
 
             var storage = new GameObject("CozyCabinetStorage_" + side);
-            storage.transform.SetParent(e.cs.CzCabRoot(root), false);
+            storage.transform.SetParent(CozyRoomRuntime.CzState.CzCabRoot(root), false);
             storage.transform.localPosition = new Vector3(centerX, centerY, faceZ);
             int interactableLayer = LayerMask.NameToLayer("InteractableObject");
             storage.layer = interactableLayer < 0 ? 0 : interactableLayer;
@@ -439,18 +439,18 @@ namespace CozyRoom
             var cabinet = storage.AddComponent<CozyCabinetStorageSide>();
             cabinet.side = side;
             cabinet.title = label;
-            cabinet.visualRoot = e.cs.CzCabRoot(root);
+            cabinet.visualRoot = CozyRoomRuntime.CzState.CzCabRoot(root);
             cabinet.hingedDoor = door;
-            cabinet.capacity = e.cs.CzCabCap(8);
+            cabinet.capacity = CozyRoomRuntime.CzState.CzCabCap(8);
             cabinet.localShelfCenter = new Vector3(
                 centerX,
-                0.110f + e.cs.czCabYOff,
+                0.110f + CozyRoomRuntime.CzState.czCabYOff,
                 faceZ - 0.075f
             );
             // Inset 0.015 from each side. For example, width 0.39 gives half width 0.18.
             cabinet.localShelfHalfWidth = width * 0.5f - 0.015f;
-            cabinet.localShelfFrontZ = faceZ - (0.065f + e.cs.czCabFrontOff);
-            cabinet.localShelfBackZ = faceZ - (0.265f + e.cs.czCabBackOff);
+            cabinet.localShelfFrontZ = faceZ - (0.065f + CozyRoomRuntime.CzState.czCabFrontOff);
+            cabinet.localShelfBackZ = faceZ - (0.265f + CozyRoomRuntime.CzState.czCabBackOff);
             CozyRoomPlugin.Log?.LogInfo(
                 "[Cabinet2471] Aimed placement on original cabinet " + root.name + " " + side
                 + " 8 slots; open-door E storage"
@@ -758,7 +758,7 @@ namespace CozyRoom
             interact.holdInteraction = false;
             interact.oneHandedItemAllowed = true;
             interact.twoHandedItemAllowed = true;
-            e.cs.CzDoorTriggerInDoorway(interact.gameObject, root, drawer, hinged);
+            CozyRoomRuntime.CzState.CzDoorTriggerInDoorway(interact.gameObject, root, drawer, hinged);
 
             drawer.RegisterTrigger(interact);
             return drawer;

@@ -18,7 +18,7 @@ namespace CozyRoom
         /// </summary>
         public static GameObject CreateVisual(Transform parent)
         {
-            GameObject custom = e.cs.CzTurntableVisual(parent);
+            GameObject custom = CozyRoomRuntime.CzState.CzTurntableVisual(parent);
             // ReferenceEquals checks for a real null reference, not Unity's destroyed-object
             // equality.
             if (!ReferenceEquals(custom, null)) return custom;

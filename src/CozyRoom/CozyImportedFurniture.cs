@@ -196,7 +196,7 @@ namespace CozyRoom
         public static bool IsSupported(string id)
         {
             // Extra furniture ids are checked before rug suffixes are stripped.
-            if (e.cs.CzExtraFurnitureStem(id) != null) return true;
+            if (CozyRoomRuntime.CzState.CzExtraFurnitureStem(id) != null) return true;
             id = BaseRugId(id);
             return id == "cozy_white_desk" || id == "cozy_office_desk" ||
                 id == "cozy_pink_bed" || id == "cozy_basic_bed" ||
@@ -312,12 +312,12 @@ namespace CozyRoom
                 case "cozy_wrinkled_rug":
                     shortName = "WrinkledRug"; displayName = "Wrinkled Rug" + rugSuffix; break;
                 default:
-                    shortName = e.cs.CzExtraFurnitureStem(id);
+                    shortName = CozyRoomRuntime.CzState.CzExtraFurnitureStem(id);
                     if (shortName != null)
                     {
-                        displayName = e.cs.CzExtraFurnitureName(id);
+                        displayName = CozyRoomRuntime.CzState.CzExtraFurnitureName(id);
                         // Extra furniture supplies its own scale in place of the rug scale.
-                        rugScale = e.cs.CzExtraFurnitureScale(id);
+                        rugScale = CozyRoomRuntime.CzState.CzExtraFurnitureScale(id);
                     }
                     else { return null; }
                     break;
@@ -369,7 +369,7 @@ namespace CozyRoom
                 renderer.sharedMaterial = model.materials[i];
             }
             if (id == "cozy_retro_fridge") CozyRetroFridgeSetup.AttachDoorsAndStorage(go);
-            e.cs.CzAttachLcDoors(id, go);
+            CozyRoomRuntime.CzState.CzAttachLcDoors(id, go);
             if (id == "cozy_white_desk") CozyDrawerSetup.AttachWhite(go);
             if (id == "cozy_table_furniture") CozyDrawerSetup.AttachTableFurniture(go);
             if (id == "cozy_wooden_display_shelves") CozyDrawerSetup.AttachWoodenDisplayShelves(go);
@@ -381,7 +381,7 @@ namespace CozyRoom
             var collider = go.AddComponent<BoxCollider>();
             collider.center = model.bounds.center;
             collider.size = model.bounds.size;
-            e.cs.CzTubHollow(id, go, collider);
+            CozyRoomRuntime.CzState.CzTubHollow(id, go, collider);
             if (id == "cozy_book_shelf_b" || id == "cozy_room_shelves" ||
                 id == "cozy_table_furniture" || id == "cozy_wall_shelf" ||
                 id == "cozy_white_shelf" || id == "cozy_wooden_display_shelves")
@@ -401,8 +401,8 @@ namespace CozyRoom
             bool baseLcSeat = id == "cozy_sofa_3230" || id == "cozy_sofa_couch" ||
                 id == "cozy_basic_sofa_new" || id == "cozy_sofa_chair" ||
                 id == "cozy_bean_bag";
-            bool combinedLcSeat = e.cs.CzLcSeatId(id);
-            bool legacyFridgeLike = e.cs.CzFridgeLikeEq(id, "cozy_retro_fridge");
+            bool combinedLcSeat = CozyRoomRuntime.CzState.CzLcSeatId(id);
+            bool legacyFridgeLike = CozyRoomRuntime.CzState.CzFridgeLikeEq(id, "cozy_retro_fridge");
             if (baseLcSeat || combinedLcSeat || legacyFridgeLike)
             {
                 // Layer 2 keeps seats and fridge-like items out of raycasts, and their box is made

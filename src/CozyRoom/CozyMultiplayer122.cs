@@ -830,7 +830,7 @@ namespace CozyRoom
         {
             if (item != null && item.id.StartsWith("door_", StringComparison.Ordinal))
             {
-                return e.cs.CzHostDoorPurchase(item);
+                return CozyRoomRuntime.CzState.CzHostDoorPurchase(item);
             }
 
             if (item == null || !CozyComputerManager.IsHost || roomIndex < 0 || roomIndex >= CozyRoomThemes.RoomIds.Length)
@@ -1283,7 +1283,7 @@ namespace CozyRoom
                     {
                         return;
                     }
-                    if (e.cs.CzGuestDoor(item))
+                    if (CozyRoomRuntime.CzState.CzGuestDoor(item))
                     {
                         return;
                     }
@@ -1434,7 +1434,7 @@ namespace CozyRoom
                     }
                 }
             }
-            e.cs.CzDoorSnapshot(net, peer);
+            CozyRoomRuntime.CzState.CzDoorSnapshot(net, peer);
         }
     }
 }

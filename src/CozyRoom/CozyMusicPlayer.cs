@@ -74,7 +74,7 @@ namespace CozyRoom
         public static void Configure(ConfigFile config)
         {
             CozyRoomPlugin.Log?.LogWarning("[CozyRoom] build 2.4.219 loaded");
-            e.cs.CzLangInit(config);
+            CozyRoomRuntime.CzState.CzLangInit(config);
             // Binding twice would throw on a duplicate key, so only the first non-null config is
             // bound.
             if (config == null || volumeConfig != null) return;
@@ -132,7 +132,7 @@ namespace CozyRoom
 
         private void LateUpdate()
         {
-            e.cs.CzTurntableSpin(this);
+            CozyRoomRuntime.CzState.CzTurntableSpin(this);
             // Reclaims Instance if another player was destroyed and cleared it.
             if (Instance == null) Instance = this;
 
@@ -333,7 +333,7 @@ namespace CozyRoom
             string path = Path.Combine(Path.GetDirectoryName(typeof(CozyRoomPlugin).Assembly.Location), "Sounds", fileName);
             // Tries the streaming loader first and uses the mod-folder loader only when it returns
             // null. Only successful loads are cached, so a missing file is retried on every call.
-            clip = (AudioClip)e.cs.CzWavStream(path, id);
+            clip = (AudioClip)CozyRoomRuntime.CzState.CzWavStream(path, id);
             if (clip == null) clip = RuntimeAudio.LoadWavFromModFolder(Path.Combine("Sounds", fileName));
             if (clip != null) clips[id] = clip;
             return clip;

@@ -21,7 +21,7 @@ public class CozyPortalTrigger : MonoBehaviour
 
     private void TryWalkThroughTeleport(Collider other)
     {
-        if (isEntrance && !e.cs.CzEntryPortalOpen(this)) return;
+        if (isEntrance && !CozyRoomRuntime.CzState.CzEntryPortalOpen(this)) return;
         if (other == null) return;
         // LastTeleportTime is static, so one cooldown covers every portal; arriving inside the far
         // portal cannot bounce the player straight back.

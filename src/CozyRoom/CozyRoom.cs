@@ -23,9 +23,9 @@ namespace CozyRoom
     }
 }
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-    internal partial struct cs
+    internal partial struct CzState
     {
         static public void CzRisTick()
         {

@@ -160,8 +160,8 @@ namespace CozyRoom
         [HarmonyPostfix]
         static void GameTick()
         {
-            e.cs.CzGrabWaitTick();
-            e.cs.CzFallCheck();
+            CozyRoomRuntime.CzState.CzGrabWaitTick();
+            CozyRoomRuntime.CzState.CzFallCheck();
             // The bridge ticks above run on every call. The anchor logic below runs at most once
             // per frame, even if LateUpdate is entered twice.
             if (lastFrame == Time.frameCount) return;
@@ -177,7 +177,7 @@ namespace CozyRoom
                 return;
             // While the apartment moves, skip the throttle so anchored items
             // follow it every frame.
-            if (!e.cs.CzRoomMoving() && Time.unscaledTime < nextAnchorTick && pendingDrops.Count == 0) return;
+            if (!CozyRoomRuntime.CzState.CzRoomMoving() && Time.unscaledTime < nextAnchorTick && pendingDrops.Count == 0) return;
             // With no movement and no pending drop, anchors refresh at most every 0.1 s.
             nextAnchorTick = Time.unscaledTime + .1f;
             StartOfRound round = StartOfRound.Instance;
@@ -251,7 +251,7 @@ namespace CozyRoom
                 Vector3 expected = room.transform.TransformPoint(anchor.lastRoomLocal);
                 Vector3 actual = grabbable.transform.position;
                 float drift = Vector3.Distance(actual, expected);
-                if (e.cs.CzRoomMoving())
+                if (CozyRoomRuntime.CzState.CzRoomMoving())
                 {
                     // The cabin itself travels.  Carry the item along and never
                     // treat locomotion as item recovery or physics drift.

@@ -652,7 +652,7 @@ namespace CozyRoom
             interactTrigger.hoverIcon = TeleportPatches.GetTransparentHoverSprite();
             interactTrigger.disabledHoverIcon = TeleportPatches.GetTransparentHoverSprite();
 
-            e.cs.CzRegisterDoor(cozyDoor, interactTrigger);
+            CozyRoomRuntime.CzState.CzRegisterDoor(cozyDoor, interactTrigger);
         }
 
         private static void BuildOpenDoorFrame(GameObject parent, string name, Vector3 openingCenter,
@@ -733,7 +733,7 @@ namespace CozyRoom
             // furniture.
             mat.renderQueue = 3000;
 
-            e.cs.CzGlassFix(mat);
+            CozyRoomRuntime.CzState.CzGlassFix(mat);
             return mat;
         }
 
@@ -1253,7 +1253,7 @@ namespace CozyRoom
             // stands now.
             CozyRoomThemes.InitializeRoomSurfaces(room, wallObjects, woodFloorTex, tileTex);
             CozySunlitWindows.Install(room);
-            e.cs.CzBuildKitchenCabinetV8(room);
+            CozyRoomRuntime.CzState.CzBuildKitchenCabinetV8(room);
 
             CozyComputerManager.RegisterRoomFurniture(room);
             CozyComputerManager.RestorePurchasedFurniture();

@@ -12,9 +12,9 @@ using UnityEngine.Rendering;
 using TMPro;
 
 using CozyRoom;
-    internal sealed partial class e
+    internal sealed partial class CozyRoomRuntime
     {
-        internal partial struct cs
+        internal partial struct CzState
         {
             internal static void CzTintGlass(GameObject root, string name, float r, float g, float b, float a)
             {

@@ -37,10 +37,10 @@ namespace CozyRoom
         {
             // A due time of zero means no checkpoint is pending; it is cleared before saving so a
             // failing save is not retried every frame.
-            if (e.cs.czCheckpointDue > 0f && Time.unscaledTime >= e.cs.czCheckpointDue)
+            if (CozyRoomRuntime.CzState.czCheckpointDue > 0f && Time.unscaledTime >= CozyRoomRuntime.CzState.czCheckpointDue)
             {
-                e.cs.czCheckpointDue = 0f;
-                e.cs.CzCheckpointNow();
+                CozyRoomRuntime.CzState.czCheckpointDue = 0f;
+                CozyRoomRuntime.CzState.CzCheckpointNow();
             }
             CozyComputerManager.UpdateComputerSpawn();
             CozyMultiplayer122.Tick();
@@ -51,10 +51,10 @@ namespace CozyRoom
         {
             // A pending checkpoint is written at quit so changes made inside the delay window are
             // kept.
-            if (e.cs.czCheckpointDue > 0f)
+            if (CozyRoomRuntime.CzState.czCheckpointDue > 0f)
             {
-                e.cs.czCheckpointDue = 0f;
-                e.cs.CzCheckpointNow();
+                CozyRoomRuntime.CzState.czCheckpointDue = 0f;
+                CozyRoomRuntime.CzState.CzCheckpointNow();
             }
             CozyComputerManager.FlushFurnitureState();
         }
@@ -96,11 +96,11 @@ namespace CozyRoom
             {
                 // The flag is raised only for the duration of the flushes so code they call can
                 // tell a vanilla save is in progress.
-                e.cs.czVanillaSaveOpen = true;
+                CozyRoomRuntime.CzState.czVanillaSaveOpen = true;
                 CozyComputerManager.FlushFurnitureState();
                 CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
                 CozyNativeFurnitureBridge.NativeSpecialFurniture.Flush();
-                e.cs.czVanillaSaveOpen = false;
+                CozyRoomRuntime.CzState.czVanillaSaveOpen = false;
             }
         }
 
@@ -110,11 +110,11 @@ namespace CozyRoom
             [HarmonyPostfix]
             static void AfterVanillaSave()
             {
-                e.cs.czVanillaSaveOpen = true;
+                CozyRoomRuntime.CzState.czVanillaSaveOpen = true;
                 CozyComputerManager.FlushFurnitureState();
                 CozyNativeFurnitureBridge.NativeMallDelivery.Flush();
                 CozyNativeFurnitureBridge.NativeSpecialFurniture.Flush();
-                e.cs.czVanillaSaveOpen = false;
+                CozyRoomRuntime.CzState.czVanillaSaveOpen = false;
             }
         }
 

@@ -155,7 +155,7 @@ namespace CozyRoom
             if (string.IsNullOrEmpty(bathWall) || !bathWall.StartsWith("bath_wall_", StringComparison.Ordinal)) bathWall = "";
             Color tileColor = string.IsNullOrEmpty(bathWall) ? new Color(.70f, .85f, .97f) : GetProductColor(bathWall, false);
             mats[BathroomLowerBin] = CozyRoomManager.CreateHDRPMaterial(tileColor, bathroomTilePattern, new Vector2(8f,4f), .025f);
-            e.cs.CzTexturePalette(mats,false,isCeiling);
+            CozyRoomRuntime.CzState.CzTexturePalette(mats,false,isCeiling);
             return mats;
         }
 
@@ -279,11 +279,11 @@ namespace CozyRoom
                 // segmented surfaces apart.
                 mesh.subMeshCount = tris.Length;
                 for (int i = 0; i < tris.Length; i++) mesh.SetTriangles(tris[i],i);
-                mesh.RecalculateNormals(); mesh.RecalculateBounds(); e.cs.CzPlanarUV1(mesh, filter.transform, activeRoot.transform, false);
+                mesh.RecalculateNormals(); mesh.RecalculateBounds(); CozyRoomRuntime.CzState.CzPlanarUV1(mesh, filter.transform, activeRoot.transform, false);
                 // Slot 0 of the original renderer becomes the base material. Renderers with no
                 // material get plain white.
                 var original = rend.sharedMaterials.Length > 0 ? rend.sharedMaterials[0] : CozyRoomManager.CreateHDRPMaterial(Color.white);
-                filter.sharedMesh = mesh; e.cs.CzSetThemedMats(rend, MakePalette(original, isCeiling));
+                filter.sharedMesh = mesh; CozyRoomRuntime.CzState.CzSetThemedMats(rend, MakePalette(original, isCeiling));
             }
         }
         public static void ApplyWallpaper(string roomId, string productId)
@@ -307,7 +307,7 @@ namespace CozyRoom
                 // materials. Others are skipped so their material arrays are not replaced.
                 // current[0] is the original material kept in slot 0.
                 if (current.Length != RoomIds.Length + 2) continue;
-                e.cs.CzSetThemedMats(renderer,MakePalette(current[0],ceilings.Contains(wall)));
+                CozyRoomRuntime.CzState.CzSetThemedMats(renderer,MakePalette(current[0],ceilings.Contains(wall)));
             }
         }
 
@@ -397,7 +397,7 @@ namespace CozyRoom
             mesh.SetVertices(newVerts);
             mesh.SetUVs(0,newUVs); mesh.subMeshCount = tris.Length;
             for (int i = 0; i < tris.Length; i++) mesh.SetTriangles(tris[i],i);
-            mesh.RecalculateNormals(); mesh.RecalculateBounds(); e.cs.CzPlanarUV1(mesh, mf.transform, activeRoot.transform, true);
+            mesh.RecalculateNormals(); mesh.RecalculateBounds(); CozyRoomRuntime.CzState.CzPlanarUV1(mesh, mf.transform, activeRoot.transform, true);
             mf.sharedMesh = mesh;
         }
 
@@ -416,7 +416,7 @@ namespace CozyRoom
                 // tile texture repeated 6 by 5. An empty choice keeps the original.
                 mats[i + 1] = string.IsNullOrEmpty(id) ? original : (i == 6 ? CozyRoomManager.CreateLoftFloorMaterial(GetProductColor(id, true)) : (i == 1 ? CozyRoomManager.CreateHDRPMaterial(GetProductColor(id, true),tile,new Vector2(6f,5f),.02f) : CozyRoomManager.CreateHDRPMaterial(GetProductColor(id, true))));
             }
-            e.cs.CzTexturePalette(mats,true,false);
+            CozyRoomRuntime.CzState.CzTexturePalette(mats,true,false);
             return mats;
         }
 
@@ -426,7 +426,7 @@ namespace CozyRoom
             {
                 if (surface == null) continue;
                 var rend = surface.GetComponent<MeshRenderer>(); Material original;
-                if (rend != null && floorBaseMaterials.TryGetValue(rend,out original)) e.cs.CzSetThemedMats(rend,MakeFloorPalette(original));
+                if (rend != null && floorBaseMaterials.TryGetValue(rend,out original)) CozyRoomRuntime.CzState.CzSetThemedMats(rend,MakeFloorPalette(original));
             }
             if (activeRoot == null) return;
             // Stair treads are set back to the materials captured when they were registered, so

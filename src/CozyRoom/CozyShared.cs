@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using UnityEngine;
 using CozyRoom;
-    internal sealed partial class e
+    internal sealed partial class CozyRoomRuntime
     {
-        internal partial struct cs
+        internal partial struct CzState
         {
             /// <summary>
             /// Display name for the shop. Returns null for every id not listed, including null

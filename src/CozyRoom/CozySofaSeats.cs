@@ -337,7 +337,7 @@ namespace CozyRoom
                     // player's own seat never shows as taken to them.
                     bool taken = IsOccupied(point, LocalPlayer);
                     trigger.interactable = !taken && (mover == null || !mover.isBeingMoved);
-                    trigger.hoverTip = taken ? "사용 중인 좌석" : e.cs.CzSeatTip(point, count);
+                    trigger.hoverTip = taken ? "사용 중인 좌석" : CozyRoomRuntime.CzState.CzSeatTip(point, count);
                 }
             }
         }
@@ -378,7 +378,7 @@ namespace CozyRoom
                 orbitCamera.cullingMask |= 1 << thirdPersonModel.gameObject.layer;
                 // The leg layer is removed from the orbit camera's mask, and the body's own layer
                 // is added, so the full model shows.
-                orbitCamera.cullingMask = e.cs.CzMaskWithoutVisor(orbitCamera.cullingMask & ~(1 << LegLayer), p);
+                orbitCamera.cullingMask = CozyRoomRuntime.CzState.CzMaskWithoutVisor(orbitCamera.cullingMask & ~(1 << LegLayer), p);
 
                 orbitYaw = p.transform.eulerAngles.y;
                 orbitPitch = 16f;

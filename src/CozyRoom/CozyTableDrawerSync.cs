@@ -103,7 +103,7 @@ namespace CozyRoom
             {
                 ulong id = root.NetworkObjectId;
                 writer.WriteValueSafe(ref id);
-                int order = e.cs.CzDrawerOrd(drawer);
+                int order = CozyRoomRuntime.CzState.CzDrawerOrd(drawer);
                 writer.WriteValueSafe(ref order);
                 Vector3 position = player.transform.position;
                 writer.WriteValueSafe(ref position.x);
@@ -179,7 +179,7 @@ namespace CozyRoom
             {
                 ulong id = root.NetworkObjectId;
                 writer.WriteValueSafe(ref id);
-                int order = e.cs.CzDrawerOrd(drawer);
+                int order = CozyRoomRuntime.CzState.CzDrawerOrd(drawer);
                 writer.WriteValueSafe(ref order);
                 // Sent as an absolute flag rather than a toggle, so a repeated or snapshot message
                 // cannot flip a drawer twice.

@@ -23,14 +23,14 @@ namespace CozyRoom
         public static bool IsTable(string id)
         {
             // Ids are canonicalised first, so lookups use the canonical form.
-            id = e.cs.CzExtraCanonicalId(id);
+            id = CozyRoomRuntime.CzState.CzExtraCanonicalId(id);
             return !string.IsNullOrEmpty(id) && Ids.Contains(id);
         }
 
         public static void Attach(GameObject modelRoot, string id, Bounds originalMeshBounds,
             BoxCollider originalBodyCollider)
         {
-            id = e.cs.CzExtraCanonicalId(id);
+            id = CozyRoomRuntime.CzState.CzExtraCanonicalId(id);
             if (modelRoot == null || !IsTable(id)) return;
             float cx = originalMeshBounds.center.x;
             float cz = originalMeshBounds.center.z;

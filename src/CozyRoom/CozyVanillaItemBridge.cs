@@ -197,7 +197,7 @@ namespace CozyRoom
             }
             string source = Path.Combine(Application.persistentDataPath, slot);
             if (!registerIfMissing || !File.Exists(source)) return null;
-            string dir = Path.Combine(e.cs.CzMall_cd_root(), "Saves", "VanillaBackups");
+            string dir = Path.Combine(CozyRoomRuntime.CzState.CzMall_cd_root(), "Saves", "VanillaBackups");
             Directory.CreateDirectory(dir);
             string backup = Path.Combine(dir,
                 slot + "_" + DateTime.UtcNow.ToString("yyyyMMdd_HHmmss_fff") + "_itembridge.bak");
@@ -220,7 +220,7 @@ namespace CozyRoom
         {
             foreach (char c in Path.GetInvalidFileNameChars())
                 slot = slot.Replace(c, '_');
-            return Path.Combine(e.cs.CzMall_cd_root(), "Saves",
+            return Path.Combine(CozyRoomRuntime.CzState.CzMall_cd_root(), "Saves",
                 "RoomItemPositions2491", slot + ".dat");
         }
 

@@ -159,7 +159,7 @@ namespace CozyRoom
             if (dist > 6.0f) return false;
 
             Ray ray = new Ray(player.gameplayCamera.transform.position, player.gameplayCamera.transform.forward);
-            RaycastHit[] hits = e.cs.CzRayAllShared(ray, 6.0f, ~0, QueryTriggerInteraction.Collide);
+            RaycastHit[] hits = CozyRoomRuntime.CzState.CzRayAllShared(ray, 6.0f, ~0, QueryTriggerInteraction.Collide);
             foreach (var hit in hits)
             {
                 if (hit.transform == transform || hit.transform.IsChildOf(transform))

@@ -82,7 +82,7 @@ namespace CozyRoom
             {
                 RegisterTrigger(foundTrigger);
             }
-            e.cs.CzRebindDoorTriggers(this);
+            CozyRoomRuntime.CzState.CzRebindDoorTriggers(this);
         }
         public void RegisterTrigger(InteractTrigger trig)
         {
@@ -113,9 +113,9 @@ namespace CozyRoom
 
         void Update()
         {
-            e.cs.CzDoorLetItemsThrough(this, interactionCollider);
+            CozyRoomRuntime.CzState.CzDoorLetItemsThrough(this, interactionCollider);
             // When the fridge gate handles this frame, the held-item rule below is skipped.
-            if (e.cs.CzLcFridgeGate(this, trigger, interactionCollider)) return;
+            if (CozyRoomRuntime.CzState.CzLcFridgeGate(this, trigger, interactionCollider)) return;
             if (!hideOpenTriggerWhileHoldingItem || trigger == null) return;
             PlayerControllerB localPlayer = GameNetworkManager.Instance == null ? null : GameNetworkManager.Instance.localPlayerController;
             bool holdsItem = localPlayer != null && localPlayer.currentlyHeldObjectServer != null;
@@ -128,13 +128,13 @@ namespace CozyRoom
 
         public void ToggleDrawer()
         {
-            e.cs.CzKcLimitDoor(this);
-            e.cs.CzLcDoorStop(this);
-            e.cs.CzFxPrep(this);
+            CozyRoomRuntime.CzState.CzKcLimitDoor(this);
+            CozyRoomRuntime.CzState.CzLcDoorStop(this);
+            CozyRoomRuntime.CzState.CzFxPrep(this);
             if (drawerName == "욕조 물" || drawerName == "세면대 물")
             {
-                openSound = e.cs.CzWaterClip(drawerName, 0);
-                closeSound = e.cs.CzWaterClip(drawerName, 1);
+                openSound = CozyRoomRuntime.CzState.CzWaterClip(drawerName, 0);
+                closeSound = CozyRoomRuntime.CzState.CzWaterClip(drawerName, 1);
                 // Water runs longer than a drawer slides: the tub takes 6 s to turn off and 7.5 s
                 // to turn on, the sink 3 s and 4 s. isOpen still holds the old state here, before
                 // the flip below.
@@ -192,10 +192,10 @@ namespace CozyRoom
             {
                 // Both branches use the short name, so the tip reads "[E] <name> 닫기" when open and
                 // "[E] <name> 열기" when closed.
-                trigger.hoverTip = isOpen ? "[E] " + e.cs.CzDrawerShortName(drawerName) + " 닫기" : "[E] " + e.cs.CzDrawerShortName(drawerName) + " 열기";
-                e.cs.CzWaterTip(this, trigger);
+                trigger.hoverTip = isOpen ? "[E] " + CozyRoomRuntime.CzState.CzDrawerShortName(drawerName) + " 닫기" : "[E] " + CozyRoomRuntime.CzState.CzDrawerShortName(drawerName) + " 열기";
+                CozyRoomRuntime.CzState.CzWaterTip(this, trigger);
             }
-            e.cs.CzCopyPanelTip(this, trigger);
+            CozyRoomRuntime.CzState.CzCopyPanelTip(this, trigger);
         }
     }
 
@@ -266,20 +266,20 @@ namespace CozyRoom
                     Restore();
                 inRoom = false;
                 nextScan = 0f;
-                e.cs.czIsoPhase = 0;
+                CozyRoomRuntime.CzState.czIsoPhase = 0;
                 return;
             }
             inRoom = true;
             // The scan runs in phases over several frames: audio, then directional lights, then
             // weather particles, each in one frame. A new cycle starts at most every 15 s of
             // unscaled time.
-            if (e.cs.czIsoPhase == 0)
+            if (CozyRoomRuntime.CzState.czIsoPhase == 0)
             {
                 if (Time.unscaledTime < nextScan) return;
                 nextScan = Time.unscaledTime + 15f;
-                e.cs.czIsoPhase = 1;
+                CozyRoomRuntime.CzState.czIsoPhase = 1;
             }
-            if (e.cs.czIsoPhase == 1)
+            if (CozyRoomRuntime.CzState.czIsoPhase == 1)
             {
                 foreach (AudioSource source in FindObjectsOfType<AudioSource>())
                 {
@@ -300,9 +300,9 @@ namespace CozyRoom
                     if (!previousAudioMute.ContainsKey(source)) previousAudioMute[source] = source.mute;
                     source.mute = true;
                 }
-                e.cs.czIsoPhase = 2; return;
+                CozyRoomRuntime.CzState.czIsoPhase = 2; return;
             }
-            if (e.cs.czIsoPhase == 2)
+            if (CozyRoomRuntime.CzState.czIsoPhase == 2)
             {
                 GameObject room = CozyRoomPlugin.ActiveRoomInstance;
                 foreach (Light light in FindObjectsOfType<Light>())
@@ -314,7 +314,7 @@ namespace CozyRoom
                     if (!previousExteriorDirectional.ContainsKey(light)) previousExteriorDirectional[light] = light.enabled;
                     light.enabled = false;
                 }
-                e.cs.czIsoPhase = 3; return;
+                CozyRoomRuntime.CzState.czIsoPhase = 3; return;
             }
             foreach (ParticleSystemRenderer renderer in FindObjectsOfType<ParticleSystemRenderer>())
             {
@@ -328,7 +328,7 @@ namespace CozyRoom
                 renderer.enabled = false;
             }
             // Back to phase 0, which waits for nextScan before the next cycle.
-            e.cs.czIsoPhase = 0;
+            CozyRoomRuntime.CzState.czIsoPhase = 0;
         }
 
         void Restore()
@@ -411,7 +411,7 @@ namespace CozyRoom
             // glyph.
             if (korean == null || CountKoreanGlyphs(korean) == 0)
             {
-                korean = e.cs.CzFontFind(this);
+                korean = CozyRoomRuntime.CzState.CzFontFind(this);
                 if (korean == null)
                 {
                     // The warning is logged once, not every half second while waiting.

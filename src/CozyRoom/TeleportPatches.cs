@@ -216,7 +216,7 @@ namespace CozyRoom
 
         public static void BuildShipCuteDoorVisual(GameObject doorRoot)
         {
-            e.cs.CzEntryDoorBuild(doorRoot);
+            CozyRoomRuntime.CzState.CzEntryDoorBuild(doorRoot);
         }
 
         // ==========================================

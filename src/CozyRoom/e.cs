@@ -8,9 +8,9 @@ using Unity.Netcode;
 using Object = UnityEngine.Object;
 using CozyRoom;
 
-internal sealed partial class e
+internal sealed partial class CozyRoomRuntime
 {
-	internal partial struct cs
+	internal partial struct CzState
 	{
 		public static void CzBuildKitchenCabinetV8(GameObject room)
 		{
