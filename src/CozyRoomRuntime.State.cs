@@ -2,20 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using GameNetcodeStuff;
 using UnityEngine;
 
 internal sealed partial class CozyRoomRuntime
 {
-    [StructLayout(LayoutKind.Explicit, Pack = 1, Size = 13056)]
     internal partial struct CzState
     {
-        /// <summary>
-        /// All members of cs are static, so none of them take space in the 13056-byte explicit
-        /// layout. They are process-wide, shared by every instance, and persist across rounds until
-        /// reset.
-        /// </summary>
+        // All members are static: process-wide, and they persist across rounds until reset.
         internal static float czCheckpointDue;
         /// <summary>
         /// Filled lazily by CzFindSpecials. Set it to null to force a rescan.
