@@ -7,8 +7,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
-#pragma warning disable 0169, 0219, 0414, 0612, 1998, 8600, 8601, 8602, 8603, 8618, 8625, 8629, 8670, 9113
-
 internal sealed partial class CozyRoomRuntime
 {
 	internal partial struct CzState
