@@ -13,7 +13,7 @@ internal sealed partial class CozyRoomRuntime
 	{
 		public static Transform CzCabRoot(GameObject root)
 		{
-			if ((Object)(object)czCabParent == (Object)null)
+			if (czCabParent == null)
 			{
 				return root.transform;
 			}
@@ -30,10 +30,10 @@ internal sealed partial class CozyRoomRuntime
 		public static void CzGlassPart(GameObject root, string name)
 		{
 			Transform val = root.transform.Find(name);
-			if (!((Object)(object)val == (Object)null))
+			if (val != null)
 			{
 				Renderer component = ((Component)val).GetComponent<Renderer>();
-				if (!((Object)(object)component == (Object)null))
+				if (component != null)
 				{
 					CzGlassFix(component.material);
 				}
@@ -46,7 +46,7 @@ internal sealed partial class CozyRoomRuntime
 		/// </summary>
 		public static void CzGlassFix(Material m)
 		{
-			if ((Object)(object)m == (Object)null)
+			if (m == null)
 			{
 				return;
 			}
@@ -81,9 +81,9 @@ internal sealed partial class CozyRoomRuntime
 			CzTubIgnore(d);
 			// Fill level 0..1 is the water's lift between its closed and open heights. The open
 			// and closed heights must differ or this divides by zero.
-			float num = Mathf.Clamp01((((Component)d).transform.localPosition.y - d.closedLocalPos.y) / (d.openLocalPos.y - d.closedLocalPos.y));
-			((Component)d).transform.localScale = new Vector3(num + 0.0001f, 1f, num + 0.0001f);
-			Transform val = ((Component)d).transform.Find("Water_Water_0");
+			float num = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) / (d.openLocalPos.y - d.closedLocalPos.y));
+			d.transform.localScale = new Vector3(num + 0.0001f, 1f, num + 0.0001f);
+			Transform val = d.transform.Find("Water_Water_0");
 			if ((Object)(object)((val != null) ? ((Component)val).GetComponent<Renderer>() : null) != (Object)null)
 			{
 				((Renderer)((Component)val).GetComponent<Renderer>()).enabled = num > 0.02f;
@@ -91,7 +91,7 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzMirrorTick(CozyRoom.CozyInteractiveDrawer d)
 		{
-			object parent = ((Component)d).transform.parent;
+			object parent = d.transform.parent;
 			if (parent == null)
 			{
 				return;
@@ -100,7 +100,7 @@ internal sealed partial class CozyRoomRuntime
 			object obj = val.Find("LCMirrorCam");
 			if ((Object)(object)obj == (Object)null)
 			{
-				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] first tick: making camera (front view)");
+				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] first tick: making camera (front view)");
 				GameObject val2 = new GameObject("LCMirrorCam");
 				val2.transform.SetParent(val, false);
 				// Mirror camera setup stores its config in the drawer's fields: closedLocalPos and
@@ -135,15 +135,15 @@ internal sealed partial class CozyRoomRuntime
 						material.SetFloat("_CullModeForward", 2f);
 						material.DisableKeyword("_DOUBLESIDED_ON");
 						CozyRoom.CozyRoomPlugin.Log.LogInfo((object)material.shader);
-						CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] mirror camera + render texture ready");
+						CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] mirror camera + render texture ready");
 						return;
 					}
 				}
-				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] Mirror_Mirror_0 renderer NOT found");
+				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] Mirror_Mirror_0 renderer NOT found");
 				return;
 			}
 			Camera component = ((Component)(Transform)obj).GetComponent<Camera>();
-			if ((Object)(object)component != (Object)null)
+			if (component != null)
 			{
 				object obj3 = GameNetworkManager.Instance;
 				if (obj3 != null)
@@ -168,7 +168,7 @@ internal sealed partial class CozyRoomRuntime
 							{
 								if (((Behaviour)component).enabled)
 								{
-									CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] camera OFF (far)");
+									CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] camera OFF (far)");
 									((Behaviour)component).enabled = false;
 								}
 							}
@@ -362,7 +362,7 @@ internal sealed partial class CozyRoomRuntime
 				val5.SetValue((object)val2, obj4);
 				val4.SetValue((object)val2, obj3);
 				type2.GetField("customRenderingSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(val2, true);
-				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)"[LCMirror] HDRP mirror camera: persistent history + light frame settings");
+				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] HDRP mirror camera: persistent history + light frame settings");
 			}
 			catch (Exception ex)
 			{
@@ -458,7 +458,7 @@ internal sealed partial class CozyRoomRuntime
 		{
 			// Normalised open amount: any rise above the closed height is scaled by 1000 and
 			// clamped, so a lift of 0.001 units or more already reads as fully open (1.0).
-			float num = Mathf.Clamp01((((Component)d).transform.localPosition.y - d.closedLocalPos.y) * 1000f);
+			float num = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) * 1000f);
 			int num2 = -1;
 			int num3;
 			int num4;
@@ -534,10 +534,10 @@ internal sealed partial class CozyRoomRuntime
 				}
 			}
 			int num9 = 0;
-			for (int j = 0; j < ((Component)d).transform.childCount; j++)
+			for (int j = 0; j < d.transform.childCount; j++)
 			{
-				Renderer component = ((Component)((Component)((Component)d).transform.GetChild(j)).GetComponent<Transform>()).GetComponent<Renderer>();
-				if (!((Object)(object)component == (Object)null))
+				Renderer component = ((Component)((Component)d.transform.GetChild(j)).GetComponent<Transform>()).GetComponent<Renderer>();
+				if (component != null)
 				{
 					((Renderer)component).enabled = ((num9 < num3 * num4) ? ((int)((uint)num9 / (uint)num3) == num2) : (num5 != 0));
 					num9++;
@@ -567,7 +567,7 @@ internal sealed partial class CozyRoomRuntime
 				if (obj != null)
 				{
 					object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
-					if (localPlayerController != null && ((GameNetcodeStuff.PlayerControllerB)localPlayerController).inSpecialInteractAnimation && Vector3.Distance(((Component)localPlayerController).transform.position, ((Component)d).transform.position) <= 3.2f)
+					if (localPlayerController != null && ((GameNetcodeStuff.PlayerControllerB)localPlayerController).inSpecialInteractAnimation && Vector3.Distance(((Component)localPlayerController).transform.position, d.transform.position) <= 3.2f)
 					{
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).clampLooking = true;
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).minVerticalClamp = 75f;
@@ -612,7 +612,7 @@ internal sealed partial class CozyRoomRuntime
 			}
 			else if (drawerName == "새 냉장고 야채칸")
 			{
-				CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = ((Component)d).transform.parent?.Find("CozyHingedDoor_새 냉장고 아랫문")?.GetComponent<CozyRoom.CozyInteractiveDrawer>();
+				CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = d.transform.parent?.Find("CozyHingedDoor_새 냉장고 아랫문")?.GetComponent<CozyRoom.CozyInteractiveDrawer>();
 				// The crisper drawer is locked while the lower fridge door is missing or open, or
 				// while the drawer itself is open.
 				if ((object)cozyInteractiveDrawer == null || cozyInteractiveDrawer.isOpen || d.isOpen)
@@ -626,11 +626,11 @@ internal sealed partial class CozyRoomRuntime
 			}
 			// Returning true after disabling the trigger and collider blocks interaction with this
 			// part.
-			if ((Object)(object)t != (Object)null)
+			if (t != null)
 			{
 				t.interactable = false;
 			}
-			if ((Object)(object)c != (Object)null)
+			if (c != null)
 			{
 				((Collider)c).enabled = false;
 			}
@@ -669,7 +669,7 @@ internal sealed partial class CozyRoomRuntime
 		{
 			if (d.drawerName == "새 냉장고 아랫문")
 			{
-				object parent = ((Component)d).transform.parent;
+				object parent = d.transform.parent;
 				Transform val = (Transform)((parent is Transform) ? parent : null);
 				if (val != null)
 				{
@@ -780,7 +780,7 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzWaterTip(CozyRoom.CozyInteractiveDrawer d, InteractTrigger t)
 		{
-			if ((Object)(object)t == (Object)null)
+			if (t == null)
 			{
 				return;
 			}
@@ -889,7 +889,7 @@ internal sealed partial class CozyRoomRuntime
 			{
 				val.localPosition = new Vector3(cx, cy, cz);
 				BoxCollider component = ((Component)val).GetComponent<BoxCollider>();
-				if ((Object)(object)component != (Object)null)
+				if (component != null)
 				{
 					component.center = new Vector3(0f, 0f, 0f);
 					component.size = new Vector3(sx, sy, sz);
@@ -901,13 +901,13 @@ internal sealed partial class CozyRoomRuntime
 			for (int i = 0; i < root.transform.childCount; i++)
 			{
 				Transform child = root.transform.GetChild(i);
-				if (!((Object)child).name.StartsWith(prefix, StringComparison.Ordinal))
+				if (!child.name.StartsWith(prefix, StringComparison.Ordinal))
 				{
 					continue;
 				}
 				Renderer component = ((Component)child).GetComponent<Renderer>();
 				Material val;
-				if ((Object)(object)component != (Object)null && (Object)(object)(val = ((Renderer)component).sharedMaterial) != (Object)null)
+				if (component != null && (Object)(object)(val = ((Renderer)component).sharedMaterial) != (Object)null)
 				{
 					if (transparent != 0)
 					{
@@ -926,12 +926,12 @@ internal sealed partial class CozyRoomRuntime
 		public static void CzKcDrop(GameObject group, string label, float py, float deg)
 		{
 			Transform val = group.transform.Find("CozyHingedDoor_" + label);
-			if ((Object)(object)val == (Object)null)
+			if (val == null)
 			{
 				return;
 			}
 			CozyRoom.CozyInteractiveDrawer component = ((Component)val).GetComponent<CozyRoom.CozyInteractiveDrawer>();
-			if ((Object)(object)component == (Object)null)
+			if (component == null)
 			{
 				return;
 			}

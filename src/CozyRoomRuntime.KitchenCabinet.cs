@@ -19,7 +19,7 @@ internal sealed partial class CozyRoomRuntime
 				// Clearing the cached JSON forces the first save after a rebuild to write the file
 				// even if its content matches the previous session.
 				czKcLastJson = null;
-				if ((Object)room == (Object)null)
+				if (room == null)
 				{
 					return;
 				}
@@ -27,7 +27,7 @@ internal sealed partial class CozyRoomRuntime
 				CozyImportedFurniture.Model doorModel = CozyImportedFurniture.LoadModel("KitchenLWhiteDoors");
 				if (model == null || doorModel == null)
 				{
-					CozyRoomPlugin.Log?.LogWarning((object)"[KitchenCabinet] Assets/Desks/CozyKitchenLWhite*.cwm1 missing; kitchen skipped.");
+					CozyRoomPlugin.Log?.LogWarning("[KitchenCabinet] Assets/Desks/CozyKitchenLWhite*.cwm1 missing; kitchen skipped.");
 					return;
 				}
 				GameObject cabinet = new GameObject("CozyKitchenCornerCabinet");
@@ -159,10 +159,10 @@ internal sealed partial class CozyRoomRuntime
 				czCabCap = 0;
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 오른쪽 서랍 (위)", Vector3.forward, 71, "KA_Drawer_B_02_Fronts_White_0", "KA_Drawer_B_02_Interior_White_1", "KA_Drawer_B_02_Brushed_Nickel_2");
 				Transform ovenRightTop = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (위)");
-				if ((Object)ovenRightTop != (Object)null)
+				if (ovenRightTop != null)
 				{
 					CozyInteractiveDrawer ovenRightTopDrawer = ((Component)ovenRightTop).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenRightTopDrawer != (Object)null)
+					if (ovenRightTopDrawer != null)
 					{
 						// The open position is set as an offset (0.4 forward) before CzKcRecenter
 						// runs, because recentering adds the pivot to it. For the top right oven
@@ -176,10 +176,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 오른쪽 서랍 (위)", 0.49896008f, 0.1265684f);
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 오른쪽 서랍 (가운데)", Vector3.forward, 72, "KA_Drawer_B_03_Fronts_White_0", "KA_Drawer_B_03_Interior_White_1", "KA_Drawer_B_03_Brushed_Nickel_2");
 				Transform ovenRightMiddle = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (가운데)");
-				if ((Object)ovenRightMiddle != (Object)null)
+				if (ovenRightMiddle != null)
 				{
 					CozyInteractiveDrawer ovenRightMiddleDrawer = ((Component)ovenRightMiddle).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenRightMiddleDrawer != (Object)null)
+					if (ovenRightMiddleDrawer != null)
 					{
 						ovenRightMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -188,10 +188,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 오른쪽 서랍 (가운데)", 0.49896008f, 0.21688421f);
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 오른쪽 서랍 (아래)", Vector3.forward, 73, "KA_Drawer_B_04_Fronts_White_0", "KA_Drawer_B_04_Interior_White_1", "KA_Drawer_B_04_Brushed_Nickel_2");
 				Transform ovenRightBottom = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (아래)");
-				if ((Object)ovenRightBottom != (Object)null)
+				if (ovenRightBottom != null)
 				{
 					CozyInteractiveDrawer ovenRightBottomDrawer = ((Component)ovenRightBottom).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenRightBottomDrawer != (Object)null)
+					if (ovenRightBottomDrawer != null)
 					{
 						ovenRightBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -200,10 +200,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 오른쪽 서랍 (아래)", 0.49896008f, 0.26614738f);
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 왼쪽 서랍 (위)", Vector3.forward, 74, "KA_Drawer_B_06_Fronts_White_0", "KA_Drawer_B_06_Interior_White_1", "KA_Drawer_B_06_Brushed_Nickel_2");
 				Transform ovenLeftTop = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (위)");
-				if ((Object)ovenLeftTop != (Object)null)
+				if (ovenLeftTop != null)
 				{
 					CozyInteractiveDrawer ovenLeftTopDrawer = ((Component)ovenLeftTop).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenLeftTopDrawer != (Object)null)
+					if (ovenLeftTopDrawer != null)
 					{
 						ovenLeftTopDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -212,10 +212,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 왼쪽 서랍 (위)", 0.4989599f, 0.1265684f);
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 왼쪽 서랍 (가운데)", Vector3.forward, 75, "KA_Drawer_B_07_Fronts_White_0", "KA_Drawer_B_07_Interior_White_1", "KA_Drawer_B_07_Brushed_Nickel_2");
 				Transform ovenLeftMiddle = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (가운데)");
-				if ((Object)ovenLeftMiddle != (Object)null)
+				if (ovenLeftMiddle != null)
 				{
 					CozyInteractiveDrawer ovenLeftMiddleDrawer = ((Component)ovenLeftMiddle).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenLeftMiddleDrawer != (Object)null)
+					if (ovenLeftMiddleDrawer != null)
 					{
 						ovenLeftMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -224,10 +224,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 왼쪽 서랍 (가운데)", 0.4989599f, 0.21688421f);
 				CozyDrawerSetup.AttachSlidingFromNames(legA, "오븐 왼쪽 서랍 (아래)", Vector3.forward, 76, "KA_Drawer_B_08_Fronts_White_0", "KA_Drawer_B_08_Interior_White_1", "KA_Drawer_B_08_Brushed_Nickel_2");
 				Transform ovenLeftBottom = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (아래)");
-				if ((Object)ovenLeftBottom != (Object)null)
+				if (ovenLeftBottom != null)
 				{
 					CozyInteractiveDrawer ovenLeftBottomDrawer = ((Component)ovenLeftBottom).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)ovenLeftBottomDrawer != (Object)null)
+					if (ovenLeftBottomDrawer != null)
 					{
 						ovenLeftBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -236,10 +236,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legA, "오븐 왼쪽 서랍 (아래)", 0.4989599f, 0.26614738f);
 				CozyDrawerSetup.AttachSlidingFromNames(legB, "식기세척기 옆 서랍 (위)", Vector3.forward, 77, "KB_Drawer_L_01_Fronts_White_0", "KB_Drawer_L_01_Interior_White_1", "KB_Drawer_L_01_Brushed_Nickel_2");
 				Transform dishSideTop = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (위)");
-				if ((Object)dishSideTop != (Object)null)
+				if (dishSideTop != null)
 				{
 					CozyInteractiveDrawer dishSideTopDrawer = ((Component)dishSideTop).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)dishSideTopDrawer != (Object)null)
+					if (dishSideTopDrawer != null)
 					{
 						dishSideTopDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -248,10 +248,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legB, "식기세척기 옆 서랍 (위)", 0.49896008f, 0.1265684f);
 				CozyDrawerSetup.AttachSlidingFromNames(legB, "식기세척기 옆 서랍 (가운데)", Vector3.forward, 78, "KB_Drawer_L_02_Fronts_White_0", "KB_Drawer_L_02_Interior_White_1", "KB_Drawer_L_02_Brushed_Nickel_2");
 				Transform dishSideMiddle = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (가운데)");
-				if ((Object)dishSideMiddle != (Object)null)
+				if (dishSideMiddle != null)
 				{
 					CozyInteractiveDrawer dishSideMiddleDrawer = ((Component)dishSideMiddle).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)dishSideMiddleDrawer != (Object)null)
+					if (dishSideMiddleDrawer != null)
 					{
 						dishSideMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -260,10 +260,10 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legB, "식기세척기 옆 서랍 (가운데)", 0.49896008f, 0.21688421f);
 				CozyDrawerSetup.AttachSlidingFromNames(legB, "식기세척기 옆 서랍 (아래)", Vector3.forward, 79, "KB_Drawer_L_03_Fronts_White_0", "KB_Drawer_L_03_Interior_White_1", "KB_Drawer_L_03_Brushed_Nickel_2");
 				Transform dishSideBottom = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (아래)");
-				if ((Object)dishSideBottom != (Object)null)
+				if (dishSideBottom != null)
 				{
 					CozyInteractiveDrawer dishSideBottomDrawer = ((Component)dishSideBottom).GetComponent<CozyInteractiveDrawer>();
-					if ((Object)dishSideBottomDrawer != (Object)null)
+					if (dishSideBottomDrawer != null)
 					{
 						dishSideBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
 					}
@@ -279,7 +279,7 @@ internal sealed partial class CozyRoomRuntime
 				}
 				// Stored items are restored only on the server. Clients build the same cabinet
 				// with empty compartments and receive item state elsewhere.
-				if ((Object)NetworkManager.Singleton != (Object)null && NetworkManager.Singleton.IsServer)
+				if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer)
 				{
 					string savePath = CzKcPath();
 					if (File.Exists(savePath))
@@ -293,7 +293,7 @@ internal sealed partial class CozyRoomRuntime
 						}
 					}
 				}
-				CozyRoomPlugin.Log?.LogInfo((object)"[KitchenCabinet] v48 LC white L-kitchen installed (7 doors, oven, dishwasher, 9 drawers, 25 storages).");
+				CozyRoomPlugin.Log?.LogInfo("[KitchenCabinet] v48 LC white L-kitchen installed (7 doors, oven, dishwasher, 9 drawers, 25 storages).");
 			}
 			catch (Exception ex)
 			{
@@ -313,10 +313,10 @@ internal sealed partial class CozyRoomRuntime
 			}
 			try
 			{
-				if (!((Object)NetworkManager.Singleton == (Object)null) && NetworkManager.Singleton.IsServer && !((Object)CozyRoomPlugin.ActiveRoomInstance == (Object)null))
+				if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer && CozyRoomPlugin.ActiveRoomInstance != null)
 				{
 					Transform cabinetTransform = CozyRoomPlugin.ActiveRoomInstance.transform.Find("CozyKitchenCornerCabinet");
-					if ((Object)cabinetTransform == (Object)null)
+					if (cabinetTransform == null)
 					{
 						return;
 					}
@@ -325,7 +325,7 @@ internal sealed partial class CozyRoomRuntime
 					// Saving waits until a pending restore reports completed. Otherwise the
 					// restore's items would still be missing from the compartments and a save
 					// would write a partial list over the file.
-					if (!((Object)restore != (Object)null) || restore.completed)
+					if (restore == null || restore.completed)
 					{
 						List<CozyStoredItemRecord> records = new List<CozyStoredItemRecord>();
 						CozyCabinetStorageSide[] storageSides = cabinet.GetComponentsInChildren<CozyCabinetStorageSide>(true);
@@ -379,7 +379,7 @@ internal sealed partial class CozyRoomRuntime
 		public static void CzKcRecenter(GameObject group, string name, float px, float py, float pz)
 		{
 			Transform drawerTransform = group.transform.Find("CozyDrawer_" + name);
-			if (!((Object)drawerTransform == (Object)null))
+			if (drawerTransform != null)
 			{
 				Vector3 pivot = new Vector3(px, py, pz);
 				for (int i = 0; i < drawerTransform.childCount; i++)
@@ -391,7 +391,7 @@ internal sealed partial class CozyRoomRuntime
 				// GetComponentInParent also checks the drawer's own object first, so a component
 				// on the drawer itself is found.
 				CozyInteractiveDrawer drawer = ((Component)drawerTransform).GetComponentInParent<CozyInteractiveDrawer>();
-				if (!((Object)drawer == (Object)null))
+				if (drawer != null)
 				{
 					drawer.closedLocalPos = pivot;
 					drawer.openLocalPos += pivot;
@@ -410,7 +410,7 @@ internal sealed partial class CozyRoomRuntime
 		{
 			try
 			{
-				if ((Object)selected == (Object)null || !selected.AllowPlacementOnCounters || (Object)player == (Object)null || (Object)player.gameplayCamera == (Object)null)
+				if (selected == null || !selected.AllowPlacementOnCounters || player == null || player.gameplayCamera == null)
 				{
 					return;
 				}
@@ -425,7 +425,7 @@ internal sealed partial class CozyRoomRuntime
 				{
 					// Hits are skipped when they belong to the selected object, lie on layer 26 or
 					// sit under the player's own transform. The nearest remaining hit wins.
-					if (hits[i].collider != (Object)null && !NativePlacementAssist.IsSelected(hits[i].collider, selected) && ((Component)hits[i].collider).gameObject.layer != 26 && !((Component)hits[i].collider).transform.IsChildOf(((Component)player).transform) && hits[i].distance < nearestDistance)
+					if (hits[i].collider != null && !NativePlacementAssist.IsSelected(hits[i].collider, selected) && ((Component)hits[i].collider).gameObject.layer != 26 && !((Component)hits[i].collider).transform.IsChildOf(((Component)player).transform) && hits[i].distance < nearestDistance)
 					{
 						nearestDistance = hits[i].distance;
 						nearest = i;
@@ -515,7 +515,7 @@ internal sealed partial class CozyRoomRuntime
 		{
 			try
 			{
-				if ((Object)drawer == (Object)null || drawer.isOpen || !drawer.rotateOnHinge)
+				if (drawer == null || drawer.isOpen || !drawer.rotateOnHinge)
 				{
 					return;
 				}
@@ -536,10 +536,10 @@ internal sealed partial class CozyRoomRuntime
 					direction = 1f;
 				}
 				float otherAngle = 0f;
-				if ((Object)CozyRoomPlugin.ActiveRoomInstance != (Object)null)
+				if (CozyRoomPlugin.ActiveRoomInstance != null)
 				{
 					Transform cabinet = CozyRoomPlugin.ActiveRoomInstance.transform.Find("CozyKitchenCornerCabinet");
-					if ((Object)cabinet == (Object)null)
+					if (cabinet == null)
 					{
 						return;
 					}
