@@ -460,7 +460,7 @@ internal sealed partial class CozyRoomRuntime
                 // The style is sent as its index in CozyCatalog.AllItems. The receiver must have
                 // the same catalog in the same order. If the id is not in the catalog, nothing is
                 // sent.
-                CozyRoom.CozyMultiplayer122.SendState(net, peer, 7, (ulong)i, 0, 2, Vector3.zero);
+                CozyRoom.CozyMultiplayer.SendState(net, peer, 7, (ulong)i, 0, 2, Vector3.zero);
                 return;
             }
         }

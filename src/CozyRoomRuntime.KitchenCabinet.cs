@@ -12,7 +12,7 @@ internal sealed partial class CozyRoomRuntime
 {
 	internal partial struct CzState
 	{
-		public static void CzBuildKitchenCabinetV8(GameObject room)
+		public static void CzBuildKitchenCabinet(GameObject room)
 		{
 			try
 			{

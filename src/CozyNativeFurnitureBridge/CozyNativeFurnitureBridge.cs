@@ -14,7 +14,7 @@ using CozyRoom;
 namespace CozyNativeFurnitureBridge
 {
     [HarmonyPatch(typeof(StartOfRound), "LateUpdate")]
-    internal static class NativeBridgeGameFrame108
+    internal static class NativeBridgeGameFrame
     {
         private static bool logged;
 
@@ -30,8 +30,8 @@ namespace CozyNativeFurnitureBridge
             NativeMallDelivery.Tick();
             NativeSpecialFurniture.Tick();
             NativeBathWater.PollLocalInteraction();
-            CozyMultiplayer122.Tick();
-            CozyGuestInteraction123.LateTick();
+            CozyMultiplayer.Tick();
+            CozyGuestInteraction.LateTick();
             CozyTableDrawerSync.Tick();
             CozyShelfStorageSync.Tick();
         }

@@ -132,12 +132,12 @@ namespace CozyNativeFurnitureBridge
             if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening &&
                 !NetworkManager.Singleton.IsServer)
             {
-                NativeBathToiletSync135.RequestBathToggle(lookedAt, player.transform.position);
+                NativeBathToiletSync.RequestBathToggle(lookedAt, player.transform.position);
                 return;
             }
 
             lookedAt.HandleEPress();
-            NativeBathToiletSync135.BroadcastBathState(lookedAt);
+            NativeBathToiletSync.BroadcastBathState(lookedAt);
         }
 
         // 4-state cycle for every E press:
@@ -311,7 +311,7 @@ namespace CozyNativeFurnitureBridge
                 // While water moves, the host resends state every 0.85 s so clients correct drift.
                 // Pause and idle changes go out through the toggle path.
                 nextNetworkProgress = nowTime + 0.85f;
-                NativeBathToiletSync135.BroadcastBathState(this);
+                NativeBathToiletSync.BroadcastBathState(this);
             }
 
             if (!isPaused && Time.time > lastProgressLog + 4f && Mathf.Abs(targetLevel - waterLevel) > 0.005f)

@@ -31,10 +31,10 @@ internal static class NativeMallDelivery
     private static float nextUntrackedWarning;
     private static readonly HashSet<int> freshRemoved = new HashSet<int>();
     private const string VanillaEs3LedgerKey = "BelbeZa_NativeBridge_Furniture_0319";
-    private const string VanillaBinaryPrefix118 = "COZY_NATIVE_FURNITURE_BIN_118:";
+    private const string VanillaBinaryPrefix = "COZY_NATIVE_FURNITURE_BIN_118:";
     private const int RecoveryMagic = 0x435A4C31;
     private static string resetBlockedIdentity;
-    private static bool certifiedResetRepair138;
+    private static bool certifiedResetRepairActive;
 
     /// <summary>
     /// Everything is cleared when hosting stops or the NetworkManager instance changes, so the next
@@ -105,7 +105,7 @@ internal static class NativeMallDelivery
         foreach (var item in active) {
             var networkObject = item?.gameObject?.GetComponent<NetworkObject>();
             if (networkObject != null && networkObject.IsSpawned)
-                CozyRoom.CozyMultiplayer122.SendFurniturePoseTo(networkObject, peer);
+                CozyRoom.CozyMultiplayer.SendFurniturePoseTo(networkObject, peer);
         }
     }
 
@@ -257,7 +257,7 @@ internal static class NativeMallDelivery
                 return true;
             }
             active.Add(new Live { entry = data, gameObject = furniture });
-            CozyRoom.CozyMultiplayer122.BroadcastFurniturePose(furniture.GetComponent<NetworkObject>());
+            CozyRoom.CozyMultiplayer.BroadcastFurniturePose(furniture.GetComponent<NetworkObject>());
             __result = furniture;
             return false;
         }
@@ -1043,7 +1043,7 @@ internal static class NativeMallDelivery
             string path = ShadowLedgerPath(ledger.slot, ledger.identity);
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             var shadow = ReadLocalLedger(path, ledger.slot, ledger.identity);
-            if (!certifiedResetRepair138 && shadow != null && LedgerCount(shadow) > LedgerCount(ledger)) {
+            if (!certifiedResetRepairActive && shadow != null && LedgerCount(shadow) > LedgerCount(ledger)) {
                 if (plugin != null) plugin.LogSource.LogWarning("[SaveFix2499] Preserved richer shadow furniture ledger: " + path);
                 return;
             }
@@ -1062,10 +1062,10 @@ internal static class NativeMallDelivery
 
     /// <summary>
     /// Uses the same field order as the recovery journal, Base64-encoded behind a text prefix so it
-    /// can be stored as an ES3 string. DeserializeVanillaLedger118 must read the fields in exactly
+    /// can be stored as an ES3 string. DeserializeVanillaLedger must read the fields in exactly
     /// this order.
     /// </summary>
-    private static string SerializeVanillaLedger118(Ledger source)
+    private static string SerializeVanillaLedger(Ledger source)
     {
         using (var stream = new System.IO.MemoryStream()) using (var writer = new System.IO.BinaryWriter(stream, System.Text.Encoding.UTF8, true)) {
             writer.Write(RecoveryMagic);
@@ -1088,7 +1088,7 @@ internal static class NativeMallDelivery
                     WriteVector(writer, record.localPosition); WriteRotation(writer, record.localRotation);
                 }
             }
-            return VanillaBinaryPrefix118 + Convert.ToBase64String(stream.ToArray());
+            return VanillaBinaryPrefix + Convert.ToBase64String(stream.ToArray());
         }
     }
 
@@ -1096,9 +1096,9 @@ internal static class NativeMallDelivery
     /// Returns null for a wrong magic, a count above 10000 or trailing bytes. A malformed Base64
     /// string or a stream that ends early throws, and ReadVanillaES3 catches that.
     /// </summary>
-    private static Ledger DeserializeVanillaLedger118(string encoded)
+    private static Ledger DeserializeVanillaLedger(string encoded)
     {
-        byte[] bytes = Convert.FromBase64String(encoded.Substring(VanillaBinaryPrefix118.Length));
+        byte[] bytes = Convert.FromBase64String(encoded.Substring(VanillaBinaryPrefix.Length));
         using (var stream = new System.IO.MemoryStream(bytes, false)) using (var reader = new System.IO.BinaryReader(stream, System.Text.Encoding.UTF8)) {
             if (reader.ReadInt32() != RecoveryMagic) return null;
             var value = new Ledger { slot = reader.ReadString(), identity = reader.ReadString(), revision = reader.ReadInt64(), vanillaCreatedUtcTicks = reader.ReadInt64() };
@@ -1138,8 +1138,8 @@ internal static class NativeMallDelivery
             var load = FindES3Generic(es3, "Load", 2);
             if (keyExists == null || load == null || !(bool)keyExists.Invoke(null, new object[] { VanillaEs3LedgerKey, slot })) return null;
             string value = load.MakeGenericMethod(typeof(string)).Invoke(null, new object[] { VanillaEs3LedgerKey, slot }) as string;
-            var ledger = value != null && value.StartsWith(VanillaBinaryPrefix118, StringComparison.Ordinal)
-                ? DeserializeVanillaLedger118(value)
+            var ledger = value != null && value.StartsWith(VanillaBinaryPrefix, StringComparison.Ordinal)
+                ? DeserializeVanillaLedger(value)
                 : UnityEngine.JsonUtility.FromJson<Ledger>(value);
             if (ledger == null || ledger.slot != slot || ledger.furniture == null) return null;
             // Do not let the fenced old GUID come back from its own vanilla ES3.
@@ -1168,7 +1168,7 @@ internal static class NativeMallDelivery
         try {
             var save = FindES3Generic(ResolveES3(), "Save", 3);
             if (save == null) throw new MissingMethodException("ES3.Save<T>(key,value,file)");
-            save.MakeGenericMethod(typeof(string)).Invoke(null, new object[] { VanillaEs3LedgerKey, SerializeVanillaLedger118(ledger), ledger.slot });
+            save.MakeGenericMethod(typeof(string)).Invoke(null, new object[] { VanillaEs3LedgerKey, SerializeVanillaLedger(ledger), ledger.slot });
             var verify = ReadVanillaES3(ledger.slot, ledger.identity);
             if (verify == null || LedgerCount(verify) != LedgerCount(ledger) || verify.revision != ledger.revision)
                 throw new InvalidOperationException("Vanilla ES3 furniture read-back mismatch; expectedCount=" + LedgerCount(ledger) + " actualCount=" + LedgerCount(verify) + " expectedRev=" + ledger.revision + " actualRev=" + (verify == null ? -1 : verify.revision) + " slot=" + ledger.slot);
@@ -1303,7 +1303,7 @@ internal static class NativeMallDelivery
             foreach (var item in pendingSessionLedger.furniture)
                 if (item != null && !vanilla.furniture.Exists(delegate(Entry x) { return x != null && x.id == item.id; }))
                     vanilla.furniture.Add(item);
-        bool certifiedResetRepair = ApplyCertifiedResetRepair138(vanilla, slot, vanillaId, dir);
+        bool certifiedResetRepair = ApplyCertifiedResetRepair(vanilla, slot, vanillaId, dir);
 
         ledger = vanilla;
         slotKey = key; filePath = file;
@@ -1434,7 +1434,7 @@ internal static class NativeMallDelivery
         Ledger target = ReadRecoveryLedger(binary, ledger.slot, ledger.identity);
         Ledger good = ReadRecoveryLedger(binary + ".good", ledger.slot, ledger.identity);
         // Never accept fewer records into an existing journal, except during a certified repair.
-        if (!certifiedResetRepair138 && ((target != null && LedgerCount(target) > LedgerCount(ledger)) ||
+        if (!certifiedResetRepairActive && ((target != null && LedgerCount(target) > LedgerCount(ledger)) ||
             (good != null && LedgerCount(good) > LedgerCount(ledger))))
             throw new System.IO.IOException("Blocked smaller recovery journal overwrite");
 
@@ -1496,7 +1496,7 @@ internal static class NativeMallDelivery
             throw new System.IO.IOException("Binary recovery parse mismatch");
         // The .good copy is refreshed only for a non-empty ledger or a certified repair, so an
         // empty write never replaces the last known good journal unless a repair emptied it.
-        if (LedgerCount(verified) > 0 || certifiedResetRepair138) System.IO.File.Copy(binary, binary + ".good", true);
+        if (LedgerCount(verified) > 0 || certifiedResetRepairActive) System.IO.File.Copy(binary, binary + ".good", true);
     }
 
     private static Ledger ReadLocalLedger(string path, string slot, string identity)
@@ -1591,14 +1591,14 @@ internal static class NativeMallDelivery
     /// ledger contains every ID with no duplicates. Any failure throws, is logged, and clears the
     /// repair flag.
     /// </summary>
-    private static bool ApplyCertifiedResetRepair138(Ledger current, string slot, string identity, string root)
+    private static bool ApplyCertifiedResetRepair(Ledger current, string slot, string identity, string root)
     {
-        certifiedResetRepair138 = false;
+        certifiedResetRepairActive = false;
         string marker = System.IO.Path.Combine(root,
             "ResetRepair138_" + MakeSafe(slot) + "_" + MakeSafe(identity) + ".json");
         if (!System.IO.File.Exists(marker) || current == null || current.furniture == null) return false;
         try {
-            var repair = UnityEngine.JsonUtility.FromJson<ResetRepairMarker138>(System.IO.File.ReadAllText(marker));
+            var repair = UnityEngine.JsonUtility.FromJson<ResetRepairMarker>(System.IO.File.ReadAllText(marker));
             if (repair == null || repair.slot != slot || repair.identity != identity
                 || repair.oldIdentity == identity || string.IsNullOrEmpty(repair.oldIdentity)
                 || repair.removeIds == null || repair.removeIds.Length != 22
@@ -1617,20 +1617,20 @@ internal static class NativeMallDelivery
                 if (string.IsNullOrEmpty(id) || !oldIds.Contains(id) || !ids.Add(id))
                     throw new System.IO.InvalidDataException("Unproven or duplicate retired furniture id");
             }
-            certifiedResetRepair138 = true;
+            certifiedResetRepairActive = true;
             int removed = current.furniture.RemoveAll(delegate(Entry row) {
                 return row != null && row.id != null && ids.Contains(row.id);
             });
             // The certified flag stays set only if something was removed, so a repair that matched
             // nothing cannot later bypass the truncation guards.
-            certifiedResetRepair138 = removed > 0;
+            certifiedResetRepairActive = removed > 0;
             if (plugin != null) plugin.LogSource.LogWarning("[ResetRepair138] Validated reset; dropped "
                 + removed + " inherited furniture records, retained " + current.furniture.Count
                 + " new purchases for " + identity);
             return removed > 0;
         }
         catch (Exception ex) {
-            certifiedResetRepair138 = false;
+            certifiedResetRepairActive = false;
             if (plugin != null) plugin.LogSource.LogError("[ResetRepair138] BLOCKED: " + ex);
             return false;
         }
@@ -1665,17 +1665,17 @@ internal static class NativeMallDelivery
             // A copy on disk with more records than memory blocks the save, so a partially loaded
             // ledger cannot truncate it. Only a certified reset repair may shrink the count. The
             // same check follows for the journal and the JSON file.
-            if (!certifiedResetRepair138 && currentVanilla != null && LedgerCount(currentVanilla) > LedgerCount(ledger)) {
+            if (!certifiedResetRepairActive && currentVanilla != null && LedgerCount(currentVanilla) > LedgerCount(ledger)) {
                 if (plugin != null) plugin.LogSource.LogError("[VanillaSave031] BLOCKED ES3 truncation, disk=" + LedgerCount(currentVanilla) + " memory=" + LedgerCount(ledger));
                 return false;
             }
             var currentJournal = ReadRecoveryLedger(filePath + ".recovery", ledger.slot, ledger.identity);
-            if (!certifiedResetRepair138 && currentJournal != null && LedgerCount(currentJournal) > LedgerCount(ledger)) {
+            if (!certifiedResetRepairActive && currentJournal != null && LedgerCount(currentJournal) > LedgerCount(ledger)) {
                 if (plugin != null) plugin.LogSource.LogError("[CozyRecover106] BLOCKED destructive recovery overwrite, disk=" + LedgerCount(currentJournal) + " memory=" + LedgerCount(ledger));
                 return false;
             }
             var currentLegacy = ReadLocalLedger(filePath, ledger.slot, ledger.identity);
-            if (!certifiedResetRepair138 && currentLegacy != null && LedgerCount(currentLegacy) > LedgerCount(ledger)) {
+            if (!certifiedResetRepairActive && currentLegacy != null && LedgerCount(currentLegacy) > LedgerCount(ledger)) {
                 if (plugin != null) plugin.LogSource.LogError("[SaveFix2498] BLOCKED destructive ledger overwrite, disk=" + LedgerCount(currentLegacy) + " memory=" + LedgerCount(ledger) + " path=" + filePath);
                 return false;
             }
@@ -1717,7 +1717,7 @@ internal static class NativeMallDelivery
             // A successful ES3 write ends the certified-repair window. Until then the smaller,
             // repaired ledger may still overwrite larger copies.
             bool es3Written = WriteVanillaES3();
-            if (es3Written) certifiedResetRepair138 = false;
+            if (es3Written) certifiedResetRepairActive = false;
             if (!es3Written) {
                 if (plugin != null) plugin.LogSource.LogWarning("[SaveFix032] Vanilla ES3 mirror failed; verified slot-bound recovery journal is retained for restart recovery: " + filePath + ".recovery");
             }
@@ -1774,7 +1774,7 @@ internal static class NativeMallDelivery
         public List<CozyRoom.CozyStoredItemRecord> items;
     }
     [Serializable]
-    private sealed class ResetRepairMarker138
+    private sealed class ResetRepairMarker
     {
         public string slot, identity, oldIdentity;
         public string backupPath;

@@ -76,7 +76,7 @@ namespace CozyNativeFurnitureBridge
             {
                 NetworkManager nm0 = NetworkManager.Singleton;
                 if (nm0 != null && nm0.IsListening && !nm0.IsServer)
-                    CozyMultiplayer122.RequestStoredList();
+                    CozyMultiplayer.RequestStoredList();
                 return true;
             }
             // Accepts "n1" to "n1000"; other text, or an out-of-range number, goes to the normal
@@ -88,7 +88,7 @@ namespace CozyNativeFurnitureBridge
             // request was sent.
             if (nm != null && nm.IsListening && !nm.IsServer)
             {
-                bool requested = CozyMultiplayer122.RequestStoredFurniture(slot);
+                bool requested = CozyMultiplayer.RequestStoredFurniture(slot);
                 __result = Response(requested ? "방장에게 코지룸 가구 N" + slot + " 꺼내기를 요청했습니다." : "가구 꺼내기 요청 실패: 멀티 연결을 확인해주세요.");
                 return false;
             }
@@ -104,7 +104,7 @@ namespace CozyNativeFurnitureBridge
             if (LastCommand(__instance) != "storage" || __result == null) return;
             NetworkManager nmL = NetworkManager.Singleton;
             string listing = nmL != null && nmL.IsListening && !nmL.IsServer
-                ? CozyMultiplayer122.GuestStorageListing()
+                ? CozyMultiplayer.GuestStorageListing()
                 : NativeMallDelivery.StorageListing();
             if (string.IsNullOrEmpty(listing)) return;
             // Cloned so the appended listing does not pile up on the shared "storage" node each

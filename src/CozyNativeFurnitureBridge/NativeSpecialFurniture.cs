@@ -88,7 +88,7 @@ internal static class NativeSpecialFurniture
             // The disconnect and save patches are optional. A missing confirm method aborts the
             // whole install instead.
             if (disconnect != null)
-                h.Patch(disconnect, postfix: new HarmonyMethod(typeof(NativeSpecialFurniture), nameof(AfterLobbyDisconnect118)));
+                h.Patch(disconnect, postfix: new HarmonyMethod(typeof(NativeSpecialFurniture), nameof(AfterLobbyDisconnect)));
             var save = AccessTools.Method(typeof(GameNetworkManager), nameof(GameNetworkManager.SaveGameValues));
             if (save != null) h.Patch(save, postfix: new HarmonyMethod(typeof(NativeSpecialFurniture), nameof(AfterVanillaSave)));
             log.LogWarning("[NativeSpecial2488] Both real NGO unlockables registered; vanilla B/R and unlockable-key ES3 persistence. Legacy special scene roots disabled.");
@@ -466,7 +466,7 @@ internal static class NativeSpecialFurniture
         // This message is logged at most once per process.
         if(disabled>0&&!ghostSweepLogged){ghostSweepLogged=true;log?.LogWarning("[Vanilla113] Suppressed "+disabled+" unspawned portal/PC prefab or leftover visuals. Live vanilla NGOs untouched.");}
     }
-    private static void AfterLobbyDisconnect118()
+    private static void AfterLobbyDisconnect()
     {
         int removed=0;
         foreach(var x in Resources.FindObjectsOfTypeAll<NativeSpecialInstance>())

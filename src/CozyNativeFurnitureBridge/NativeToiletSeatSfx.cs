@@ -85,7 +85,7 @@ namespace CozyNativeFurnitureBridge
                 if (sittingNow)
                 {
                     Play(sitSound);
-                    NativeBathToiletSync135.NotifyToilet(this, 1, local.transform.position);
+                    NativeBathToiletSync.NotifyToilet(this, 1, local.transform.position);
                 }
                 return;
             }
@@ -94,7 +94,7 @@ namespace CozyNativeFurnitureBridge
             wasSitting = sittingNow;
             Play(sittingNow ? sitSound : exitSound);
             // Action codes 1 = sit, 2 = flush, matching PlayNetworkSound.
-            NativeBathToiletSync135.NotifyToilet(this, sittingNow ? 1 : 2, local.transform.position);
+            NativeBathToiletSync.NotifyToilet(this, sittingNow ? 1 : 2, local.transform.position);
 
             if (!sittingNow && !restoringExit)
                 StartCoroutine(StabilizeToiletExit(local));

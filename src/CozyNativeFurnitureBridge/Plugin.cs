@@ -39,7 +39,7 @@ namespace CozyNativeFurnitureBridge {
                 NativeSpecialFurniture.Install(LogSource);
                 CozyRoomRuntime.CzState.czNativePhase = 1;
                 RegisterNativePrefabs();
-                NativeBathToiletSync135.Install(LogSource);
+                NativeBathToiletSync.Install(LogSource);
                 LegacyPlacementGuard.Install(LogSource);
             } catch (Exception ex) {
                 Logger.LogError("[NativeBridge] Auto registration stopped; original CozyRoom furniture remains unchanged. " + ex);
@@ -52,7 +52,7 @@ namespace CozyNativeFurnitureBridge {
             CozyRoom.CozyShelfStorageSync.Tick();
             CozyRoom.CozyTableDrawerSync.Tick();
             NativeSpecialFurniture.Tick();
-            NativeBathToiletSync135.Tick();
+            NativeBathToiletSync.Tick();
             NativeBathWater.PollLocalInteraction();
             LegacyPlacementGuard.Tick();
             NativeSeatCamera.Update();
@@ -123,7 +123,7 @@ namespace CozyNativeFurnitureBridge {
                     // Prefab names are "CozyNativeTest_v1_" followed by the catalog id.
                     GameObject prefab = createPrefab.Invoke(null, new object[] { "CozyNativeTest_v1_" + id }) as GameObject;
                     if (prefab == null || prefab.GetComponent<NetworkObject>() == null) throw new InvalidOperationException("LethalLib could not produce a registered NetworkObject prefab.");
-                    prefab.AddComponent<CozyRoom.CozyFurniturePresence140>();
+                    prefab.AddComponent<CozyRoom.CozyFurniturePresence>();
 
                     // Attach the original mesh first so PlaceableShipObject can receive a real MeshFilter.
                     GameObject visual = deskModel ? CallStatic(original, "LoadDeskModel", prefab.transform, Vector3.zero, 0.0f) as GameObject

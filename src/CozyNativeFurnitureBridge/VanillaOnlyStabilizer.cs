@@ -86,7 +86,7 @@ namespace CozyNativeFurnitureBridge
         }
     }
 
-    internal static class NativeBathToiletSync135
+    internal static class NativeBathToiletSync
     {
         private const string RequestChannel = "CozyRoom.BathToilet135.Request";
         private const string StateChannel = "CozyRoom.BathToilet135.State";
@@ -247,8 +247,8 @@ namespace CozyNativeFurnitureBridge
                 // A request is only acted on when the object is spawned, the sender resolves to a
                 // connected player, and that player passes the 7-unit proximity check against the
                 // item.
-                if (!Find(id, out var furniture) || !CozyRoom.CozyMultiplayer122.TryResolveConnectedPlayer(sender, out var source)
-                    || !CozyRoom.CozyMultiplayer122.NearAuthorized(sender, source, furniture.transform, 7f, played)) return;
+                if (!Find(id, out var furniture) || !CozyRoom.CozyMultiplayer.TryResolveConnectedPlayer(sender, out var source)
+                    || !CozyRoom.CozyMultiplayer.NearAuthorized(sender, source, furniture.transform, 7f, played)) return;
                 if (kind == BathToggle)
                 {
                     var bath = furniture.GetComponent<NativeBathWater>();

@@ -614,7 +614,7 @@ namespace CozyRoom
                 CozyRoomRuntime.CzState.czGwUntil = Time.unscaledTime + 1.5f;
                 return;
             }
-            CozyMultiplayer122.MarkGuestInteraction();
+            CozyMultiplayer.MarkGuestInteraction();
             if (busy || player == null ||
                 (hingedDoor != null && !hingedDoor.isOpen) ||
                 (requiredOpenDrawer != null && !requiredOpenDrawer.isOpen) ||

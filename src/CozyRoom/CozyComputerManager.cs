@@ -74,7 +74,7 @@ namespace CozyRoom
    internal int restoredGeneration=-1;
   }
 
-  static float nextComputerTick140;
+  static float nextComputerTick;
 
   public static void Initialize(ConfigFile cfg)
   {
@@ -578,7 +578,7 @@ namespace CozyRoom
   public static void UpdateComputerSpawn()
   {
    // Throttled to every 0.4 seconds; the placement snapshot runs every 12 seconds on the host.
-   if(Time.unscaledTime<nextComputerTick140)return;nextComputerTick140=Time.unscaledTime+0.4f;
+   if(Time.unscaledTime<nextComputerTick)return;nextComputerTick=Time.unscaledTime+0.4f;
    EnsureSlot();RestoreFurnitureLayout();CozyVanillaItemBridge.Tick();
    if(IsHost && Time.unscaledTime>=nextFurnitureSnapshot)
    {

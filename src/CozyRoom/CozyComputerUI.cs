@@ -310,7 +310,7 @@ namespace CozyRoom {
         public void OnInteractPC(PlayerControllerB player) {
             // Only the local player's own interaction opens this client's shop.
             if (player == null || GameNetworkManager.Instance == null || player != GameNetworkManager.Instance.localPlayerController) return;
-            CozyMultiplayer122.MarkGuestInteraction();
+            CozyMultiplayer.MarkGuestInteraction();
             Open(true);
         }
         internal bool opened;
@@ -332,7 +332,7 @@ namespace CozyRoom {
             PlayerControllerB localPlayer = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             if (localPlayer != null) localPlayer.disableLookInput = state;
             // Sent on both open and close, and localPlayer may be null here.
-            CozyMultiplayer122.NotifyShopSession(state, localPlayer);
+            CozyMultiplayer.NotifyShopSession(state, localPlayer);
         }
         /// <summary>
         /// A disabled shop gets no Update, so it would never see Escape or E and would leave the

@@ -61,7 +61,7 @@ namespace CozyRoom
 
         public void OnInteractDoor(PlayerControllerB player)
         {
-            CozyMultiplayer122.RequestDoor(this, player);
+            CozyMultiplayer.RequestDoor(this, player);
         }
 
         public void ApplyNetworkDoorState(bool open)

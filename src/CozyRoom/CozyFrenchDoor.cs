@@ -76,7 +76,7 @@ namespace CozyRoom
         /// </summary>
         public void OnInteractDoor(PlayerControllerB player)
         {
-            CozyMultiplayer122.RequestFrenchDoor(this, player);
+            CozyMultiplayer.RequestFrenchDoor(this, player);
         }
 
         /// <summary>

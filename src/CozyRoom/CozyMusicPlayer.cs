@@ -147,7 +147,7 @@ namespace CozyRoom
                 return;
             }
 
-            bool listenerInside = CozyInteriorIsolation135.IsListenerInsideRoom();
+            bool listenerInside = CozyInteriorIsolation.IsListenerInsideRoom();
             bool speakerInside = IsTurntableInsideRoom();
             // Mutes when the listener and the turntable are on different sides of the room wall.
             // It stays audible when both are inside or both are outside.
@@ -186,23 +186,23 @@ namespace CozyRoom
         {
             // networkState true means this call is applying state received from the host, so it
             // must neither send a request nor broadcast again.
-            if (!networkState && CozyMusicMultiplayer135.IsGuest)
+            if (!networkState && CozyMusicMultiplayer.IsGuest)
             {
                 // A guest only asks the host to stop if it believes playback is on. Action 0 is
                 // the same power-toggle request.
-                if (isPowerOn) CozyMusicMultiplayer135.RequestAction(0);
+                if (isPowerOn) CozyMusicMultiplayer.RequestAction(0);
                 return;
             }
             isPowerOn = false;
             if (audioSource != null) audioSource.Stop();
-            if (!networkState) CozyMusicMultiplayer135.NotifyChanged();
+            if (!networkState) CozyMusicMultiplayer.NotifyChanged();
         }
 
         public bool ResumePlayback()
         {
-            if (CozyMusicMultiplayer135.IsGuest)
+            if (CozyMusicMultiplayer.IsGuest)
             {
-                CozyMusicMultiplayer135.RequestAction(2);
+                CozyMusicMultiplayer.RequestAction(2);
                 return true;
             }
             if (audioSource == null || TrackIDs.Count == 0) return false;
@@ -223,15 +223,15 @@ namespace CozyRoom
                 // turntable off.
                 isPowerOn = audioSource.clip != null && audioSource.isPlaying;
             }
-            CozyMusicMultiplayer135.NotifyChanged();
+            CozyMusicMultiplayer.NotifyChanged();
             return isPowerOn;
         }
 
         public void TogglePower(PlayerControllerB player)
         {
-            if (CozyMusicMultiplayer135.IsGuest)
+            if (CozyMusicMultiplayer.IsGuest)
             {
-                CozyMusicMultiplayer135.RequestAction(0);
+                CozyMusicMultiplayer.RequestAction(0);
                 return;
             }
             if (isPowerOn)
@@ -258,9 +258,9 @@ namespace CozyRoom
 
         public void NextTrack(bool notifyHUD = true)
         {
-            if (CozyMusicMultiplayer135.IsGuest)
+            if (CozyMusicMultiplayer.IsGuest)
             {
-                CozyMusicMultiplayer135.RequestAction(1);
+                CozyMusicMultiplayer.RequestAction(1);
                 return;
             }
             if (TrackIDs.Count == 0)
@@ -319,7 +319,7 @@ namespace CozyRoom
             audioSource.time = 0f;
             audioSource.loop = true;
             audioSource.Play();
-            CozyMusicMultiplayer135.NotifyChanged();
+            CozyMusicMultiplayer.NotifyChanged();
         }
 
 

@@ -16,7 +16,7 @@ namespace CozyRoom
     /// clients drop all state each tick.
     /// </summary>
     [HarmonyPatch(typeof(StartOfRound), "LateUpdate")]
-    internal static class CozyRoomItemMotion107
+    internal static class CozyRoomItemMotion
     {
         /// <summary>
         /// Pose stored in room-local space, so a moving room maps it back to world space with
@@ -313,7 +313,7 @@ namespace CozyRoom
     }
 
     [HarmonyPatch]
-    internal static class CozyRoomVanillaDrop117
+    internal static class CozyRoomVanillaDrop
     {
         static MethodBase TargetMethod()
         {
@@ -327,7 +327,7 @@ namespace CozyRoom
         [HarmonyPrefix]
         static void BeforeVanillaDrop(PlayerControllerB __instance)
         {
-            CozyRoomItemMotion107.ObserveHostDrop(__instance);
+            CozyRoomItemMotion.ObserveHostDrop(__instance);
         }
     }
 }

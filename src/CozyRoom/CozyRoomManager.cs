@@ -1253,7 +1253,7 @@ namespace CozyRoom
             // stands now.
             CozyRoomThemes.InitializeRoomSurfaces(room, wallObjects, woodFloorTex, tileTex);
             CozySunlitWindows.Install(room);
-            CozyRoomRuntime.CzState.CzBuildKitchenCabinetV8(room);
+            CozyRoomRuntime.CzState.CzBuildKitchenCabinet(room);
 
             CozyComputerManager.RegisterRoomFurniture(room);
             CozyComputerManager.RestorePurchasedFurniture();

@@ -663,7 +663,7 @@ using CozyRoom;
             {
                 NetworkObject net = s.GetComponentInParent<NetworkObject>();
                 if (net != null && net.IsSpawned) return net.NetworkObjectId;
-                return CozyMultiplayer122.StableKey(s.transform);
+                return CozyMultiplayer.StableKey(s.transform);
             }
 
             /// <summary>

@@ -43,8 +43,8 @@ namespace CozyRoom
                 CozyRoomRuntime.CzState.CzCheckpointNow();
             }
             CozyComputerManager.UpdateComputerSpawn();
-            CozyMultiplayer122.Tick();
-            CozyMusicMultiplayer135.Tick();
+            CozyMultiplayer.Tick();
+            CozyMusicMultiplayer.Tick();
         }
 
         private void OnApplicationQuit()

@@ -112,9 +112,9 @@ namespace CozyRoom
 
             gameObject.AddComponent<CozyKoreanHudFont>();
             gameObject.AddComponent<CozyHudTip>();
-            gameObject.AddComponent<CozyInteriorIsolation135>();
-            gameObject.AddComponent<CozyRoomRenderBudget137>();
-            gameObject.AddComponent<CozyRadarGuard140>();
+            gameObject.AddComponent<CozyInteriorIsolation>();
+            gameObject.AddComponent<CozyRoomRenderBudget>();
+            gameObject.AddComponent<CozyRadarGuard>();
 
             // Load AssetBundle dynamically from disk
             LoadAssets();
@@ -292,7 +292,7 @@ namespace CozyRoom
             {
                 if (renderer == null) continue;
                 string parent = renderer.transform.parent != null ? renderer.transform.parent.name : "";
-                if (CozyInteriorIsolation135.HasWeatherName(renderer.gameObject.name) || CozyInteriorIsolation135.HasWeatherName(parent))
+                if (CozyInteriorIsolation.HasWeatherName(renderer.gameObject.name) || CozyInteriorIsolation.HasWeatherName(parent))
                     renderer.enabled = false;
             }
         }

@@ -155,14 +155,14 @@ namespace CozyRoom
                 CozyInteractiveDrawer drawer;
                 if (!TryResolve(id, index, out drawer)) return;
                 GameNetcodeStuff.PlayerControllerB player;
-                if (!CozyMultiplayer122.TryResolveConnectedPlayer(sender, out player))
+                if (!CozyMultiplayer.TryResolveConnectedPlayer(sender, out player))
                 {
                     CozyRoomPlugin.Log?.LogWarning("[TableDrawer124] Guest player unresolved id=" + sender);
                     return;
                 }
                 // The reported position is passed to the range check together with the resolved
                 // player, using the same 4.5 radius as the sender.
-                if (!CozyMultiplayer122.IsGuestNear(sender, player, drawer.transform, 4.5f, new Vector3(x, y, z))) return;
+                if (!CozyMultiplayer.IsGuestNear(sender, player, drawer.transform, 4.5f, new Vector3(x, y, z))) return;
                 drawer.ToggleDrawer();
                 BroadcastState(net, drawer);
             }

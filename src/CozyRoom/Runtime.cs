@@ -101,14 +101,14 @@ namespace CozyRoom
         {
             // Ignores presses while the player is mid grab animation.
             if (player != null && player.isGrabbingObjectAnimation) return;
-            CozyMultiplayer122.MarkGuestInteraction();
+            CozyMultiplayer.MarkGuestInteraction();
             var drawerNetworkObject = GetComponentInParent<Unity.Netcode.NetworkObject>();
             // A spawned network object routes through the table drawer sync; otherwise the scene
             // drawer path is used.
             if (drawerNetworkObject != null && drawerNetworkObject.IsSpawned)
                 CozyTableDrawerSync.RequestToggle(this, player);
             else
-                CozyMultiplayer122.RequestSceneDrawer(this, player);
+                CozyMultiplayer.RequestSceneDrawer(this, player);
         }
 
         void Update()
@@ -201,7 +201,7 @@ namespace CozyRoom
 
     // 실내 사운드 격리 컴포넌트
     // === 135v-start 작외 사운드 격리·보호 봉인 ===
-    internal sealed class CozyInteriorIsolation135 : MonoBehaviour
+    internal sealed class CozyInteriorIsolation : MonoBehaviour
     {
         static readonly string[] WeatherNames = { "rain", "snow", "blizzard", "weather", "thunder", "storm", "hail", "wind", "drizzle" };
         static readonly string[] OutdoorAudioNames = { "ambient", "ambience", "environment", "exterior", "outdoor", "outside", "shiphum", "nature" };
@@ -507,7 +507,7 @@ namespace CozyRoom
 
         public void OnInteractSwitch(PlayerControllerB player)
         {
-            CozyMultiplayer122.RequestSwitch(this, player);
+            CozyMultiplayer.RequestSwitch(this, player);
         }
 
         public void ApplyNetworkLightState(bool on)

@@ -448,7 +448,7 @@ namespace CozyRoom
                 // The flag is set only after a teleport that finished. If an exception is thrown,
                 // the invincibility and bounds patches stay off.
                 IsInHideout = true;
-                CozyMultiplayer122.NotifyPortal(true, player);
+                CozyMultiplayer.NotifyPortal(true, player);
             }
             catch (Exception ex)
             {
@@ -578,7 +578,7 @@ namespace CozyRoom
             IsInHideout = false;
             // The portal notice goes out only after the local state is final. This path has no
             // exception guard, unlike the teleport into the room.
-            CozyMultiplayer122.NotifyPortal(false, player);
+            CozyMultiplayer.NotifyPortal(false, player);
         }
 
     }

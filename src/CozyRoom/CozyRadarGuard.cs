@@ -8,7 +8,7 @@ namespace CozyRoom;
 // Suppresses every player's night-vision radar light on the local gameplay
 // camera, or on cameras near the room, while the listener is indoors.
 [DefaultExecutionOrder(32000)]
-internal sealed class CozyRadarGuard140 : MonoBehaviour
+internal sealed class CozyRadarGuard : MonoBehaviour
 {
     private readonly Dictionary<Light,State> saved=new Dictionary<Light,State>();
     private struct State{internal bool enabled;internal float intensity;}
@@ -21,7 +21,7 @@ internal sealed class CozyRadarGuard140 : MonoBehaviour
     {
         // Restore first so a camera whose end callback never came cannot leave stale saved states
         // behind.
-        Restore();if(!CozyInteriorIsolation135.IsListenerInsideRoom())return;
+        Restore();if(!CozyInteriorIsolation.IsListenerInsideRoom())return;
         PlayerControllerB local=GameNetworkManager.Instance?.localPlayerController;if(camera==null||local==null)return;
         // Any camera other than the local gameplay camera must be within 100 units of the room
         // (10000 is the squared distance) to be affected.

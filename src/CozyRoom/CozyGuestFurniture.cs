@@ -15,9 +15,9 @@ namespace CozyRoom
     /// <summary>
     /// Tracks every live instance in a static set; it is removed only when destroyed.
     /// </summary>
-    internal sealed class CozyFurniturePresence140:MonoBehaviour
+    internal sealed class CozyFurniturePresence:MonoBehaviour
     {
-        internal static readonly HashSet<CozyFurniturePresence140> Instances=new HashSet<CozyFurniturePresence140>();
+        internal static readonly HashSet<CozyFurniturePresence> Instances=new HashSet<CozyFurniturePresence>();
         internal NetworkObject Network;
         /// <summary>
         /// Cloned instances have their hideFlags cleared.
@@ -28,7 +28,7 @@ namespace CozyRoom
 
     // The host sends furniture state snapshots to each guest; guests hide
     // renderers, colliders and lights of furniture the host does not report.
-    internal static class CozyGuestFurniture140
+    internal static class CozyGuestFurniture
     {
         /// <summary>
         /// Message kinds for one snapshot: Begin (with the count), one Native or Scene entry per
@@ -45,7 +45,7 @@ namespace CozyRoom
         /// Counts only objects in a loaded scene whose names use the native prefix, or the test
         /// prefix on a clone.
         /// </summary>
-        static bool NativeInstance(CozyFurniturePresence140 instance)
+        static bool NativeInstance(CozyFurniturePresence instance)
         {
             if(instance==null||!instance.gameObject.scene.IsValid())return false;
             string name=instance.name;
@@ -105,25 +105,25 @@ namespace CozyRoom
             var runtime=new Dictionary<ulong,NetworkObject>();
             foreach(KeyValuePair<ulong,NetworkObject> pair in net.SpawnManager.SpawnedObjects)
                 if(pair.Value!=null&&pair.Value.IsSpawned&&NativeInstance(
-                       pair.Value.GetComponent<CozyFurniturePresence140>()))
+                       pair.Value.GetComponent<CozyFurniturePresence>()))
                     runtime.Add(pair.Key,pair.Value);
             var furniture=new Dictionary<ulong,bool>();
             foreach(MovableCozyObject mover in room.GetComponentsInChildren<MovableCozyObject>(true))
                 if(SceneFurniture(mover,room))
-                    furniture[CozyMultiplayer122.StableKey(mover.transform)]=mover.gameObject.activeInHierarchy;
+                    furniture[CozyMultiplayer.StableKey(mover.transform)]=mover.gameObject.activeInHierarchy;
             // Every message carries the same sequence number, so the guest can reject entries from
             // an interleaved older snapshot.
             int current=++sequence;int count=runtime.Count+furniture.Count;
-            CozyMultiplayer122.SendState(net,peer,Begin,0UL,count,current,Vector3.zero);
+            CozyMultiplayer.SendState(net,peer,Begin,0UL,count,current,Vector3.zero);
             foreach(KeyValuePair<ulong,NetworkObject> pair in runtime)
             {
-                CozyMultiplayer122.SendState(net,peer,Native,pair.Key,
+                CozyMultiplayer.SendState(net,peer,Native,pair.Key,
                     pair.Value.gameObject.activeInHierarchy?1:0,current,Vector3.zero);
-                CozyMultiplayer122.SendFurniturePoseTo(pair.Value,peer);
+                CozyMultiplayer.SendFurniturePoseTo(pair.Value,peer);
             }
             foreach(KeyValuePair<ulong,bool> pair in furniture)
-                CozyMultiplayer122.SendState(net,peer,Scene,pair.Key,pair.Value?1:0,current,Vector3.zero);
-            CozyMultiplayer122.SendState(net,peer,End,0UL,count,current,Vector3.zero);
+                CozyMultiplayer.SendState(net,peer,Scene,pair.Key,pair.Value?1:0,current,Vector3.zero);
+            CozyMultiplayer.SendState(net,peer,End,0UL,count,current,Vector3.zero);
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace CozyRoom
 
         static void Reconcile(NetworkManager net)
         {
-            foreach(CozyFurniturePresence140 instance in CozyFurniturePresence140.Instances)
+            foreach(CozyFurniturePresence instance in CozyFurniturePresence.Instances)
             {
                 if(!NativeInstance(instance))continue;
                 NetworkObject network=instance.Network;
@@ -236,7 +236,7 @@ namespace CozyRoom
             foreach(MovableCozyObject mover in room.GetComponentsInChildren<MovableCozyObject>(true))
                 if(SceneFurniture(mover,room))
                 {
-                    bool has=scene.TryGetValue(CozyMultiplayer122.StableKey(mover.transform),out bool active);
+                    bool has=scene.TryGetValue(CozyMultiplayer.StableKey(mover.transform),out bool active);
                     Observe(mover.gameObject,has&&active,has&&!active);
                 }
             // Destroyed objects compare equal to null in Unity and are removed so the tables do

@@ -14,7 +14,7 @@ using System;
 
 namespace CozyRoom
 {
-    internal static class CozyMultiplayer122
+    internal static class CozyMultiplayer
     {
         private const string RequestChannel = "CozyRoom.Multi132.Request";
         private const string StateChannel = "CozyRoom.Multi132.State";
@@ -69,9 +69,9 @@ namespace CozyRoom
         internal static void Tick()
         {
             // Run once per frame — the first caller wins, repeats are free.
-            if (tickFrame140 == Time.frameCount) return;
-            tickFrame140 = Time.frameCount;
-            CozyGuestFurniture140.Tick();
+            if (tickFrame == Time.frameCount) return;
+            tickFrame = Time.frameCount;
+            CozyGuestFurniture.Tick();
 
             NetworkManager net = NetworkManager.Singleton;
             if (clientPortalRound != StartOfRound.Instance)
@@ -1165,7 +1165,7 @@ namespace CozyRoom
                 latestHostSnapshot = Time.unscaledTime;
                 if (kind >= 21 && kind <= 24)
                 {
-                    CozyGuestFurniture140.Receive(kind, key, a, b);
+                    CozyGuestFurniture.Receive(kind, key, a, b);
                     return;
                 }
                 if (kind == PortalAck)
@@ -1344,7 +1344,7 @@ namespace CozyRoom
         private static readonly Dictionary<ulong, FurniturePoseData> pendingFurniturePose = new Dictionary<ulong, FurniturePoseData>();
         private static readonly HashSet<ulong> appliedFurniturePose = new HashSet<ulong>();
         private static readonly Dictionary<ulong, float> lastFurnitureSnapshot = new Dictionary<ulong, float>();
-        private static int tickFrame140 = -1;
+        private static int tickFrame = -1;
         private static void SendSnapshot(NetworkManager net, ulong peer)
         {
             if (CozyRoomPlugin.ActiveRoomInstance == null)
@@ -1352,7 +1352,7 @@ namespace CozyRoom
                 return;
             }
 
-            CozyGuestFurniture140.Send(net, peer);
+            CozyGuestFurniture.Send(net, peer);
 
             float lastFurnitureFxt;
             if (!lastFurnitureSnapshot.TryGetValue(peer, out lastFurnitureFxt) || Time.unscaledTime - lastFurnitureFxt >= 12f)

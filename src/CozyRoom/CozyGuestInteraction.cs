@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace CozyRoom
 {
-    internal static class CozyGuestInteraction123
+    internal static class CozyGuestInteraction
     {
         private static float nextUse;
         private static int logged;
@@ -37,7 +37,7 @@ namespace CozyRoom
             if (!CozyComputerUI.NewKeyPressed("eKey")) return;
             // Another path already handled a guest interaction this frame, so this one stands
             // aside to avoid a double toggle.
-            if (CozyMultiplayer122.HandledGuestInteractionThisFrame) return;
+            if (CozyMultiplayer.HandledGuestInteractionThisFrame) return;
 
             Transform camera = player.gameplayCamera.transform;
             // Layer mask -1 with Collide hits every layer and trigger volumes too, since interact
@@ -112,7 +112,7 @@ namespace CozyRoom
                     // A 0.28 second cooldown after each dispatch, on unscaled time so a paused or
                     // slowed timescale does not change it.
                     nextUse = Time.unscaledTime + 0.28f;
-                    CozyMultiplayer122.MarkGuestInteraction();
+                    CozyMultiplayer.MarkGuestInteraction();
                     // Logging is capped at 32 lines for the session to keep the log small.
                     if (logged < 32)
                     {

@@ -11,7 +11,7 @@ namespace CozyRoom
     /// Hides the room's renderers and lights, plus nearby CozyNative network objects, while the
     /// listener is outside. Each component's prior enabled state is saved and restored exactly.
     /// </summary>
-    internal sealed class CozyRoomRenderBudget137 : MonoBehaviour
+    internal sealed class CozyRoomRenderBudget : MonoBehaviour
     {
         private GameObject room;
         private readonly Dictionary<Renderer, bool> renderers = new Dictionary<Renderer, bool>();
@@ -25,7 +25,7 @@ namespace CozyRoom
             // A changed room restores the old one, then waits 1.2 s before the first hide.
             if (room != active) { Restore(); room = active; nextRefresh = Time.unscaledTime + 1.2f; }
             if (room == null || !room.activeInHierarchy) { Restore(); return; }
-            if (CozyInteriorIsolation135.IsListenerInsideRoom()) { if (hidden) Restore(); return; }
+            if (CozyInteriorIsolation.IsListenerInsideRoom()) { if (hidden) Restore(); return; }
             if (Time.unscaledTime < nextRefresh) return;
             // Rescans every 6 s to catch components added after the last pass. Already-saved
             // entries are skipped, so their original states are kept.

@@ -9,7 +9,7 @@ namespace CozyRoom
 {
     // v1.3.5: Music remains host/server authoritative in multiplayer.
     // Normal clients are projections of the server state.
-    internal static class CozyMusicMultiplayer135
+    internal static class CozyMusicMultiplayer
     {
         /// <summary>
         /// State carries both unlock (kind 1) and playback (kind 2) records as three ints: kind,
@@ -146,7 +146,7 @@ namespace CozyRoom
             var net = NetworkManager.Singleton;
             // Only actions from a connected non-server player are accepted.
             if (net == null || !net.IsServer || sender == NetworkManager.ServerClientId ||
-                !CozyMultiplayer122.TryResolveConnectedPlayer(sender, out GameNetcodeStuff.PlayerControllerB player)) return;
+                !CozyMultiplayer.TryResolveConnectedPlayer(sender, out GameNetcodeStuff.PlayerControllerB player)) return;
             reader.ReadValueSafe(out int action);
             CozyMusicPlayer mp = CozyMusicPlayer.Instance;
             // The 1e9 limit only rejects extreme or non-finite distances; in practice it does not
