@@ -1025,7 +1025,7 @@ internal sealed partial class CozyRoomRuntime
 				{
 					// Bounds are tested in room-local space, so they follow the room when it moves
 					// or rotates.
-					Vector3 vector = CozyRoomPlugin.ActiveRoomInstance.transform.InverseTransformPoint(((Component)localPlayerController).transform.position);
+					Vector3 vector = CozyRoomPlugin.ActiveRoomInstance.transform.InverseTransformPoint(localPlayerController.transform.position);
 					// Out of bounds means more than 12 units below the room origin, or more than
 					// 80 units from it on x or z. There is no upper limit on y. Dead players are
 					// never moved.
@@ -1082,7 +1082,7 @@ internal sealed partial class CozyRoomRuntime
 				NetworkObject networkObject = ((NetworkBehaviour)it).NetworkObject;
 				if ((bool)networkObject && networkObject.IsSpawned)
 				{
-					Vector3 vector = rt.InverseTransformPoint(((Component)it).transform.position);
+					Vector3 vector = rt.InverseTransformPoint(it.transform.position);
 					// The bound comparisons are negated rather than inverted, so a NaN coordinate
 					// fails every test and the item is skipped.
 					if (!(vector.x < -38f) && !(vector.x > 38f) && !(vector.z < -38f) && !(vector.z > 38f) && !(vector.y < -4f) && !(vector.y > 13f))
@@ -1135,8 +1135,8 @@ internal sealed partial class CozyRoomRuntime
 					// Position is converted into the room's space, and rotation is made relative
 					// to the room's rotation. This keeps the data valid wherever each peer's room
 					// sits.
-					Vector3 vector = transform.InverseTransformPoint(((Component)grabbableObject).transform.position);
-					Quaternion value = Quaternion.Inverse(transform.rotation) * ((Component)grabbableObject).transform.rotation;
+					Vector3 vector = transform.InverseTransformPoint(grabbableObject.transform.position);
+					Quaternion value = Quaternion.Inverse(transform.rotation) * grabbableObject.transform.rotation;
 					ulong networkObjectId = ((NetworkBehaviour)grabbableObject).NetworkObject.NetworkObjectId;
 					// Field order per record is id, position x y z, then rotation x y z w. The
 					// receiver reads them in this exact order.
@@ -1206,7 +1206,7 @@ internal sealed partial class CozyRoomRuntime
 					{
 						continue;
 					}
-					GrabbableObject component = ((Component)value10).GetComponent<GrabbableObject>();
+					GrabbableObject component = value10.GetComponent<GrabbableObject>();
 					// Items this client sees as held or pocketed are left alone so the snapshot
 					// does not pull them out of a hand or inventory.
 					if (!component || component.isHeld || component.isPocketed)
@@ -1217,8 +1217,8 @@ internal sealed partial class CozyRoomRuntime
 					// transform.
 					Vector3 vector = transform.TransformPoint(new Vector3(value3, value4, value5));
 					Quaternion rotation = transform.rotation * new Quaternion(value6, value7, value8, value9);
-					((Component)component).transform.SetPositionAndRotation(vector, rotation);
-					Transform parent = ((Component)component).transform.parent;
+					component.transform.SetPositionAndRotation(vector, rotation);
+					Transform parent = component.transform.parent;
 					if ((bool)parent)
 					{
 						// The floor targets are stored in the parent's local space when the item

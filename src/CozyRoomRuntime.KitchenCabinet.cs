@@ -161,7 +161,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenRightTop = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (위)");
 				if (ovenRightTop != null)
 				{
-					CozyInteractiveDrawer ovenRightTopDrawer = ((Component)ovenRightTop).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenRightTopDrawer = ovenRightTop.GetComponent<CozyInteractiveDrawer>();
 					if (ovenRightTopDrawer != null)
 					{
 						// The open position is set as an offset (0.4 forward) before CzKcRecenter
@@ -178,7 +178,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenRightMiddle = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (가운데)");
 				if (ovenRightMiddle != null)
 				{
-					CozyInteractiveDrawer ovenRightMiddleDrawer = ((Component)ovenRightMiddle).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenRightMiddleDrawer = ovenRightMiddle.GetComponent<CozyInteractiveDrawer>();
 					if (ovenRightMiddleDrawer != null)
 					{
 						ovenRightMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -190,7 +190,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenRightBottom = legA.transform.Find("CozyDrawer_오븐 오른쪽 서랍 (아래)");
 				if (ovenRightBottom != null)
 				{
-					CozyInteractiveDrawer ovenRightBottomDrawer = ((Component)ovenRightBottom).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenRightBottomDrawer = ovenRightBottom.GetComponent<CozyInteractiveDrawer>();
 					if (ovenRightBottomDrawer != null)
 					{
 						ovenRightBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -202,7 +202,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenLeftTop = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (위)");
 				if (ovenLeftTop != null)
 				{
-					CozyInteractiveDrawer ovenLeftTopDrawer = ((Component)ovenLeftTop).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenLeftTopDrawer = ovenLeftTop.GetComponent<CozyInteractiveDrawer>();
 					if (ovenLeftTopDrawer != null)
 					{
 						ovenLeftTopDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -214,7 +214,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenLeftMiddle = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (가운데)");
 				if (ovenLeftMiddle != null)
 				{
-					CozyInteractiveDrawer ovenLeftMiddleDrawer = ((Component)ovenLeftMiddle).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenLeftMiddleDrawer = ovenLeftMiddle.GetComponent<CozyInteractiveDrawer>();
 					if (ovenLeftMiddleDrawer != null)
 					{
 						ovenLeftMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -226,7 +226,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform ovenLeftBottom = legA.transform.Find("CozyDrawer_오븐 왼쪽 서랍 (아래)");
 				if (ovenLeftBottom != null)
 				{
-					CozyInteractiveDrawer ovenLeftBottomDrawer = ((Component)ovenLeftBottom).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer ovenLeftBottomDrawer = ovenLeftBottom.GetComponent<CozyInteractiveDrawer>();
 					if (ovenLeftBottomDrawer != null)
 					{
 						ovenLeftBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -238,7 +238,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform dishSideTop = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (위)");
 				if (dishSideTop != null)
 				{
-					CozyInteractiveDrawer dishSideTopDrawer = ((Component)dishSideTop).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer dishSideTopDrawer = dishSideTop.GetComponent<CozyInteractiveDrawer>();
 					if (dishSideTopDrawer != null)
 					{
 						dishSideTopDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -250,7 +250,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform dishSideMiddle = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (가운데)");
 				if (dishSideMiddle != null)
 				{
-					CozyInteractiveDrawer dishSideMiddleDrawer = ((Component)dishSideMiddle).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer dishSideMiddleDrawer = dishSideMiddle.GetComponent<CozyInteractiveDrawer>();
 					if (dishSideMiddleDrawer != null)
 					{
 						dishSideMiddleDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -262,7 +262,7 @@ internal sealed partial class CozyRoomRuntime
 				Transform dishSideBottom = legB.transform.Find("CozyDrawer_식기세척기 옆 서랍 (아래)");
 				if (dishSideBottom != null)
 				{
-					CozyInteractiveDrawer dishSideBottomDrawer = ((Component)dishSideBottom).GetComponent<CozyInteractiveDrawer>();
+					CozyInteractiveDrawer dishSideBottomDrawer = dishSideBottom.GetComponent<CozyInteractiveDrawer>();
 					if (dishSideBottomDrawer != null)
 					{
 						dishSideBottomDrawer.openLocalPos = new Vector3(0f, 0f, 0.4f);
@@ -272,7 +272,7 @@ internal sealed partial class CozyRoomRuntime
 				CzKcThinE(legB, "식기세척기 옆 서랍 (아래)", 0.49896008f, 0.26614738f);
 				// The true argument includes inactive children, so compartments under currently
 				// disabled parts also get the resting pose.
-				CozyCabinetStorageSide[] storageSides = ((Component)cabinet.transform).GetComponentsInChildren<CozyCabinetStorageSide>(true);
+				CozyCabinetStorageSide[] storageSides = cabinet.transform.GetComponentsInChildren<CozyCabinetStorageSide>(true);
 				foreach (CozyCabinetStorageSide cozyCabinetStorageSide in storageSides)
 				{
 					cozyCabinetStorageSide.useItemRestingPose = true;
@@ -320,7 +320,7 @@ internal sealed partial class CozyRoomRuntime
 					{
 						return;
 					}
-					GameObject cabinet = ((Component)cabinetTransform).gameObject;
+					GameObject cabinet = cabinetTransform.gameObject;
 					CozyShelfStorageRestore restore = cabinet.GetComponent<CozyShelfStorageRestore>();
 					// Saving waits until a pending restore reports completed. Otherwise the
 					// restore's items would still be missing from the compartments and a save
@@ -390,13 +390,13 @@ internal sealed partial class CozyRoomRuntime
 				drawerTransform.localPosition = pivot;
 				// GetComponentInParent also checks the drawer's own object first, so a component
 				// on the drawer itself is found.
-				CozyInteractiveDrawer drawer = ((Component)drawerTransform).GetComponentInParent<CozyInteractiveDrawer>();
+				CozyInteractiveDrawer drawer = drawerTransform.GetComponentInParent<CozyInteractiveDrawer>();
 				if (drawer != null)
 				{
 					drawer.closedLocalPos = pivot;
 					drawer.openLocalPos += pivot;
 				}
-				CozyCabinetStorageSide[] storageSides = ((Component)drawerTransform).gameObject.GetComponentsInChildren<CozyCabinetStorageSide>(true);
+				CozyCabinetStorageSide[] storageSides = drawerTransform.gameObject.GetComponentsInChildren<CozyCabinetStorageSide>(true);
 				foreach (CozyCabinetStorageSide cozyCabinetStorageSide in storageSides)
 				{
 					cozyCabinetStorageSide.localShelfCenter -= pivot;
@@ -414,7 +414,7 @@ internal sealed partial class CozyRoomRuntime
 				{
 					return;
 				}
-				Transform cameraTransform = ((Component)player.gameplayCamera).transform;
+				Transform cameraTransform = player.gameplayCamera.transform;
 				// The ray reaches 6 units from the camera, checks every layer and ignores
 				// triggers. All hits are scanned because the closest one may belong to the ghost
 				// itself or to the player.
@@ -425,7 +425,7 @@ internal sealed partial class CozyRoomRuntime
 				{
 					// Hits are skipped when they belong to the selected object, lie on layer 26 or
 					// sit under the player's own transform. The nearest remaining hit wins.
-					if (hits[i].collider != null && !NativePlacementAssist.IsSelected(hits[i].collider, selected) && ((Component)hits[i].collider).gameObject.layer != 26 && !((Component)hits[i].collider).transform.IsChildOf(((Component)player).transform) && hits[i].distance < nearestDistance)
+					if (hits[i].collider != null && !NativePlacementAssist.IsSelected(hits[i].collider, selected) && hits[i].collider.gameObject.layer != 26 && !hits[i].collider.transform.IsChildOf(player.transform) && hits[i].distance < nearestDistance)
 					{
 						nearestDistance = hits[i].distance;
 						nearest = i;
@@ -543,7 +543,7 @@ internal sealed partial class CozyRoomRuntime
 					{
 						return;
 					}
-					CozyInteractiveDrawer[] drawers = ((Component)cabinet).gameObject.GetComponentsInChildren<CozyInteractiveDrawer>(true);
+					CozyInteractiveDrawer[] drawers = cabinet.gameObject.GetComponentsInChildren<CozyInteractiveDrawer>(true);
 					for (int i = 0; i < drawers.Length; i++)
 					{
 						if (drawers[i].drawerName == otherName && drawers[i].isOpen)

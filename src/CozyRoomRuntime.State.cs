@@ -360,7 +360,7 @@ internal sealed partial class CozyRoomRuntime
                     BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 if (saveValues == null || saveValues.GetParameters().Length != 0)
                 {
-                    CozyRoom.CozyRoomPlugin.Log?.LogWarning((object)"[SaveFix2498] Vanilla credit checkpoint method unavailable; normal company autosave required.");
+                    CozyRoom.CozyRoomPlugin.Log?.LogWarning("[SaveFix2498] Vanilla credit checkpoint method unavailable; normal company autosave required.");
                     return;
                 }
                 // Order matters. The vanilla values are saved first. Zeroing nextSlotRefresh then

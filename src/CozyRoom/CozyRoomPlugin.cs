@@ -141,8 +141,8 @@ namespace CozyRoom
             Object.DontDestroyOnLoad(monitor);
             monitor.AddComponent<CozyRoomSceneMonitor>();
             monitor.AddComponent<CozyRoomManager>();
-            Log.LogInfo((object)"🌸 [CozyRoom] Affordable Purchasable Cozy Room, Bottle-Bin Trash, and Terminal aliases loaded.");
-            Log.LogInfo((object)"🌸 [CozyRoom] Owner authority with strict client anchoring integrated.");
+            Log.LogInfo("🌸 [CozyRoom] Affordable Purchasable Cozy Room, Bottle-Bin Trash, and Terminal aliases loaded.");
+            Log.LogInfo("🌸 [CozyRoom] Owner authority with strict client anchoring integrated.");
         }
 
         public static void ApplyMasterSettingToLegacyToggles()
