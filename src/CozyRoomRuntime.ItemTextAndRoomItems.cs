@@ -1079,7 +1079,7 @@ internal sealed partial class CozyRoomRuntime
 		{
 			if ((bool)it && !it.isHeld && !it.isPocketed)
 			{
-				NetworkObject networkObject = ((NetworkBehaviour)it).NetworkObject;
+				NetworkObject networkObject = it.NetworkObject;
 				if ((bool)networkObject && networkObject.IsSpawned)
 				{
 					Vector3 vector = rt.InverseTransformPoint(it.transform.position);
@@ -1107,27 +1107,27 @@ internal sealed partial class CozyRoomRuntime
 					return;
 				}
 				Transform transform = CozyRoomPlugin.ActiveRoomInstance.transform;
-				GrabbableObject[] array = UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
+				GrabbableObject[] items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
 				// First pass only counts items. The count is written first, and the reader loops
 				// exactly that many times, so both passes must use the same filter.
-				int num = 0;
-				for (int i = 0; i < array.Length; i++)
+				int count = 0;
+				for (int i = 0; i < items.Length; i++)
 				{
-					if (CzRisOk(array[i], transform))
+					if (CzRisOk(items[i], transform))
 					{
-						num++;
+						count++;
 					}
 				}
-				if (num == 0)
+				if (count == 0)
 				{
 					// No message is sent when the room holds no qualifying items.
 					return;
 				}
 				using FastBufferWriter fastBufferWriter = new FastBufferWriter(1024, Allocator.Temp, 65536);
-				fastBufferWriter.WriteValueSafe<int>(ref num, default(FastBufferWriter.ForPrimitives));
-				for (int i = 0; i < array.Length; i++)
+				fastBufferWriter.WriteValueSafe<int>(ref count, default(FastBufferWriter.ForPrimitives));
+				for (int i = 0; i < items.Length; i++)
 				{
-					GrabbableObject grabbableObject = array[i];
+					GrabbableObject grabbableObject = items[i];
 					if (!CzRisOk(grabbableObject, transform))
 					{
 						continue;
@@ -1135,36 +1135,36 @@ internal sealed partial class CozyRoomRuntime
 					// Position is converted into the room's space, and rotation is made relative
 					// to the room's rotation. This keeps the data valid wherever each peer's room
 					// sits.
-					Vector3 vector = transform.InverseTransformPoint(grabbableObject.transform.position);
-					Quaternion value = Quaternion.Inverse(transform.rotation) * grabbableObject.transform.rotation;
-					ulong networkObjectId = ((NetworkBehaviour)grabbableObject).NetworkObject.NetworkObjectId;
+					Vector3 localPosition = transform.InverseTransformPoint(grabbableObject.transform.position);
+					Quaternion localRotation = Quaternion.Inverse(transform.rotation) * grabbableObject.transform.rotation;
+					ulong networkObjectId = grabbableObject.NetworkObject.NetworkObjectId;
 					// Field order per record is id, position x y z, then rotation x y z w. The
 					// receiver reads them in this exact order.
 					fastBufferWriter.WriteValueSafe<ulong>(ref networkObjectId, default(FastBufferWriter.ForPrimitives));
-					float value2 = vector.x;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = vector.y;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = vector.z;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = value.x;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = value.y;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = value.z;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
-					value2 = value.w;
-					fastBufferWriter.WriteValueSafe<float>(ref value2, default(FastBufferWriter.ForPrimitives));
+					float field = localPosition.x;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localPosition.y;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localPosition.z;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localRotation.x;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localRotation.y;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localRotation.z;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
+					field = localRotation.w;
+					fastBufferWriter.WriteValueSafe<float>(ref field, default(FastBufferWriter.ForPrimitives));
 				}
-				foreach (ulong connectedClientsId in nm.ConnectedClientsIds)
+				foreach (ulong clientId in nm.ConnectedClientsIds)
 				{
 					// Client id 0 is the server in Netcode, so the host does not send to itself.
-					if (connectedClientsId != 0)
+					if (clientId != 0)
 					{
 						// Uses reliable, fragmented, sequenced delivery, so messages larger than
 						// one packet arrive whole and in order. The channel name must match the
 						// name the handler is registered under.
-						nm.CustomMessagingManager.SendNamedMessage("CozyRoom.RoomItems.01", connectedClientsId, fastBufferWriter, NetworkDelivery.ReliableFragmentedSequenced);
+						nm.CustomMessagingManager.SendNamedMessage("CozyRoom.RoomItems.01", clientId, fastBufferWriter, NetworkDelivery.ReliableFragmentedSequenced);
 					}
 				}
 			}
@@ -1187,49 +1187,49 @@ internal sealed partial class CozyRoomRuntime
 					return;
 				}
 				Transform transform = CozyRoomPlugin.ActiveRoomInstance.transform;
-				int value;
-				reader.ReadValueSafe<int>(out value, default(FastBufferWriter.ForPrimitives));
+				int count;
+				reader.ReadValueSafe<int>(out count, default(FastBufferWriter.ForPrimitives));
 				// All eight fields are read before any skip, so an unknown or busy item still
 				// consumes its record and the stream stays aligned for the next one.
-				for (int i = 0; i < value; i++)
+				for (int i = 0; i < count; i++)
 				{
-					reader.ReadValueSafe<ulong>(out var value2, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value3, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value4, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value5, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value6, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value7, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value8, default(FastBufferWriter.ForPrimitives));
-					reader.ReadValueSafe<float>(out var value9, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<ulong>(out var networkObjectId, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var x, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var y, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var z, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var qx, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var qy, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var qz, default(FastBufferWriter.ForPrimitives));
+					reader.ReadValueSafe<float>(out var qw, default(FastBufferWriter.ForPrimitives));
 					// Ids not spawned on this client are skipped.
-					if (!singleton.SpawnManager.SpawnedObjects.TryGetValue(value2, out NetworkObject value10) || !value10)
+					if (!singleton.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out NetworkObject networkObject) || !networkObject)
 					{
 						continue;
 					}
-					GrabbableObject component = value10.GetComponent<GrabbableObject>();
+					GrabbableObject item = networkObject.GetComponent<GrabbableObject>();
 					// Items this client sees as held or pocketed are left alone so the snapshot
 					// does not pull them out of a hand or inventory.
-					if (!component || component.isHeld || component.isPocketed)
+					if (!item || item.isHeld || item.isPocketed)
 					{
 						continue;
 					}
 					// Converts the room-local pose back to world space using this client's room
 					// transform.
-					Vector3 vector = transform.TransformPoint(new Vector3(value3, value4, value5));
-					Quaternion rotation = transform.rotation * new Quaternion(value6, value7, value8, value9);
-					component.transform.SetPositionAndRotation(vector, rotation);
-					Transform parent = component.transform.parent;
+					Vector3 position = transform.TransformPoint(new Vector3(x, y, z));
+					Quaternion rotation = transform.rotation * new Quaternion(qx, qy, qz, qw);
+					item.transform.SetPositionAndRotation(position, rotation);
+					Transform parent = item.transform.parent;
 					if ((bool)parent)
 					{
 						// The floor targets are stored in the parent's local space when the item
 						// has a parent, so the world position is converted back into that space.
-						vector = parent.InverseTransformPoint(vector);
+						position = parent.InverseTransformPoint(position);
 					}
 					// Both fall positions and the fall time are set to the synced point, so the
 					// item's own fall handling keeps it where it was placed.
-					component.targetFloorPosition = vector;
-					component.startFallingPosition = vector;
-					component.fallTime = 1.1f;
+					item.targetFloorPosition = position;
+					item.startFallingPosition = position;
+					item.fallTime = 1.1f;
 				}
 			}
 			catch (Exception ex)
@@ -1239,7 +1239,7 @@ internal sealed partial class CozyRoomRuntime
 				ManualLogSource log = CozyRoomPlugin.Log;
 				if (log != null)
 				{
-					log.LogWarning((object)("[RoomItemSync] apply failed: " + ex));
+					log.LogWarning("[RoomItemSync] apply failed: " + ex);
 				}
 			}
 		}
