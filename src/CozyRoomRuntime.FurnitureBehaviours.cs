@@ -29,10 +29,10 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzGlassPart(GameObject root, string name)
 		{
-			Transform val = root.transform.Find(name);
-			if (val != null)
+			Transform part = root.transform.Find(name);
+			if (part != null)
 			{
-				Renderer component = ((Component)val).GetComponent<Renderer>();
+				Renderer component = part.GetComponent<Renderer>();
 				if (component != null)
 				{
 					CzGlassFix(component.material);
@@ -68,25 +68,25 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzShellWall(GameObject root, float cx, float cy, float cz, float sx, float sy, float sz)
 		{
-			GameObject val = new GameObject("LcFridge_ShellCollider");
-			val.transform.SetParent(root.transform, false);
-			val.transform.localPosition = new Vector3(cx, cy, cz);
+			GameObject shell = new GameObject("LcFridge_ShellCollider");
+			shell.transform.SetParent(root.transform, false);
+			shell.transform.localPosition = new Vector3(cx, cy, cz);
 			// Layer 2 is Unity's built-in Ignore Raycast layer.
-			val.layer = 2;
-			BoxCollider val2 = val.AddComponent<BoxCollider>();
-			val2.size = new Vector3(sx, sy, sz);
+			shell.layer = 2;
+			BoxCollider box = shell.AddComponent<BoxCollider>();
+			box.size = new Vector3(sx, sy, sz);
 		}
 		public static void CzWaterTick(CozyRoom.CozyInteractiveDrawer d)
 		{
 			CzTubIgnore(d);
 			// Fill level 0..1 is the water's lift between its closed and open heights. The open
 			// and closed heights must differ or this divides by zero.
-			float num = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) / (d.openLocalPos.y - d.closedLocalPos.y));
-			d.transform.localScale = new Vector3(num + 0.0001f, 1f, num + 0.0001f);
-			Transform val = d.transform.Find("Water_Water_0");
-			if ((Object)(object)((val != null) ? ((Component)val).GetComponent<Renderer>() : null) != (Object)null)
+			float fill = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) / (d.openLocalPos.y - d.closedLocalPos.y));
+			d.transform.localScale = new Vector3(fill + 0.0001f, 1f, fill + 0.0001f);
+			Transform water = d.transform.Find("Water_Water_0");
+			if ((Object)(object)((water != null) ? water.GetComponent<Renderer>() : null) != (Object)null)
 			{
-				((Renderer)((Component)val).GetComponent<Renderer>()).enabled = num > 0.02f;
+				water.GetComponent<Renderer>().enabled = fill > 0.02f;
 			}
 		}
 		public static void CzMirrorTick(CozyRoom.CozyInteractiveDrawer d)
@@ -96,37 +96,37 @@ internal sealed partial class CozyRoomRuntime
 			{
 				return;
 			}
-			Transform val = (Transform)parent;
-			object obj = val.Find("LCMirrorCam");
-			if ((Object)(object)obj == (Object)null)
+			Transform mirrorRoot = (Transform)parent;
+			object camNode = mirrorRoot.Find("LCMirrorCam");
+			if ((Object)(object)camNode == (Object)null)
 			{
 				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] first tick: making camera (front view)");
-				GameObject val2 = new GameObject("LCMirrorCam");
-				val2.transform.SetParent(val, false);
+				GameObject camObject = new GameObject("LCMirrorCam");
+				camObject.transform.SetParent(mirrorRoot, false);
 				// Mirror camera setup stores its config in the drawer's fields: closedLocalPos and
 				// closedLocalRotation place the camera, openLocalPos.x and .y give the texture
 				// size and openLocalPos.z the field of view.
-				val2.transform.localScale = new Vector3(0.5405405f, 0.5405405f, 0.5405405f);
-				val2.transform.localPosition = d.closedLocalPos;
-				val2.transform.localRotation = d.closedLocalRotation;
-				Camera val3 = val2.AddComponent<Camera>();
-				((Behaviour)val3).enabled = false;
-				val3.nearClipPlane = 0.05f;
-				val3.fieldOfView = d.openLocalPos.z;
-				RenderTexture val4 = new RenderTexture((int)d.openLocalPos.x, (int)d.openLocalPos.y, 24);
-				val3.targetTexture = val4;
-				CzMirrorHD(val3);
-				object obj2 = val.Find("Mirror_Mirror_0");
-				if (obj2 != null)
+				camObject.transform.localScale = new Vector3(0.5405405f, 0.5405405f, 0.5405405f);
+				camObject.transform.localPosition = d.closedLocalPos;
+				camObject.transform.localRotation = d.closedLocalRotation;
+				Camera newCam = camObject.AddComponent<Camera>();
+				newCam.enabled = false;
+				newCam.nearClipPlane = 0.05f;
+				newCam.fieldOfView = d.openLocalPos.z;
+				RenderTexture texture = new RenderTexture((int)d.openLocalPos.x, (int)d.openLocalPos.y, 24);
+				newCam.targetTexture = texture;
+				CzMirrorHD(newCam);
+				object mirror = mirrorRoot.Find("Mirror_Mirror_0");
+				if (mirror != null)
 				{
-					obj2 = ((Component)obj2).GetComponent<Renderer>();
-					if (obj2 != null)
+					mirror = ((Component)mirror).GetComponent<Renderer>();
+					if (mirror != null)
 					{
-						Material material = ((Renderer)obj2).material;
+						Material material = ((Renderer)mirror).material;
 						// Both texture slots are set so the mirror shows the render texture
 						// whichever property name the shader reads.
-						material.SetTexture("_BaseColorMap", (Texture)(object)val4);
-						material.SetTexture("_MainTex", (Texture)(object)val4);
+						material.SetTexture("_BaseColorMap", (Texture)(object)texture);
+						material.SetTexture("_MainTex", (Texture)(object)texture);
 						material.SetColor("_BaseColor", Color.white);
 						material.SetFloat("_Metallic", 0f);
 						material.SetFloat("_Smoothness", 0.5f);
@@ -142,44 +142,44 @@ internal sealed partial class CozyRoomRuntime
 				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] Mirror_Mirror_0 renderer NOT found");
 				return;
 			}
-			Camera component = ((Component)(Transform)obj).GetComponent<Camera>();
-			if (component != null)
+			Camera mirrorCam = ((Transform)camNode).GetComponent<Camera>();
+			if (mirrorCam != null)
 			{
-				object obj3 = GameNetworkManager.Instance;
-				if (obj3 != null)
+				object manager = GameNetworkManager.Instance;
+				if (manager != null)
 				{
-					object localPlayerController = ((GameNetworkManager)obj3).localPlayerController;
+					object localPlayerController = ((GameNetworkManager)manager).localPlayerController;
 					if (localPlayerController != null)
 					{
 						object gameplayCamera = ((GameNetcodeStuff.PlayerControllerB)localPlayerController).gameplayCamera;
 						if (gameplayCamera != null)
 						{
-							Camera val5 = (Camera)gameplayCamera;
-							Vector3 val6 = val.InverseTransformPoint(((Component)val5).transform.position);
-							float num = val6.x - d.closedLocalPos.x;
-							float num2 = num * num;
-							float num3 = val6.y - d.closedLocalPos.y;
-							float num4 = num2 + num3 * num3;
-							float num5 = val6.z - d.closedLocalPos.z;
+							Camera playerCam = (Camera)gameplayCamera;
+							Vector3 eye = mirrorRoot.InverseTransformPoint(playerCam.transform.position);
+							float dx = eye.x - d.closedLocalPos.x;
+							float dxSq = dx * dx;
+							float dy = eye.y - d.closedLocalPos.y;
+							float dxySq = dxSq + dy * dy;
+							float dz = eye.z - d.closedLocalPos.z;
 							// 10.518627 is a squared distance in the parent's local space,
 							// compared without a square root; beyond it the camera is switched
 							// off.
-							if (num4 + num5 * num5 > 10.518627f)
+							if (dxySq + dz * dz > 10.518627f)
 							{
-								if (((Behaviour)component).enabled)
+								if (mirrorCam.enabled)
 								{
 									CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] camera OFF (far)");
-									((Behaviour)component).enabled = false;
+									mirrorCam.enabled = false;
 								}
 							}
-							else if (!CzMirrorSeen((Transform)obj, val))
+							else if (!CzMirrorSeen((Transform)camNode, mirrorRoot))
 							{
-								((Behaviour)component).enabled = false;
+								mirrorCam.enabled = false;
 							}
 							else
 							{
-								((Behaviour)component).enabled = true;
-								CzMirrorBody(component);
+								mirrorCam.enabled = true;
+								CzMirrorBody(mirrorCam);
 							}
 						}
 					}
@@ -189,32 +189,32 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzMirrorBody(Camera cam)
 		{
-			object obj = GameNetworkManager.Instance;
-			if (obj != null)
+			object manager = GameNetworkManager.Instance;
+			if (manager != null)
 			{
-				object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+				object localPlayerController = ((GameNetworkManager)manager).localPlayerController;
 				if (localPlayerController != null)
 				{
-					GameNetcodeStuff.PlayerControllerB val = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
-					object thisPlayerModel = val.thisPlayerModel;
+					GameNetcodeStuff.PlayerControllerB player = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
+					object thisPlayerModel = player.thisPlayerModel;
 					if (thisPlayerModel != null)
 					{
-						SkinnedMeshRenderer val2 = (SkinnedMeshRenderer)thisPlayerModel;
-						((Renderer)val2).shadowCastingMode = ShadowCastingMode.On;
+						SkinnedMeshRenderer body = (SkinnedMeshRenderer)thisPlayerModel;
+						body.shadowCastingMode = ShadowCastingMode.On;
 						// Culling mask is a fixed layer set plus the player body's layer, so the
 						// local player appears in the mirror. The first-person arms layer is
 						// removed unless it is the same layer as the body.
-						int num = 565909343 | (1 << ((Component)val2).gameObject.layer);
-						object thisPlayerModelArms = val.thisPlayerModelArms;
+						int mask = 565909343 | (1 << body.gameObject.layer);
+						object thisPlayerModelArms = player.thisPlayerModelArms;
 						if (thisPlayerModelArms != null)
 						{
 							int layer = ((Component)thisPlayerModelArms).gameObject.layer;
-							if (layer != ((Component)val2).gameObject.layer)
+							if (layer != body.gameObject.layer)
 							{
-								num &= ~(1 << layer);
+								mask &= ~(1 << layer);
 							}
 							// The mask is only applied when the arms object exists.
-							cam.cullingMask = num;
+							cam.cullingMask = mask;
 						}
 					}
 				}
@@ -226,43 +226,43 @@ internal sealed partial class CozyRoomRuntime
 		/// </summary>
 		public static bool CzMirrorSeen(Transform camT, Transform root)
 		{
-			object obj = GameNetworkManager.Instance;
-			if (obj != null)
+			object found = GameNetworkManager.Instance;
+			if (found != null)
 			{
-				object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+				object localPlayerController = ((GameNetworkManager)found).localPlayerController;
 				if (localPlayerController != null)
 				{
-					GameNetcodeStuff.PlayerControllerB playerControllerB = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
-					if (!playerControllerB.isPlayerDead && !playerControllerB.inSpecialInteractAnimation)
+					GameNetcodeStuff.PlayerControllerB player = (GameNetcodeStuff.PlayerControllerB)localPlayerController;
+					if (!player.isPlayerDead && !player.inSpecialInteractAnimation)
 					{
-						object gameplayCamera = playerControllerB.gameplayCamera;
+						object gameplayCamera = player.gameplayCamera;
 						if (gameplayCamera != null)
 						{
-							Camera val = (Camera)gameplayCamera;
-							if (!((Behaviour)val).isActiveAndEnabled)
+							Camera playerCam = (Camera)gameplayCamera;
+							if (!playerCam.isActiveAndEnabled)
 							{
 								return true;
 							}
 							// A viewer behind the camera's forward direction cannot see the mirror
 							// face.
-							if (Vector3.Dot(camT.forward, ((Component)val).transform.position - camT.position) <= 0f)
+							if (Vector3.Dot(camT.forward, playerCam.transform.position - camT.position) <= 0f)
 							{
 								return false;
 							}
-							obj = root.Find("Mirror_Mirror_0");
-							if (obj != null)
+							found = root.Find("Mirror_Mirror_0");
+							if (found != null)
 							{
-								obj = ((Component)obj).GetComponent<Renderer>();
-								if (obj != null)
+								found = ((Component)found).GetComponent<Renderer>();
+								if (found != null)
 								{
-									Bounds bounds = ((Renderer)obj).bounds;
+									Bounds bounds = ((Renderer)found).bounds;
 									if (czMirPlanes == null)
 									{
 										// The six-plane array is created once and then reused on
 										// every call.
 										czMirPlanes = (Plane[])(object)new Plane[6];
 									}
-									GeometryUtility.CalculateFrustumPlanes(val, czMirPlanes);
+									GeometryUtility.CalculateFrustumPlanes(playerCam, czMirPlanes);
 									return GeometryUtility.TestPlanesAABB(czMirPlanes, bounds);
 								}
 							}
@@ -283,95 +283,95 @@ internal sealed partial class CozyRoomRuntime
 				Type type = Type.GetType("UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData, Unity.RenderPipelines.HighDefinition.Runtime");
 				if ((object)type == null)
 				{
-					object obj2 = GameNetworkManager.Instance?.localPlayerController?.gameplayCamera?.gameObject.GetComponent("HDAdditionalCameraData");
-					if (obj2 == null)
+					object playerHdData = GameNetworkManager.Instance?.localPlayerController?.gameplayCamera?.gameObject.GetComponent("HDAdditionalCameraData");
+					if (playerHdData == null)
 					{
 						NotFound("HDAdditionalCameraData type");
 						return;
 					}
-					type = obj2.GetType();
+					type = playerHdData.GetType();
 				}
-				Type type2 = type;
-				Component val2 = ((Component)cam).gameObject.GetComponent(type2) ?? ((Component)cam).gameObject.AddComponent(type2);
-				if ((object)val2 == null)
+				Type hdType = type;
+				Component hdData = cam.gameObject.GetComponent(hdType) ?? cam.gameObject.AddComponent(hdType);
+				if ((object)hdData == null)
 				{
 					NotFound("camera component");
 					return;
 				}
-				type2.GetField("hasPersistentHistory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(val2, true);
-				FieldInfo val4 = type2.GetField("renderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? type2.GetField("m_RenderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (val4 == null)
+				hdType.GetField("hasPersistentHistory", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(hdData, true);
+				FieldInfo frameSettingsField = hdType.GetField("renderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? hdType.GetField("m_RenderingPathCustomFrameSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (frameSettingsField == null)
 				{
 					NotFound("renderingPathCustomFrameSettings");
 					return;
 				}
-				FieldInfo val5 = type2.GetField("renderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? type2.GetField("m_RenderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (val5 == null)
+				FieldInfo overrideMaskField = hdType.GetField("renderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) ?? hdType.GetField("m_RenderingPathCustomFrameSettingsOverrideMask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (overrideMaskField == null)
 				{
 					NotFound("renderingPathCustomFrameSettingsOverrideMask");
 					return;
 				}
-				FieldInfo val6 = val5.FieldType.GetField("mask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (val6 == null)
+				FieldInfo maskField = overrideMaskField.FieldType.GetField("mask", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (maskField == null)
 				{
 					NotFound("mask");
 					return;
 				}
-				MethodInfo val7 = val4.FieldType.GetMethod("SetEnabled", BindingFlags.Instance | BindingFlags.Public);
-				if (val7 == null)
+				MethodInfo setEnabled = frameSettingsField.FieldType.GetMethod("SetEnabled", BindingFlags.Instance | BindingFlags.Public);
+				if (setEnabled == null)
 				{
 					NotFound("SetEnabled");
 					return;
 				}
-				MethodInfo val8 = val6.FieldType.GetMethod("set_Item", BindingFlags.Instance | BindingFlags.Public);
-				if (val8 == null)
+				MethodInfo setItem = maskField.FieldType.GetMethod("set_Item", BindingFlags.Instance | BindingFlags.Public);
+				if (setItem == null)
 				{
 					NotFound("set_Item");
 					return;
 				}
-				Type type4 = type2.Assembly.GetType("UnityEngine.Rendering.HighDefinition.FrameSettingsField");
-				if ((object)type4 == null)
+				Type fieldEnum = hdType.Assembly.GetType("UnityEngine.Rendering.HighDefinition.FrameSettingsField");
+				if ((object)fieldEnum == null)
 				{
 					NotFound("FrameSettingsField");
 					return;
 				}
-				object obj3 = val4.GetValue((object)val2);
-				object obj4 = val5.GetValue((object)val2);
-				object obj5 = val6.GetValue(obj4);
-				string[] array = new string[11]
+				object frameSettings = frameSettingsField.GetValue((object)hdData);
+				object overrideMask = overrideMaskField.GetValue((object)hdData);
+				object mask = maskField.GetValue(overrideMask);
+				string[] features = new string[11]
 				{
 					"SSR", "TransparentSSR", "SSAO", "SSGI", "Volumetrics", "ReprojectionForVolumetrics", "ContactShadows", "ScreenSpaceShadows", "MotionVectors", "ObjectMotionVectors",
 					"TransparentsWriteMotionVector"
 				};
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < features.Length; i++)
 				{
-					if (Enum.IsDefined(type4, array[i]))
+					if (Enum.IsDefined(fieldEnum, features[i]))
 					{
-						object obj6 = Enum.Parse(type4, array[i]);
+						object feature = Enum.Parse(fieldEnum, features[i]);
 						// Each listed feature is turned off in the custom frame settings and its
 						// bit set in the override mask; names missing from this renderer's
 						// FrameSettingsField enum are skipped.
-						val7.Invoke(obj3, new object[2] { obj6, false });
-						val8.Invoke(obj5, new object[2] { Convert.ToUInt32(obj6), true });
+						setEnabled.Invoke(frameSettings, new object[2] { feature, false });
+						setItem.Invoke(mask, new object[2] { Convert.ToUInt32(feature), true });
 					}
 				}
 				// The mask and frame settings are value types fetched as boxed copies, so they are
 				// written back innermost first: mask into the override struct, then both onto the
 				// component.
-				val6.SetValue(obj4, obj5);
-				val5.SetValue((object)val2, obj4);
-				val4.SetValue((object)val2, obj3);
-				type2.GetField("customRenderingSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(val2, true);
+				maskField.SetValue(overrideMask, mask);
+				overrideMaskField.SetValue((object)hdData, overrideMask);
+				frameSettingsField.SetValue((object)hdData, frameSettings);
+				hdType.GetField("customRenderingSettings", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(hdData, true);
 				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] HDRP mirror camera: persistent history + light frame settings");
 			}
 			catch (Exception ex)
 			{
-				CozyRoom.CozyRoomPlugin.Log.LogWarning((object)("[LCMirror] HDRP settings failed: " + ex.ToString()));
+				CozyRoom.CozyRoomPlugin.Log.LogWarning("[LCMirror] HDRP settings failed: " + ex.ToString());
 			}
 
 			void NotFound(string text)
 			{
-				CozyRoom.CozyRoomPlugin.Log.LogInfo((object)("[LCMirror] HDRP settings not found (left default) at: " + text));
+				CozyRoom.CozyRoomPlugin.Log.LogInfo("[LCMirror] HDRP settings not found (left default) at: " + text);
 			}
 		}
 		/// <summary>
@@ -458,89 +458,89 @@ internal sealed partial class CozyRoomRuntime
 		{
 			// Normalised open amount: any rise above the closed height is scaled by 1000 and
 			// clamped, so a lift of 0.001 units or more already reads as fully open (1.0).
-			float num = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) * 1000f);
-			int num2 = -1;
-			int num3;
-			int num4;
-			int num5;
+			float progress = Mathf.Clamp01((d.transform.localPosition.y - d.closedLocalPos.y) * 1000f);
+			int frame = -1;
+			int perFrame;
+			int frameCount;
+			int extrasOn;
 			if (kind == 0)
 			{
-				num3 = 1;
-				num4 = 29;
-				num5 = d.isOpen ? 1 : 0;
+				perFrame = 1;
+				frameCount = 29;
+				extrasOn = d.isOpen ? 1 : 0;
 				if (d.isOpen)
 				{
-					if (num >= 0.999f)
+					if (progress >= 0.999f)
 					{
 						// Only the low three bits of tableDrawerIndex choose the channel, so it is
 						// always 0-7 and matches the tables in CzTvStart and CzTvFrames.
-						int num6 = d.tableDrawerIndex & 7;
+						int channel = d.tableDrawerIndex & 7;
 						// Looping TV frame: frames 0-2 are the power-on flicker, so a channel's
 						// loop starts 3 later than CzTvStart. Channel 5 starts at 15+3=18 and
 						// cycles through 6 frames at 2.5 frames per second.
-						num2 = CzTvStart(num6) + 3 + (int)(Time.time * 2.5f) % CzTvFrames(num6);
+						frame = CzTvStart(channel) + 3 + (int)(Time.time * 2.5f) % CzTvFrames(channel);
 					}
 					else
 					{
 						// While switching on, progress is scaled to 0..0.75. Below 0.18 the first
 						// frame shows, up to 0.38 frames 1 and 2 alternate every 0.05, from 0.53
 						// the channel's first frame shows, and between 0.38 and 0.53 nothing is
-						// shown (num2 stays -1).
-						float num7 = num * 0.75f;
-						if (num7 < 0.18f)
+						// shown (frame stays -1).
+						float scaled = progress * 0.75f;
+						if (scaled < 0.18f)
 						{
-							num2 = 0;
+							frame = 0;
 						}
-						else if (num7 < 0.38f)
+						else if (scaled < 0.38f)
 						{
-							num2 = ((((int)((num7 - 0.18f) * 20f)) & 1) + 1);
+							frame = ((((int)((scaled - 0.18f) * 20f)) & 1) + 1);
 						}
-						else if (num7 >= 0.53f)
+						else if (scaled >= 0.53f)
 						{
-							int num8 = d.tableDrawerIndex & 7;
-							num2 = CzTvStart(num8) + 3;
+							int channel = d.tableDrawerIndex & 7;
+							frame = CzTvStart(channel) + 3;
 						}
 					}
 				}
-				else if (num > 0.001f && (1f - num) * 0.4f < 0.15f)
+				else if (progress > 0.001f && (1f - progress) * 0.4f < 0.15f)
 				{
-					num2 = 0;
+					frame = 0;
 				}
 			}
 			else
 			{
-				num3 = 4;
-				num4 = 26;
+				perFrame = 4;
+				frameCount = 26;
 				// The fireplace keeps its extra renderers on while it is still closing, not only
 				// while isOpen.
-				num5 = (d.isOpen || num > 0.001f) ? 1 : 0;
+				extrasOn = (d.isOpen || progress > 0.001f) ? 1 : 0;
 				if (d.isOpen)
 				{
-					if (num >= 0.999f)
+					if (progress >= 0.999f)
 					{
 						// Fireplace frames: 0-11 loop while fully open, 12-19 play while opening
-						// (num*8, capped at 7) and 20-25 play while closing, which is why num4 is
+						// (progress*8, capped at 7) and 20-25 play while closing, which is why frameCount is
 						// 26.
-						num2 = (int)(Time.time * 5f) % 12;
+						frame = (int)(Time.time * 5f) % 12;
 					}
 					else
 					{
-						num2 = Mathf.Min((int)(num * 8f), 7) + 12;
+						frame = Mathf.Min((int)(progress * 8f), 7) + 12;
 					}
 				}
-				else if (num > 0.001f)
+				else if (progress > 0.001f)
 				{
-					num2 = Mathf.Min((int)((1f - num) * 6f), 5) + 20;
+					frame = Mathf.Min((int)((1f - progress) * 6f), 5) + 20;
 				}
 			}
-			int num9 = 0;
-			for (int j = 0; j < d.transform.childCount; j++)
+			int rendererIndex = 0;
+			for (int i = 0; i < d.transform.childCount; i++)
 			{
-				Renderer component = ((Component)((Component)d.transform.GetChild(j)).GetComponent<Transform>()).GetComponent<Renderer>();
+				Renderer component = d.transform.GetChild(i).GetComponent<Transform>().GetComponent<Renderer>();
 				if (component != null)
 				{
-					((Renderer)component).enabled = ((num9 < num3 * num4) ? ((int)((uint)num9 / (uint)num3) == num2) : (num5 != 0));
-					num9++;
+					component.enabled = ((rendererIndex < perFrame * frameCount) ? ((int)((uint)rendererIndex / (uint)perFrame) == frame) : (extrasOn != 0));
+					rendererIndex++;
 				}
 			}
 		}
@@ -563,10 +563,10 @@ internal sealed partial class CozyRoomRuntime
 			}
 			if (drawerName == "피아노 건반")
 			{
-				object obj = GameNetworkManager.Instance;
-				if (obj != null)
+				object manager = GameNetworkManager.Instance;
+				if (manager != null)
 				{
-					object localPlayerController = ((GameNetworkManager)obj).localPlayerController;
+					object localPlayerController = ((GameNetworkManager)manager).localPlayerController;
 					if (localPlayerController != null && ((GameNetcodeStuff.PlayerControllerB)localPlayerController).inSpecialInteractAnimation && Vector3.Distance(((Component)localPlayerController).transform.position, d.transform.position) <= 3.2f)
 					{
 						((GameNetcodeStuff.PlayerControllerB)localPlayerController).clampLooking = true;
@@ -612,10 +612,10 @@ internal sealed partial class CozyRoomRuntime
 			}
 			else if (drawerName == "새 냉장고 야채칸")
 			{
-				CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = d.transform.parent?.Find("CozyHingedDoor_새 냉장고 아랫문")?.GetComponent<CozyRoom.CozyInteractiveDrawer>();
+				CozyRoom.CozyInteractiveDrawer lowerDoor = d.transform.parent?.Find("CozyHingedDoor_새 냉장고 아랫문")?.GetComponent<CozyRoom.CozyInteractiveDrawer>();
 				// The crisper drawer is locked while the lower fridge door is missing or open, or
 				// while the drawer itself is open.
-				if ((object)cozyInteractiveDrawer == null || cozyInteractiveDrawer.isOpen || d.isOpen)
+				if ((object)lowerDoor == null || lowerDoor.isOpen || d.isOpen)
 				{
 					return false;
 				}
@@ -632,7 +632,7 @@ internal sealed partial class CozyRoomRuntime
 			}
 			if (c != null)
 			{
-				((Collider)c).enabled = false;
+				c.enabled = false;
 			}
 			return true;
 		}
@@ -650,15 +650,15 @@ internal sealed partial class CozyRoomRuntime
 				{
 					return;
 				}
-				GameNetcodeStuff.PlayerControllerB playerControllerB = (GameNetworkManager.Instance != null) ? GameNetworkManager.Instance.localPlayerController : null;
-				if (playerControllerB != null && playerControllerB.inSpecialInteractAnimation)
+				GameNetcodeStuff.PlayerControllerB player = (GameNetworkManager.Instance != null) ? GameNetworkManager.Instance.localPlayerController : null;
+				if (player != null && player.inSpecialInteractAnimation)
 				{
 					return;
 				}
 				czPianoPose = false;
-				if (playerControllerB != null)
+				if (player != null)
 				{
-					playerControllerB.clampLooking = false;
+					player.clampLooking = false;
 				}
 			}
 			catch (Exception)
@@ -670,24 +670,24 @@ internal sealed partial class CozyRoomRuntime
 			if (d.drawerName == "새 냉장고 아랫문")
 			{
 				object parent = d.transform.parent;
-				Transform val = (Transform)((parent is Transform) ? parent : null);
-				if (val != null)
+				Transform group = (Transform)((parent is Transform) ? parent : null);
+				if (group != null)
 				{
-					object obj = val.Find("CozyDrawer_새 냉장고 야채칸");
-					if (obj != null)
+					object found = group.Find("CozyDrawer_새 냉장고 야채칸");
+					if (found != null)
 					{
-						obj = ((Component)(Transform)obj).GetComponent<CozyRoom.CozyInteractiveDrawer>();
-						if (obj != null)
+						found = ((Transform)found).GetComponent<CozyRoom.CozyInteractiveDrawer>();
+						if (found != null)
 						{
-							CozyRoom.CozyInteractiveDrawer cozyInteractiveDrawer = (CozyRoom.CozyInteractiveDrawer)obj;
+							CozyRoom.CozyInteractiveDrawer crisper = (CozyRoom.CozyInteractiveDrawer)found;
 							if (d.isOpen)
 							{
-								CozyRoom.CozyInteractiveDrawer obj2 = d;
+								CozyRoom.CozyInteractiveDrawer door = d;
 								// Opening the lower door with the crisper out stops it at -50
 								// degrees about Y instead of its full swing.
-								obj2.closedLocalRotation = (cozyInteractiveDrawer.isOpen ? Quaternion.Euler(0f, -50f, 0f) : Quaternion.identity);
+								door.closedLocalRotation = (crisper.isOpen ? Quaternion.Euler(0f, -50f, 0f) : Quaternion.identity);
 							}
-							else if (d.closedLocalRotation.y != 0f && !cozyInteractiveDrawer.isOpen)
+							else if (d.closedLocalRotation.y != 0f && !crisper.isOpen)
 							{
 								d.closedLocalRotation = Quaternion.identity;
 								d.isOpen = true;
@@ -705,20 +705,20 @@ internal sealed partial class CozyRoomRuntime
 			{
 				k += 2;
 			}
-			int num = k;
+			int slot = k;
 			if (k == 0)
 			{
 				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_tub_fill.wav");
 			}
-			if (num == 1)
+			if (slot == 1)
 			{
 				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_tub_drain.wav");
 			}
-			if (num == 2)
+			if (slot == 2)
 			{
 				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_sink_fill.wav");
 			}
-			if (num == 3)
+			if (slot == 3)
 			{
 				return CozyRoom.RuntimeAudio.LoadWavFromModFolder("Sounds/lc_sink_drain.wav");
 			}
@@ -803,51 +803,51 @@ internal sealed partial class CozyRoomRuntime
 			}
 			if (d.drawerName == "욕조 물" || d.drawerName == "세면대 물")
 			{
-				InteractTrigger obj = t;
+				InteractTrigger trigger = t;
 				string hoverTip;
 				if (!d.isOpen)
 				{
-					string text = "[E] 물 받기";
-					hoverTip = text;
+					string tip = "[E] 물 받기";
+					hoverTip = tip;
 				}
 				else
 				{
-					string text = "[E] 물 빼기";
-					hoverTip = text;
+					string tip = "[E] 물 빼기";
+					hoverTip = tip;
 				}
-				obj.hoverTip = hoverTip;
+				trigger.hoverTip = hoverTip;
 			}
 			else if (d.drawerName == "TV 전원")
 			{
-				InteractTrigger obj2 = t;
-				string hoverTip2;
+				InteractTrigger trigger = t;
+				string hoverTip;
 				if (!d.isOpen)
 				{
-					string text = "[E] TV 켜기";
-					hoverTip2 = text;
+					string tip = "[E] TV 켜기";
+					hoverTip = tip;
 				}
 				else
 				{
-					string text = "[E] TV 끄기";
-					hoverTip2 = text;
+					string tip = "[E] TV 끄기";
+					hoverTip = tip;
 				}
-				obj2.hoverTip = hoverTip2;
+				trigger.hoverTip = hoverTip;
 			}
 			else if (d.drawerName == "벽난로 불")
 			{
-				InteractTrigger obj3 = t;
-				string hoverTip3;
+				InteractTrigger trigger = t;
+				string hoverTip;
 				if (!d.isOpen)
 				{
-					string text = "[E] 불 붙이기";
-					hoverTip3 = text;
+					string tip = "[E] 불 붙이기";
+					hoverTip = tip;
 				}
 				else
 				{
-					string text = "[E] 불 끄기";
-					hoverTip3 = text;
+					string tip = "[E] 불 끄기";
+					hoverTip = tip;
 				}
-				obj3.hoverTip = hoverTip3;
+				trigger.hoverTip = hoverTip;
 			}
 		}
 		public static bool CzWallFixture(string name, string prefix, int cmp)
@@ -870,25 +870,25 @@ internal sealed partial class CozyRoomRuntime
 		}
 		public static void CzBathFix(GameObject root, string pivot, string door, float cx, float cy, float cz, float sx, float sy, float sz)
 		{
-			Transform val = root.transform.Find(pivot);
-			if (val != null)
+			Transform part = root.transform.Find(pivot);
+			if (part != null)
 			{
-				Transform val2 = val.Find("CabinetDoor_Panel_E");
-				if (val2 != null)
+				Transform panel = part.Find("CabinetDoor_Panel_E");
+				if (panel != null)
 				{
-					Object.DestroyImmediate((Object)(object)((Component)val2).gameObject);
+					Object.DestroyImmediate((Object)(object)panel.gameObject);
 				}
-				Renderer val4 = val.Find("Water_Water_0")?.GetComponent<Renderer>();
-				if ((object)val4 != null)
+				Renderer water = part.Find("Water_Water_0")?.GetComponent<Renderer>();
+				if ((object)water != null)
 				{
-					((Renderer)val4).material.SetColor("_BaseColor", new Color(0.42f, 0.68f, 0.86f, 0.62f));
+					water.material.SetColor("_BaseColor", new Color(0.42f, 0.68f, 0.86f, 0.62f));
 				}
 			}
-			val = root.transform.Find(door);
-			if (val != null)
+			part = root.transform.Find(door);
+			if (part != null)
 			{
-				val.localPosition = new Vector3(cx, cy, cz);
-				BoxCollider component = ((Component)val).GetComponent<BoxCollider>();
+				part.localPosition = new Vector3(cx, cy, cz);
+				BoxCollider component = part.GetComponent<BoxCollider>();
 				if (component != null)
 				{
 					component.center = new Vector3(0f, 0f, 0f);
@@ -905,67 +905,67 @@ internal sealed partial class CozyRoomRuntime
 				{
 					continue;
 				}
-				Renderer component = ((Component)child).GetComponent<Renderer>();
-				Material val;
-				if (component != null && (Object)(object)(val = ((Renderer)component).sharedMaterial) != (Object)null)
+				Renderer component = child.GetComponent<Renderer>();
+				Material mat;
+				if (component != null && (Object)(object)(mat = component.sharedMaterial) != (Object)null)
 				{
 					if (transparent != 0)
 					{
-						CzGlassFix(val);
-						val.SetColor("_BaseColor", Color.white);
-						val.SetFloat("_Smoothness", 0f);
-						val.SetFloat("_EnableBlendModePreserveSpecularLighting", 0f);
-						val.DisableKeyword("_BLENDMODE_PRESERVE_SPECULAR_LIGHTING");
+						CzGlassFix(mat);
+						mat.SetColor("_BaseColor", Color.white);
+						mat.SetFloat("_Smoothness", 0f);
+						mat.SetFloat("_EnableBlendModePreserveSpecularLighting", 0f);
+						mat.DisableKeyword("_BLENDMODE_PRESERVE_SPECULAR_LIGHTING");
 					}
 					// Emission is grey level k on the shared material, so every renderer using
 					// that material changes too.
-					val.SetColor("_EmissiveColor", new Color(k, k, k, 1f));
+					mat.SetColor("_EmissiveColor", new Color(k, k, k, 1f));
 				}
 			}
 		}
 		public static void CzKcDrop(GameObject group, string label, float py, float deg)
 		{
-			Transform val = group.transform.Find("CozyHingedDoor_" + label);
-			if (val == null)
+			Transform door = group.transform.Find("CozyHingedDoor_" + label);
+			if (door == null)
 			{
 				return;
 			}
-			CozyRoom.CozyInteractiveDrawer component = ((Component)val).GetComponent<CozyRoom.CozyInteractiveDrawer>();
+			CozyRoom.CozyInteractiveDrawer component = door.GetComponent<CozyRoom.CozyInteractiveDrawer>();
 			if (component == null)
 			{
 				return;
 			}
-			Vector3 val2 = new Vector3(0f, py, 0f);
+			Vector3 lift = new Vector3(0f, py, 0f);
 			// Children are moved down by py and the hinge moved up by py, so the door looks the
 			// same in place but now swings about a point py higher.
-			for (int i = 0; i < val.childCount; i++)
+			for (int i = 0; i < door.childCount; i++)
 			{
-				Transform child = val.GetChild(i);
-				child.localPosition -= val2;
+				Transform child = door.GetChild(i);
+				child.localPosition -= lift;
 			}
-			val2 = val.localPosition + val2;
-			val.localPosition = val2;
+			lift = door.localPosition + lift;
+			door.localPosition = lift;
 			// Closed and open positions both take the new hinge position, so the door only
 			// rotates, turning deg about X.
-			component.closedLocalPos = val2;
-			component.openLocalPos = val2;
+			component.closedLocalPos = lift;
+			component.openLocalPos = lift;
 			component.openLocalRotation = Quaternion.Euler(deg, 0f, 0f);
 		}
 		public static void CzKcThinE(GameObject group, string label, float sx, float sy)
 		{
-			object obj = group.transform.Find("CozyDrawer_" + label);
-			if (obj != null)
+			object found = group.transform.Find("CozyDrawer_" + label);
+			if (found != null)
 			{
-				obj = ((Transform)obj).Find("Drawer_Interact_E");
-				if (obj != null)
+				found = ((Transform)found).Find("Drawer_Interact_E");
+				if (found != null)
 				{
-					Transform val = (Transform)obj;
+					Transform interact = (Transform)found;
 					// The interact box is moved 0.03 towards local -Z and given a depth of 0.02.
-					val.localPosition -= new Vector3(0f, 0f, 0.03f);
-					obj = ((Component)val).GetComponent<BoxCollider>();
-					if (obj != null)
+					interact.localPosition -= new Vector3(0f, 0f, 0.03f);
+					found = interact.GetComponent<BoxCollider>();
+					if (found != null)
 					{
-						((BoxCollider)obj).size = new Vector3(sx, sy, 0.02f);
+						((BoxCollider)found).size = new Vector3(sx, sy, 0.02f);
 					}
 				}
 			}
